@@ -1,0 +1,42 @@
+using ArchiveTools.Shared.Processing;
+
+using DiskScan.Disks;
+
+using Serilog;
+
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Threading;
+
+namespace DiskScan.Views
+{
+    public partial class DisksView : UserControl, IComponentConnector, IStyleConnector
+    {
+        // The levels and colour settings that make up one look of a page.
+        private readonly record struct Look(PictureLevels? Levels, ColourSettings? Colours)
+        {
+            /// <summary>
+            /// A look counts as none when each part is either absent or itself none, so a look with
+            /// no levels and no colours is none.
+            /// </summary>
+            public bool IsNone => (Levels is null || Levels.IsNone) && (Colours is null || Colours.IsNone);
+        }
+
+        /// <summary>
+        /// Auto and Pieces pair each cut with its stitch piece; LookOf maps a name to its look.
+        /// </summary>
+        private sealed record StitchLayout(
+            List<(CutOut Cut, StitchPiece Piece)> Auto,
+            List<(CutOut Cut, StitchPiece Piece)> Pieces,
+            IReadOnlyDictionary<string, Func<LayerSource>> Layers,
+            IReadOnlyDictionary<string, (CutOut Cut, ColourSnap Snap)> Looks,
+            Func<string, Look> LookOf);
+    }
+}
