@@ -1,0 +1,27 @@
+// Stand-in for ArchiveTools.Shared (the maker's library): what shared code reads of a tool's settings, written from DiskScan's calls.
+using ArchiveTools.Shared.Scanning;
+
+namespace ArchiveTools.Shared.Infrastructure;
+
+/// <summary>Light, dark, or as the system is set.</summary>
+public enum ColorScheme { System, Light, Dark }
+
+/// <summary>The settings every tool has.</summary>
+public interface IToolSettings
+{
+    ColorScheme ColorScheme { get; set; }
+    string UpdateChannel { get; set; }
+    bool AutoUpdate { get; set; }
+    DateTime LastUpdateCheck { get; set; }
+}
+
+/// <summary>The settings of a tool that scans.</summary>
+public interface IScanSettings
+{
+    string ScannerId { get; set; }
+    string ScannerName { get; set; }
+    int Resolution { get; set; }
+    ScanFormat Format { get; set; }
+    ScanColour Mode { get; set; }
+    ScanCompression ScanCompression { get; set; }
+}
