@@ -17,7 +17,7 @@ public sealed class ProgressDialog : Window
     private readonly CancellationTokenSource _cancel = new();
     private readonly TextBlock _text = new() { TextTrimming = TextTrimming.CharacterEllipsis };
     private readonly ProgressBar _bar = new() { Height = 16, Maximum = 100, Margin = new Thickness(0, 8, 0, 0) };
-    private readonly Button _stop = new() { Content = "Cancel", IsCancel = true, MinWidth = 88, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
+    private readonly Button _stop = new() { Content = "Cancel", MinWidth = 88, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
     private bool _ended;
 
     private ProgressDialog(Window owner, string title, Func<IProgress<ProgressReport>, CancellationToken, Task> work)
@@ -36,6 +36,10 @@ public sealed class ProgressDialog : Window
         body.Children.Add(_stop);
         Content = body;
         _stop.Click += (_, _) => Stop();
+        PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == System.Windows.Input.Key.Escape) Stop();
+        };
         Closing += (_, e) =>
         {
             if (_ended) return;
@@ -78,6 +82,6 @@ public sealed class ProgressDialog : Window
             Error = e;
         }
         _ended = true;
-        DialogResult = Error is null && !_cancel.IsCancellationRequested;
+        Close();
     }
 }

@@ -40,11 +40,12 @@ public class RetouchTools : UserControl
     private readonly ContentControl _head = new(), _pointer = new();
     private readonly StackPanel _toolRow = new() { Orientation = Orientation.Horizontal };
     private readonly StackPanel _paintRow = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
+    private readonly StackPanel _swatchRow = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0), Visibility = Visibility.Collapsed };
     private readonly ContentControl _options = new();
     private readonly Button _selectNone = Plain("Select none", "Nothing selected (Ctrl+Shift+A)");
     private readonly Button _clearStrokes = Plain("Clear strokes", "Take every stroke off the part");
     private readonly Rectangle _foreChip = Chip(), _backChip = Chip();
-    private readonly TextBlock _swatchTitle = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) };
+    private readonly TextBlock _swatchTitle = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) };
     private readonly WrapPanel _swatchBar = new();
     private readonly Dictionary<RetouchTool, ToggleButton> _buttons = [];
     private readonly Popup _picker = new() { StaysOpen = false, Placement = PlacementMode.Bottom };
@@ -77,8 +78,8 @@ public class RetouchTools : UserControl
         _paintRow.Children.Add(_options);
         _paintRow.Children.Add(_selectNone);
         _paintRow.Children.Add(_clearStrokes);
-        _paintRow.Children.Add(_swatchTitle);
-        _paintRow.Children.Add(_swatchBar);
+        _swatchRow.Children.Add(_swatchTitle);
+        _swatchRow.Children.Add(_swatchBar);
 
         var rows = new StackPanel();
         var top = new DockPanel { LastChildFill = false };
@@ -91,6 +92,7 @@ public class RetouchTools : UserControl
         top.Children.Add(_loupe);
         rows.Children.Add(top);
         rows.Children.Add(_paintRow);
+        rows.Children.Add(_swatchRow);
         _strip.Child = rows;
         _strip.VerticalAlignment = VerticalAlignment.Top;
         _strip.SizeChanged += (_, _) => InsetChanged?.Invoke(this, EventArgs.Empty);
@@ -98,7 +100,7 @@ public class RetouchTools : UserControl
         root.Children.Add(_strip);
         Content = root;
 
-        _levelsPanel = Floating("Levels", _levelsBody, CloseLevels);
+        _levelsPanel = Floating("Levels and colours", _levelsBody, CloseLevels);
         _palettePanel = Floating("Palette", _paletteBody, () => _palettePanel!.Visibility = Visibility.Collapsed);
         DarkenOutside = false;
         Refresh();
@@ -142,7 +144,10 @@ public class RetouchTools : UserControl
         {
             _darken = value;
             _strip.Background = value ? new SolidColorBrush(Color.FromArgb(0xF0, 0x20, 0x20, 0x20)) : SystemColors.ControlBrush;
-            TextElement.SetForeground(_strip, value ? Brushes.White : SystemColors.ControlTextBrush);
+            var text = value ? Brushes.White : SystemColors.ControlTextBrush;
+            TextElement.SetForeground(_strip, text);
+            // Check boxes take their text colour from their theme, over what they inherit.
+            _strip.Resources[typeof(CheckBox)] = new Style(typeof(CheckBox)) { Setters = { new Setter(ForegroundProperty, text) } };
         }
     }
 
@@ -505,6 +510,7 @@ public class RetouchTools : UserControl
     {
         _swatchBar.Children.Clear();
         _swatchTitle.Text = _swatches?.Name ?? "";
+        _swatchRow.Visibility = _swatches is null ? Visibility.Collapsed : Visibility.Visible;
         if (_swatches is not { } shown) return;
         for (int i = 0; i < shown.Blocks.Count; i++)
         {
