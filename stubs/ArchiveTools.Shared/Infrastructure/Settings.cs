@@ -10,18 +10,11 @@ public enum ColorScheme { System, Light, Dark }
 public interface IToolSettings
 {
     ColorScheme ColorScheme { get; set; }
-    string UpdateChannel { get; set; }
-    bool AutoUpdate { get; set; }
-    DateTime LastUpdateCheck { get; set; }
 }
 
 /// <summary>The settings of a tool that scans.</summary>
 public interface IScanSettings
 {
-    string ScannerId { get; set; }
-    string ScannerName { get; set; }
-    int Resolution { get; set; }
-    ScanFormat Format { get; set; }
-    ScanColour Mode { get; set; }
+    /// <summary>The compression a scan is saved with, as the settings choose it.</summary>
     ScanCompression ScanCompression { get; set; }
 }
