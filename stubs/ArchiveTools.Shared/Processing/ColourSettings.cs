@@ -1,5 +1,6 @@
 // Stand-in for ArchiveTools.Shared (the maker's library): a piece's colour settings, written from DiskScan's calls.
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ArchiveTools.Shared.Infrastructure;
 using ArchiveTools.Shared.Processing.Imaging;
 
@@ -42,7 +43,7 @@ public sealed class ColourSettings
     public int Despeckle { get; set; }
 
     /// <summary>Asks for nothing: full colour, no reduction and no despeckling.</summary>
-    public bool IsNone => Mode == ColourMode.Colour && !ReduceColours && Despeckle == 0;
+    [JsonIgnore] public bool IsNone => Mode == ColourMode.Colour && !ReduceColours && Despeckle == 0;
 
     public ColourSettings Copy()
     {

@@ -1,4 +1,5 @@
 // Stand-in for ArchiveTools.Shared (the maker's library): the levels curve, written from DiskScan's calls.
+using System.Text.Json.Serialization;
 using ArchiveTools.Shared.Processing.Imaging;
 
 namespace ArchiveTools.Shared.Processing;
@@ -6,7 +7,7 @@ namespace ArchiveTools.Shared.Processing;
 /// <summary>A levels curve: black and white points in percent of the range, and the gamma of the middle (above 1 lightens).</summary>
 public sealed record PictureLevels(double BlackPoint, double WhitePoint, double Gamma)
 {
-    public bool IsNone => BlackPoint == 0 && WhitePoint == 100 && Gamma == 1;
+    [JsonIgnore] public bool IsNone => BlackPoint == 0 && WhitePoint == 100 && Gamma == 1;
 
     public Bgr Levelled(Bgr colour) => new(Apply(colour.B, BlackPoint, WhitePoint, Gamma), Apply(colour.G, BlackPoint, WhitePoint, Gamma), Apply(colour.R, BlackPoint, WhitePoint, Gamma));
 
