@@ -8,7 +8,7 @@ public static class Quantizer
 {
     const int Sampled = 250_000, Passes = 4;
 
-    /// <summary>At most <paramref name="count"/> colours that stand for the raster, the locked ones among them (all of them, even past the count), most used first.</summary>
+    /// <summary>At most <paramref name="count"/> colours that stand for the raster: the locked ones first (all of them, even past the count), then the rest most used first.</summary>
     public static IReadOnlyList<Bgr> ColoursOf(Raster raster, int count, IReadOnlyList<Bgr>? locked)
     {
         var held = (locked ?? []).Distinct().ToList();
