@@ -1,5 +1,4 @@
 using ArchiveTools.Shared.Processing.Imaging;
-using ArchiveTools.Shared.Processing.Analysis;
 using ArchiveTools.Shared.Scanning;
 
 namespace DiskScan.Disks;
@@ -255,7 +254,7 @@ public static partial class DiskLabels
         grown.SetCorners(
         [
             .. new (double u, double v)[] { (-halfWidth, -halfHeight), (halfWidth, -halfHeight), (halfWidth, halfHeight), (-halfWidth, halfHeight) }
-                .Select(p => { var s = map.ToScan(p.u, p.v); return new MmPoint(s.x, s.y); }),
+                .Select(p => { var s = map.ToScan(p.u, p.v); return new MmPoint(s.X, s.Y); }),
         ]);
         return grown;
     }
@@ -377,7 +376,7 @@ public static partial class DiskLabels
     /// Whether a face found on a cut is a shutter or a hub.
     /// </summary>
     private static bool IsMetalPart(DiskFrame face, double edgeX, double edgeY)
-        => IsShutter(face, edgeX, edgeY) || IsHub(face);
+        => ShutterAt(face, edgeX, edgeY) is not null || IsHub(face);
 
     /// <summary>
     /// Copies the pixels a frame rests over onto a mask.
@@ -894,7 +893,7 @@ public static partial class DiskLabels
             {
                 Corners =
                 [
-                    .. label.FourCorners().Select(p => { var s = map.UprightToScan(p.X, p.Y, 0); return new MmPoint(s.x, s.y); }),
+                    .. label.FourCorners().Select(p => { var s = map.UprightToScan(p.X, p.Y, 0); return new MmPoint(s.X, s.Y); }),
                 ],
             };
         }

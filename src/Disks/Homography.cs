@@ -1,5 +1,3 @@
-using ArchiveTools.Shared.Math;
-
 namespace DiskScan.Disks;
 
 /// <summary>

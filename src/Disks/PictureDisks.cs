@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using ArchiveTools.Shared.Math;
 
 namespace DiskScan.Disks;
 

@@ -40,6 +40,9 @@ public static class TempStore
         lock (Gate) { _folder = null; _root = null; }
     }
 
+    /// <summary>Closes the store and waits for its pending writes, so the folder left holds only whole files.</summary>
+    public static void CloseAndClean() { Close(); Flush(); }
+
     /// <summary>
     /// Where the temp folder of the given name is: only a relative name that
     /// stays inside <paramref name="root"/> counts, anything else gives null.

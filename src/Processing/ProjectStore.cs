@@ -1,7 +1,6 @@
 using System.Text.Json;
 using DiskScan.Disks;
 using ArchiveTools.Shared.Infrastructure;
-using ArchiveTools.Shared;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Scanning;
 using Serilog;
