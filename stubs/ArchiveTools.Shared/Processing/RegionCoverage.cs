@@ -74,7 +74,7 @@ public static class RegionCoverage
                 double ax = a.X * width - x0, ay = a.Y * height - y0, bx = b.X * width - x0, by = b.Y * height - y0;
                 // Left of the rectangle only the winding counts, right of it nothing: the edge is cut where it leaves it, and held inside.
                 double t1 = ax * bx < 0 ? -ax / (bx - ax) : 1, t2 = (ax - w) * (bx - w) < 0 ? (w - ax) / (bx - ax) : 1;
-                double[] cuts = [0, Math.Min(t1, t2), Math.Max(t1, t2), 1];
+                Span<double> cuts = [0, Math.Min(t1, t2), Math.Max(t1, t2), 1];
                 for (int c = 0; c < 3; c++)
                     Edge(sums, row, h, Math.Clamp(ax + (bx - ax) * cuts[c], 0, w), ay + (by - ay) * cuts[c],
                         Math.Clamp(ax + (bx - ax) * cuts[c + 1], 0, w), ay + (by - ay) * cuts[c + 1]);
