@@ -50,7 +50,7 @@ public readonly struct CutMapping
         new(new LayerOf(@base, Math.Max(1, baseWidth), Math.Max(1, baseHeight), shape));
 
     /// <summary>
-    /// The maps the cut would be made with (<paramref name="frame"/> through <see cref="DiskCutter.OutputTransform"/>, then
+    /// The maps the cut would be made with (<paramref name="frame"/> through <see cref="DiskCutter.Cut"/>, then
     /// cropped and resized to <paramref name="cutWidth"/>x<paramref name="cutHeight"/>); the scan's own size comes with the scan.
     /// </summary>
     public CutMapping(DiskFrame frame, double margin, int cutWidth, int cutHeight, double dpi, int scanWidth, int scanHeight)

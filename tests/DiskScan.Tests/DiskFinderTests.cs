@@ -21,12 +21,12 @@ public class DiskFinderTests
         return new DiskFinder.Picture(pixels, width, height, Dpi);
     }
 
-    /// <summary>
-    /// A scan of part of the bed with a 3½" disk (its label the glass's own colour) and a 5¼"
-    /// disk on it, and the scanner's dark strip along its top.
-    /// </summary>
     private static readonly Lazy<DiskFinder.Reading> Reading = new(Scan);
 
+    /// <summary>
+    /// A scan of part of the bed with a 3½" disk (its label the glass's own colour) and a 5¼"
+    /// disk on it, and the scanner's dark strip along its top, read against the glass.
+    /// </summary>
     private static DiskFinder.Reading Scan()
     {
         var glass = Glass();
