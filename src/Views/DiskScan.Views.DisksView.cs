@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using ArchiveTools.Shared.Dialogs;
-using ArchiveTools.Shared.Helpers;
 using DiskScan.Disks;
 using Serilog;
 

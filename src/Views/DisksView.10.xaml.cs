@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using DiskScan.Disks;
-using ArchiveTools.Shared;
 
 namespace DiskScan.Views
 {

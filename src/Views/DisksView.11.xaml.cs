@@ -9,7 +9,6 @@ using System.Windows.Media;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Views;
 using DiskScan.Disks;
-using DiskScan.Frames;
 using DiskScan.Processing;
 using Serilog;
 using Brushes = System.Windows.Media.Brushes;

@@ -17,7 +17,7 @@ using System.Windows.Threading;
 
 namespace DiskScan.Views
 {
-    public partial class DisksView : UserControl, IComponentConnector, IStyleConnector
+    public partial class DisksView : UserControl
     {
         // The levels and colour settings that make up one look of a page.
         private readonly record struct Look(PictureLevels? Levels, ColourSettings? Colours)
@@ -28,15 +28,5 @@ namespace DiskScan.Views
             /// </summary>
             public bool IsNone => (Levels is null || Levels.IsNone) && (Colours is null || Colours.IsNone);
         }
-
-        /// <summary>
-        /// Auto and Pieces pair each cut with its stitch piece; LookOf maps a name to its look.
-        /// </summary>
-        private sealed record StitchLayout(
-            List<(CutOut Cut, StitchPiece Piece)> Auto,
-            List<(CutOut Cut, StitchPiece Piece)> Pieces,
-            IReadOnlyDictionary<string, Func<LayerSource>> Layers,
-            IReadOnlyDictionary<string, (CutOut Cut, ColourSnap Snap)> Looks,
-            Func<string, Look> LookOf);
     }
 }

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using DiskScan.Disks;
 using DiskScan.Processing;
 using Serilog;
-using ArchiveTools.Shared.Extensions;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
 using ArchiveTools.Shared.Scanning;

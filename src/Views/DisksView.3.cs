@@ -5,15 +5,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Windows.Storage.Pickers;
-using ArchiveTools.Shared.History;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
-using ArchiveTools.Shared.Processing.Retouch;
-using ArchiveTools.Shared.Processing.Retouch.Masks;
 using ArchiveTools.Shared.Views;
 using DiskScan.Disks;
 using DiskScan.Processing;
-using DiskScan.Util;
 
 #nullable enable
 

@@ -1,9 +1,7 @@
 using DiskScan.Disks;
 using DiskScan.Processing;
 using Serilog;
-using ArchiveTools.Shared;
 using Microsoft.Win32;
-using ArchiveTools.Shared.Settings;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;

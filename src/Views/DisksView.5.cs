@@ -1,7 +1,3 @@
-using ArchiveTools.Shared.Env.Extensions;
-using ArchiveTools.Shared.Errors;
-using ArchiveTools.Shared.Files;
-using ArchiveTools.Shared.Mvvm;
 using ArchiveTools.Shared.Processing;
 using Microsoft.Win32;
 using DiskScan.Disks;

@@ -61,9 +61,6 @@ public partial class DisksView : UserControl
     /// </summary>
     private sealed record MadeLabel(CutOut Label, int[] Joins, int Turns = 0);
 
-    /// <summary>A named frame of an entry, read through Get and written through Set.</summary>
-    private sealed record PairedPart(string Name, Func<DiskEntry, FrameRef> Get, Action<DiskEntry, FrameRef> Set);
-
     /// <summary>A stitch put together from picked entries.</summary>
     private sealed class FreeStitch
     {

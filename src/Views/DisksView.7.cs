@@ -12,11 +12,6 @@ namespace DiskScan.Views;
 
 public partial class DisksView : UserControl
 {
-    private sealed partial record LayerRow
-    {
-        public int Index { get => agf; init => agf = value; }
-    }
-
     private sealed record LevelledItem(
         string Picture,
         PictureLevels Levels,

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using ArchiveTools.Shared;
 using ArchiveTools.Shared.Processing;
 using DiskScan.Disks;
 using Serilog;

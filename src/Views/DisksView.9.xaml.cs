@@ -10,7 +10,6 @@ using Serilog;
 using ArchiveTools.Shared.Dialogs;
 using ArchiveTools.Shared.Processing;
 using DiskScan.Disks;
-using DiskScan.Properties;
 using Controls = System.Windows.Controls;
 using VBA = Microsoft.VisualBasic.Interaction;
 using IOPath = System.IO.Path;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text.Json;
 using System.Windows;
-using ArchiveTools.Shared;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
 using DiskScan.Disks;

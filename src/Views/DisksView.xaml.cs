@@ -60,7 +60,6 @@ public partial class DisksView : UserControl
     internal const string WholeLabel = "Label, front, spine and back";
     internal const string StitchedLabel = "Label, stitched";
     internal const string StitchedSleeve = "Sleeve, stitched";
-    internal const string NotNeeded = "Not scanned — not needed";
     internal const string DropHere = "Drop a frame here, or Add one";
     private bool _cardsFilled;
     private bool _notFinishedOnly;
