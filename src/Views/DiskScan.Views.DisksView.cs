@@ -408,7 +408,7 @@ public partial class DisksView
 	{
 		DiskRow? item = ItemToMark;
 		return item is { Entry: { } entry } && !_painting && !_measuring &&
-			_side is not (DiskSide.Label or DiskSide.Sleeve or DiskSide.Slot or DiskSide.Spine) &&
+			_side is not (DiskSide.Label or DiskSide.Sleeve or DiskSide.Spine) &&
 			Has(entry, _side) && FrameOfSide(entry, _side) is { } part &&
 			_sheets.TryGetValue(part.Scan, out var sheet)
 			&& part.Index < sheet.Frames.Count ? part : null;

@@ -15,7 +15,7 @@ namespace DiskScan.Views
     public partial class DisksView : UserControl
     {
         internal static ObjectCard CardOf(DiskEntry d, int number, DiskKind? kind, Func<FrameRef, string> said,
-            ExportFormat format, StitchJoin labelStitch = null, StitchJoin sleeveStitch = null)
+            ExportFormat format = ExportFormat.Png, StitchJoin labelStitch = null, StitchJoin sleeveStitch = null)
         {
             // Without a front, frontFrame stays null, and every slot and "found on the front" row
             // built from it has no frame.

@@ -117,7 +117,7 @@ namespace DiskScan.Views
             PictureList.SelectedItem = press.Item2;
         }
         readonly Dictionary<string, CardState> _cards = new(StringComparer.OrdinalIgnoreCase);
-        List<(string Source, DiskEntry Entry)> _addTargets = new();
+        List<(string? Key, DiskEntry? Entry)> _addTargets = new();
         List<PieceSlot> _addSlots = new();
         readonly Dictionary<string, BitmapSource> _thumbs = new();
         readonly Dictionary<string, string> _layerTaken = new();

@@ -303,7 +303,7 @@ namespace DiskScan.Views
             var kind = _side == DiskSide.Back ? DiskKind.LabelBack : label.Kind == DiskKind.Cartridge ? DiskKind.CartridgeLabel : DiskKind.LabelFront;
             // The disk frame is moved back by half the carried offset, so the label lands where it
             // sat on the card.
-            return new DraggedLabel(at.Frame, LabelFrameOnScan(label, Shifted(disk, -at.Offset.Width / 2, -at.Offset.Height / 2), kind));
+            return new DraggedLabel(at.Frame, LabelFrameOnScan(label, Shifted(disk, -at.Mm.Width / 2, -at.Mm.Height / 2), kind));
         }
 
         /// <summary>

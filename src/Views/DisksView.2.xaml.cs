@@ -67,7 +67,7 @@ public partial class DisksView
       var kind = part.Frame.Kind;
       var cut = DiskCutter.Cut(part.Path, part.Glass, part.Area, part.Frame);
       token.ThrowIfCancellationRequested();
-      if (DiskSizes.IsDisk(kind) && !OneFace(kind)) FoundLabel(part, () => DiskCutter.AsFramed(part.Path, part.Glass, part.Area, part.Frame), view: true);
+      if (DiskSizes.IsDisk(kind) && !OneFace(kind)) FoundLabel(part, () => DiskCutter.AsFramed(part.Path, part.Glass, part.Area, part.Frame));
       else if (DiskSizes.IsSleeve(kind))
       {
         var found = FoundFlaps(part, () => cut);
@@ -87,7 +87,7 @@ public partial class DisksView
     // though any glass area is still passed on.
     if (scan is not { ScannerId.Length: > 0, Glass: not null })
       return (null, scan?.Glass);
-    return (EmptyGlass.For(RootPictures.Full(Root, name), scan.ScannerId, DiskFinder.LidOf), scan.Glass);
+    return (EmptyGlass.For(RootPictures.Full(Root, name), scan.ScannerId), scan.Glass);
   }
 
   private string FramesOn(string path)
@@ -110,7 +110,7 @@ public partial class DisksView
     var key = $"{string.Join("|", profiles.Select(p => p + File.GetLastWriteTimeUtc(p).ToString("O")))}|{area}";
     var scannerId = scan?.ScannerId ?? "";
     return Task.Run(() => ScanMemory.Reading(path, key, () => DiskFinder.Read(path,
-      profiles.Count == 0 ? null : EmptyGlass.For(path, scannerId, DiskFinder.LidOf), area)));
+      profiles.Count == 0 ? null : EmptyGlass.For(path, scannerId), area)));
   }
 
   private async Task<FoundFrames> Find(string path, bool keep = true)
@@ -293,7 +293,7 @@ public partial class DisksView
 
   private void MarkFinished(IEnumerable<DiskEntry> items, bool finished)
   {
-    var export = Shell is { } shell ? shell.Project.Export : ExportFormat.Jpeg;
+    var export = Shell is { } shell ? shell.Project.Export : ExportFormat.Png;
     foreach (var disk in items.Where(d => d.Stitch is null && d.Finished != finished))
       disk.FinishedPieces = finished
         ? CardFor(disk, _disks.IndexOf(disk) + 1, export).Files.Select(f => PieceKey(f.Item2)).Distinct().ToList()

@@ -59,7 +59,7 @@ namespace DiskScan.Views
 			DiskKind.LabelFront or DiskKind.CartridgeLabel => slot == PieceSlot.Label,
 			DiskKind.LabelBack => slot == PieceSlot.Label || slot == PieceSlot.LabelBack,
 			DiskKind.Spine => slot == PieceSlot.Spine || slot == PieceSlot.LabelSpine,
-			DiskKind.Sleeve or DiskKind.SleeveBack => slot is PieceSlot.Sleeve or PieceSlot.SleeveBack,
+			DiskKind.Sleeve or DiskKind.SleeveBack => slot is PieceSlot.SleeveFront or PieceSlot.SleeveBack,
 			_ => true,
 		};
 
@@ -147,7 +147,7 @@ namespace DiskScan.Views
 			if (piece.Frame is not { } at || !_sheets.ContainsKey(at.Scan)) return;
 			// Label sides take their picture from where the label lies on the scan. Other sides
 			// take a copy of the frame, so setting Turns later does not change the stored frame.
-			var frame = piece.Side == DiskSide.Label || piece.Side == DiskSide.LabelBack ? LabelOnScan(at) : FrameOf(at).Copy();
+			var frame = piece.Side == DiskSide.LabelFound || piece.Side == DiskSide.LabelBackFound ? LabelOnScan(at) : FrameOf(at).Copy();
 			if (frame == null) return;
 			// The key holds the frame's position, size, angle and turns, given round-trip (R)
 			// formatting. Any move or turn makes a new thumb, and the same frame reuses the cached
@@ -175,8 +175,8 @@ namespace DiskScan.Views
 			var scanned = FrameOf(at);
 			var kept = KeptLabel(at);
 			DiskFrame? label;
-			if (kept.Drop) label = kept.Frame;
-			else if (DiskFound.TryKept(_job, f => f.Labels, at.Key, PartOn(PartOf(at), DiskPart.Label), out var found) && found?.Frame is { } f)
+			if (kept.Kept) label = kept.Frame;
+			else if (DiskFound.TryKept(_job, f => f.Labels, at.Key, PartOn(PartOf(at), 5), out var found) && found?.Frame is { } f)
 			{
 				label = f;
 				// Turns the found label a quarter at a time until its text reads upright.

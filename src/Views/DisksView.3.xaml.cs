@@ -86,7 +86,7 @@ namespace DiskScan.Views
 			// The card is built with three label pieces so that every slot the new kind offers is
 			// listed. A piece sitting in a slot the kind no longer offers is moved to a free slot
 			// that fits it, and it stays where it is when there is none.
-			foreach (var slot in Enum.GetValues<PieceSlot>().Where(s => s != PieceSlot.None && !offered.Contains(s)))
+			foreach (var slot in Enum.GetValues<PieceSlot>().Where(s => !offered.Contains(s)))
 			{
 				var dragged = SlotOf(entry, slot);
 				if (dragged == null) { continue; }
@@ -253,7 +253,7 @@ namespace DiskScan.Views
 			// The key of the card to keep chosen is taken before ItemsSource is replaced, and the
 			// selected keys and focus are taken too. Each refill builds new row objects, so rows
 			// are matched again by key and not by reference.
-			var shown = _free is { Listed: true } ? _disks.FirstOrDefault(d => !d.IsBlank) is { } first ? CardKey(first) : null : Chosen is { } chosen ? CardKey(chosen.Entry) : null;
+			var shown = _free is { Listed: true } ? _disks.FirstOrDefault(d => ReferenceEquals(d.Stitch, _free.Join)) is { } first ? CardKey(first) : null : Chosen is { } chosen ? CardKey(chosen.Entry) : null;
 			var picked = DiskList.SelectedItems.Cast<DiskRow>().Select(r => r.Key).ToHashSet();
 			var focus = DiskList.IsKeyboardFocusWithin;
 			var format = Shell?.Project.Export ?? ExportFormat.Png;

@@ -27,7 +27,7 @@ public partial class DisksView : UserControl
             _section = null;
         }
 
-        var side = sleeve ? DiskSide.Jacket : DiskSide.DiscA;
+        var side = sleeve ? DiskSide.Sleeve : DiskSide.Label;
         // The side is redrawn only when the selected piece is on it, or when no piece is selected
         // and this side is the one in view.
         if (show && (_section is (var picked, _) && picked == sleeve || _section is null && _side == side))
@@ -244,7 +244,7 @@ public partial class DisksView : UserControl
         // With no looked piece, the plain join is returned with no palette.
         if (!pieces.Any(p => looks.ContainsKey(p.Piece.Source)))
         {
-            return (DiskStitch.Join(pieces, mode).Joined, null);
+            return (DiskStitch.Join(pieces, mode).Join, null);
         }
         // Matched as the view stitches them; the looked pieces are then laid
         // where that match put them.
@@ -253,7 +253,7 @@ public partial class DisksView : UserControl
         {
             // The match is found on the plain cuts; the looked cuts only take the places it found,
             // so colouring cannot change how the pieces match.
-            var places = DiskStitch.Join(pieces, mode).Places;
+            var places = DiskStitch.Join(pieces, mode).Placed;
             var matched = new List<(CutOut Cut, StitchPiece Piece)>();
             matched.AddRange(pieces.Select((p, i) =>
             {
@@ -269,7 +269,7 @@ public partial class DisksView : UserControl
         var palette = ColourSnap.Joined(source.Select(p => looks.TryGetValue(p.Piece.Source, out var look) ? look.Colours : null));
         // Places are already fixed, so a layered join keeps its overlap and every other mode is
         // laid edge to edge.
-        return (DiskStitch.Join(laid, mode == StitchMode.Layered ? StitchMode.Overlap : StitchMode.Abut).Joined, palette);
+        return (DiskStitch.Join(laid, mode == StitchMode.Layered ? StitchMode.Overlap : StitchMode.Abut).Join, palette);
     }
 
     /// <summary>A piece reduced to its look's levels and colours, or as it is when it has none.</summary>
@@ -315,7 +315,7 @@ public partial class DisksView : UserControl
             {
                 // With no saved arrangement, the automatic layout serves as both the auto and the
                 // shown pieces.
-                return new StitchLayout(auto, auto, LooksMade(auto, lookOf, source => layers.GetValueOrDefault(source)));
+                return new StitchLayout(auto, auto, layers, LooksMade(auto, lookOf, source => layers.GetValueOrDefault(source)), lookOf);
             }
             // Every laid-out piece that was made.
             var all = new List<(CutOut Cut, StitchPiece Piece)>();
@@ -332,14 +332,14 @@ public partial class DisksView : UserControl
             // laid-out piece is used instead.
             var ditched = laid.Select(p => p.Source).ToHashSet();
             List<(CutOut Cut, StitchPiece Piece)> displayed = [.. all, .. auto.Where(a => !ditched.Contains(a.Piece.Source))];
-            return new StitchLayout(auto, displayed, LooksMade(displayed, lookOf, source => layers.GetValueOrDefault(source)));
+            return new StitchLayout(auto, displayed, layers, LooksMade(displayed, lookOf, source => layers.GetValueOrDefault(source)), lookOf);
         };
     }
 
     /// <summary>The pieces as laid out without a join: the label's faces or the sleeve's with its flaps, and the rest below them.</summary>
     static List<(CutOut Cut, StitchPiece Piece)> AutoLayout(List<(SectionMaker Maker, CutOut Cut)> made, bool sleeve, IReadOnlyDictionary<string, int> roles, Dictionary<string, int>? turned = null)
     {
-        var auto = new List<(CutOut, StitchPiece)>();
+        var auto = new List<(CutOut Cut, StitchPiece Piece)>();
 
         if (!sleeve)
         {
@@ -349,7 +349,7 @@ public partial class DisksView : UserControl
             {
                 var pieces = DiskLabels.WrappedPieces(faceCut, angledCut, upsideCut);
                 string[] sources = [upside, angled, face];
-                auto.AddRange(pieces.Select((p, k) => (p.Cut, DiskStitch.Laid(sources[k], p.Cut, p.X, p.Y))));
+                auto.AddRange(pieces.Select((p, k) => (p.cut, DiskStitch.Laid(sources[k], p.cut, p.offset, p.top))));
                 // The upside face is recorded as turned two quarters, that is half a turn.
                 turned?.TryAdd(upside, 2);
             }

@@ -110,12 +110,11 @@ public partial class DisksView : UserControl
         // Kinds that pass Worth, and scans with nothing found, give no counterpart. Otherwise the
         // found frame of the same kind and sheet whose mapping lies nearest this one is returned,
         // copied so it can be changed freely.
-        if (Worth(frame.Kind) || !_found.TryGetValue(scan, out var found))
+        if (!_found.TryGetValue(scan, out var found))
             return null;
 
-        var map = frame.Mapping();
-        return found.Where(f => f.Kind == frame.Kind && f.ForSheet == frame.ForSheet)
-            .MinBy(f => f.Mapping().Residual(map))?.Copy();
+        return found.Where(f => f.Kind == frame.Kind)
+            .MinBy(f => Math.Pow(f.X - frame.X, 2) + Math.Pow(f.Y - frame.Y, 2))?.Copy();
     }
 
     /// <summary>
@@ -158,7 +157,7 @@ public partial class DisksView : UserControl
         // The kept frame is turned one quarter for each stored turn. For example, a stored 3 means
         // three quarter turns.
         for (var i = turned.Value; i > 0; i--)
-            kept.Frame.Quarter(flip: true);
+            kept.Frame.Quarter(true);
         return kept.Frame;
     }
 
@@ -339,7 +338,7 @@ public partial class DisksView : UserControl
     {
         var frame = FrameOfSide(row.Entry, side);
         // Passing first: false shows the found label as the later of the sheet's shared parts.
-        var part = Shared(PartOf(frame), row.Entry, first: false);
+        var part = Shared(PartOf(frame), row.Entry, sleeve: false);
         var kept = KeptLabel(frame);
         var on = side == DiskSide.LabelBackFound ? "back" : "front";
         Status = "Cutting out " + what.ToLowerInvariant() + "…";

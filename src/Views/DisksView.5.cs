@@ -76,7 +76,7 @@ namespace DiskScan.Views
         private async Task ShowStitchedAsync(DiskRow row, bool sleeve, string what, int shown)
         {
             Status = $"Making {what.ToLowerInvariant()}…";
-            var make = StitchedMaker(row.Entry, sleeve, over: true, unless: true, under: true);
+            var make = StitchedMaker(row.Entry, sleeve, true, true, true);
             var strokes = StrokesOfStitch(row.Entry, sleeve).Count;
             CutOut? made = await Task.Run(make);
             if (shown != _shown)
@@ -126,7 +126,7 @@ namespace DiskScan.Views
 
         private async Task<Stitched?> LayersOfAsync(DiskRow row, bool sleeve, int shown)
         {
-            var make = PiecesMaker(row.Entry, sleeve, over: true, unless: true);
+            var make = PiecesMaker(row.Entry, sleeve);
             // An empty layout counts as none, so every Stitched built below has at least one
             // piece; ShowPieces relies on this when it reads Pieces[0].
             var layout = await Task.Run(() => make() is { Pieces.Count: > 0 } l ? l : null);
@@ -138,8 +138,8 @@ namespace DiskScan.Views
                 What = Whose(row, sleeve),
                 Row = row,
                 Sleeve = sleeve,
-                Pieces = layout.Pieces.Select(p => new Laid(p.Image, p.Piece,
-                    layout.Shown(p.Piece.Source, p.Image))).ToList(),
+                Pieces = layout.Pieces.Select(p => new Laid(p.Cut, p.Piece,
+                    layout.Shown(p.Piece.Source, p.Cut))).ToList(),
                 Key = StitchStrokesKey(row.Entry, sleeve),
                 LayerOf = p => layout.Layers.GetValueOrDefault(p.Source),
                 LookOf = layout.LookOf,

@@ -12,7 +12,7 @@ public partial class DisksView
     {
         Func<(CutOut Cut, int Fold, List<List<MmPoint>> Flaps)> SleeveMaker(DiskEntry entry)
         {
-            var stitched = StitchedMaker(entry, label: true, face: true, spine: true, back: true);
+            var stitched = StitchedMaker(entry, true, true, true, true);
             if (stitched != null)
             {
                 var flapsOf = KeptFlaps(entry.SleeveBack);
@@ -35,8 +35,8 @@ public partial class DisksView
             var front = Unlooked(PartOf(entry.SleeveFront));
             var back = Unlooked(PartOf(entry.SleeveBack));
             var kept = KeptFlaps(entry.SleeveBack);
-            var levels = SharedLevels(entry, label: true);
-            var colours = Resolved(SharedColours(entry, label: true));
+            var levels = SharedLevels(entry, sleeve: true);
+            var colours = Resolved(SharedColours(entry, sleeve: true));
             return () =>
             {
                 var frontCut = CutOf(front);
@@ -204,7 +204,7 @@ public partial class DisksView
                 return;
             }
             if (_disk is not { } disk
-                || _side is not (DiskSide.Disk or DiskSide.Label or DiskSide.Sleeve or DiskSide.Spine)
+                || _side is not (DiskSide.Front or DiskSide.Back or DiskSide.Label or DiskSide.Sleeve or DiskSide.Spine)
                 || FrameOfSide(disk.Entry, _side) is not { } frame) return;
 
             // the part turns in its own scan
@@ -218,7 +218,7 @@ public partial class DisksView
             }
             else
             {
-                ShowSideAsync(writes: false);
+                ShowSideAsync(false);
             }
         }
 

@@ -50,7 +50,7 @@ public partial class DisksView : UserControl
         || DiskSizes.IsSleeve(kind);
 
     /// <summary>The pictures the picks read from, with the settings that run them and the disk. If this change, the picks have to read again.</summary>
-    static string KeyOf(Part part, double margin)
+    static string KeyOf(Part part, double margin = 0)
     {
         var frame = part.Frame;
         var cover = part.Glass is null ? "" : $"{part.Glass}|{File.GetLastWriteTimeUtc(part.Glass):O}";
@@ -86,7 +86,7 @@ public partial class DisksView : UserControl
             return false;
 
         var wanted = DiskExport.Numbered(_disks, picked);
-        var disks = wanted.Where(d => IsFinished(d.Entry)).ToList();
+        var disks = wanted.Where(d => IsFinished(d.Item)).ToList();
         // Only reported when something was asked for; an empty pick falls through to the "No
         // items" message below.
         if (wanted.Count > 0 && disks.Count == 0)
@@ -95,7 +95,7 @@ public partial class DisksView : UserControl
             return false;
         }
 
-        var unread = disks.SelectMany(d => UnreadOf(d.Entry)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var unread = disks.SelectMany(d => UnreadOf(d.Item)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (unread.Count > 0)
         {
             _exporting = true;
@@ -109,10 +109,10 @@ public partial class DisksView : UserControl
             // The list may have been rebuilt during the read, so picks are matched again by Front
             // and numbers are worked out afresh.
             var current = DiskExport.Numbered(_disks, picked is null ? null : [.. _disks.Where(d => picked.Any(p => p.Front == d.Front))]);
-            disks = current.Where(d => IsFinished(d.Entry)).ToList();
+            disks = current.Where(d => IsFinished(d.Item)).ToList();
             // Any finished disk whose pictures are still unknown stops the whole export rather
             // than writing part of it.
-            if (disks.Any(d => !IsKnown(d.Entry)))
+            if (disks.Any(d => !IsKnown(d.Item)))
             {
                 Status = "Not exported: a picture the items are on could not be read, the log says why.";
                 return false;
@@ -126,7 +126,7 @@ public partial class DisksView : UserControl
         }
 
         var jobs = Writing(() =>
-            disks.SelectMany(d => JobsOf(d.Entry, d.Number, format)).ToList());
+            disks.SelectMany(d => JobsOf(d.Item, d.Number, format)).ToList());
         var folder = Path.Combine(root, "export");
         var window = Window.GetWindow(this);
         _exporting = true;
@@ -202,7 +202,7 @@ public partial class DisksView : UserControl
     void MarkPieces(DiskRow row, IReadOnlyList<PieceRow> pieces, bool finished)
     {
         var entry = row.Entry;
-        var card = CardFor(entry, row.Number, Shell?.Project.Export ?? ExportFormat.Dds);
+        var card = CardFor(entry, row.Number, Shell?.Project.Export ?? ExportFormat.Png);
         // Same migration as in FollowPieces, done before removing keys; otherwise removing one key
         // from an empty set would leave the others unmarked.
         if (entry.Finished && entry.FinishedPieces.Count == 0)
@@ -229,7 +229,7 @@ public partial class DisksView : UserControl
     }
 
     void ExportSelected(IReadOnlyCollection<DiskEntry> picked) =>
-        ExportAsync(Shell?.Project.Export ?? ExportFormat.Dds, picked);
+        ExportAsync(Shell?.Project.Export ?? ExportFormat.Png, picked);
 
     IEnumerable<ExportJob> JobsOf(DiskEntry entry, int number, ExportFormat format)
     {
@@ -284,7 +284,7 @@ public partial class DisksView : UserControl
         return new ExportJob(DiskExport.StitchStem(number) + extension, () =>
         {
             var images = Cut(parts);
-            var cuts = pieces.Select(p => (image: images.First(i => i.source == p.Source).image, place: p)).ToList();
+            var cuts = pieces.Select(p => (image: images.First(i => i.Source == p.Source).Image, place: p)).ToList();
             var (done, shown) = JoinedLooked(cuts, mode, LooksMade(cuts, lookOf, s => layers.GetValueOrDefault(s)));
             return DiskStrokes.PaintedOn(done, CutMapping.Itself, DiskStrokes.Levelled(strokes, levels), shown);
         }, false);

@@ -154,7 +154,7 @@ public partial class DisksView : UserControl
         string SideCaption,
         bool HasLabel,
         string Exports,
-        IReadOnlyList<(string, PieceRow)> Files)
+        IReadOnlyList<(string Name, PieceRow Piece)> Files)
     {
         /// <summary>
         /// Label rows come before side rows, and rows with no slot are left out.

@@ -464,7 +464,7 @@ public partial class DisksView
             : c => { Unstitch(frame); SetColours(frame, c); };
         if (_side is DiskSide.Back or DiskSide.Front)
         {
-            string kept = KeptLabel(frame);
+            var kept = KeptLabel(frame);
             // For the back and front, the key also holds the kept label and the strokes on the
             // label, so a change to the label counts as a different picture.
             return new($"{KeyOf(part)}|label|{KeyOf(kept)}|{DiskStrokes.KeyOf(part.OnLabel)}",

@@ -241,7 +241,7 @@ public partial class DisksView
     }
 
     /// <summary>The stitch of a disk's label or sleeve, or none.</summary>
-    private StitchJoin? JoinOf(DiskEntry entry, bool sleeve) =>
+    private StitchJoin? JoinOf(DiskEntry entry, bool sleeve = false) =>
         _job.Stitches.TryGetValue(DiskStitch.Key(sleeve, entry), out var stitch) ? stitch : null;
 
     /// <summary>The stitch of a disk's label or sleeve, made if there is none.</summary>
@@ -302,7 +302,7 @@ public partial class DisksView
 
     /// <summary>Whether the label is wrapped over a spine: its front is a label with a spine and a back.</summary>
     private bool IsWrapped(DiskEntry entry) => entry.HasFront
-        && FrameOf(entry.Front).Kind == PageKind.Label && entry.Spine != null && entry.Back != null;
+        && FrameOf(entry.Front).Kind == DiskKind.ThreeAndHalf && entry.Spine != null && entry.Back != null;
 
     /// <summary>Each label piece's place in print order - front, spine and back - by name or by part.</summary>
     private static Dictionary<string, int> LabelRoles(DiskEntry entry)

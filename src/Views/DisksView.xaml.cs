@@ -43,8 +43,8 @@ public partial class DisksView : UserControl
     private DiskRow? _chosen;
     private DiskRow? _disk;
     private DiskSide _side;
-    private (FrameRef, Size)? _labelled;
-    private (FrameRef, Size)? _flapped;
+    private (FrameRef Frame, Size Mm)? _labelled;
+    private (FrameRef Frame, Size Mm)? _flapped;
     private CutOut? _sideCut;
     private (Point, DiskRow)? _dragFrom;
     private PieceSlot? _pieceFrom;
@@ -67,12 +67,12 @@ public partial class DisksView : UserControl
     private const string LabelFormat = "DiskScan.Label";
     private string? _addTarget;
     private bool _fillingBar;
-    private (string, PieceSlot)? _addPiece;
+    private (string Key, PieceSlot Slot)? _addPiece;
     private const string PieceFormat = "DiskScan.Piece";
     private int _thumbing;
     private DiskRetouch _retouch;
     private bool _painting;
-    private (string, List<RetouchStroke>)? _held;
+    private (string Key, List<RetouchStroke> Strokes)? _held;
     private bool _writing;
     private const string PictureStrokesKey = "picture|";
     private bool _toolChange;
@@ -83,7 +83,7 @@ public partial class DisksView : UserControl
     private (Point, PictureItem)? _picturePress;
     private string? _pictureShown;
     private bool _filling;
-    private (GridLength, GridLength) _paneWidths;
+    private (GridLength Files, GridLength Disks) _paneWidths;
     private bool _measuring;
     private bool _rotating;
     private bool _framing;
@@ -377,7 +377,7 @@ public partial class DisksView : UserControl
         if (index < 0) return;
         var from = ColourBox.Current;
         // A stitch covers both sides, so its colours are given as Both.
-        var side = _free is null ? _side : DiskSide.Both;
+        var side = _free is null ? _side : DiskSide.Front;
         var changed = ItemScope.Resolve(to.Scope, index, picked, rows.Count)
             .Count(i => GiveColours(rows[i].Entry, side, kept => (kept ?? new ColourSettings()).WithGroup(group, from)));
         ShowAgain();
