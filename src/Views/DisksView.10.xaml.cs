@@ -64,14 +64,14 @@ namespace DiskScan.Views
                         "The cartridge", true),
                     DiskKind.CartridgeLabel => ("Cartridge",
                         new[] { Row("Label", DiskSide.Front, d.Front) },
-                        new[] { EmptyRow("Front", DiskSide.Front) },
+                        new[] { MissingPiece("Front", DiskSide.Front) },
                         "The cartridge", true),
                     DiskKind.LabelFront => ("Disk", new[] { Row("Label front", DiskSide.Front, d.Front) },
-                        new[] { EmptyRow("Front", DiskSide.Front) }, "The disk", true),
+                        new[] { MissingPiece("Front", DiskSide.Front) }, "The disk", true),
                     DiskKind.LabelBack => ("Disk", new[] { Row("Label back", DiskSide.Front, d.Front) },
-                        new[] { EmptyRow("Front", DiskSide.Front) }, "The disk", true),
+                        new[] { MissingPiece("Front", DiskSide.Front) }, "The disk", true),
                     DiskKind.Spine => ("Disk", Array.Empty<PieceRow>(),
-                        new[] { EmptyRow("Front", DiskSide.Front), Row("Spine", DiskSide.Front, d.Front) },
+                        new[] { MissingPiece("Front", DiskSide.Front), Row("Spine", DiskSide.Front, d.Front) },
                         "The disk", false),
                     DiskKind.Sleeve or DiskKind.SleeveBack => SleeveCard(),
                     DiskKind.Tape => ("Tape",
@@ -134,13 +134,13 @@ namespace DiskScan.Views
                 };
 
                 // At the spot of the lone sleeve file it replaces.
-                var at = inSleeve.ToList().FindIndex(IsSleeveFile);
-                // FindIndex gives -1 when no row passes IsSleeveFile, and InsertRange at -1
+                var at = inSleeve.ToList().FindIndex(SleevePiece);
+                // FindIndex gives -1 when no row passes SleevePiece, and InsertRange at -1
                 // throws, so this branch relies on the sleeve rows containing such a file.
-                var rest = inSleeve.Where(p => !IsSleeveFile(p)).ToList();
-                // Rows marked InStitch come back nested under the stitched row, and the rest
-                // follow it, so inSleeve keeps every row and may hold some twice.
-                rest.InsertRange(at, [sleeveStitched, .. inSleeve.Where(p => p.InStitch).Select(Nested), .. inSleeve.Where(p => !p.InStitch)]);
+                var rest = inSleeve.Where(p => !SleevePiece(p)).ToList();
+                // Sleeve rows marked InStitch come back nested under the stitched row, and the
+                // other sleeve rows follow it.
+                rest.InsertRange(at, [sleeveStitched, .. inSleeve.Where(p => p.InStitch).Select(Nested), .. inSleeve.Where(p => !p.InStitch && SleevePiece(p))]);
                 inSleeve = [.. rest];
             }
 
@@ -151,7 +151,7 @@ namespace DiskScan.Views
 
             (string, PieceRow)[] exports = d.Stitch != null
                 ? [(stem, inSleeve[0])]
-                : [.. parts.Concat(inSleeve).Where(p => p.Present && !(p.IsStitch && !p.OfSleeve)).Select(p => (stem, p))];
+                : [.. parts.Concat(inSleeve).Where(p => p.Present && !(p.IsStitch && !p.OfSleeve)).Select(p => ($"{stem} {p.Name.ToLowerInvariant()}", p))];
             // A stitched label is exported only once it has a Mode; a stitch laid out but not
             // joined adds no file.
             if (labelStitch2?.Mode is not null && stitched is not null)
@@ -165,6 +165,60 @@ namespace DiskScan.Views
 
             return new ObjectCard($"{object_} {number}", parts, inSleeve, detail, fitsTape,
                 files.Count == 0 ? "Nothing yet" : string.Join("\n", files), exports);
+
+            // A frame the card shows as it is, in no slot.
+            PieceRow Row(string name, DiskSide side, FrameRef frame, string source = null) => new()
+            {
+                Name = name, Side = side, Frame = frame, Present = true, Own = true, Source = source ?? said(frame),
+            };
+
+            // A piece the card holds in a slot; an empty one asks for a frame.
+            PieceRow SlotRow(string name, DiskSide side, FrameRef frame, PieceSlot slot) => new()
+            {
+                Name = name, Side = side, Frame = frame, Slot = slot, Own = true, Needed = true,
+                Present = frame is not null, Source = frame is null ? DropHere : said(frame),
+            };
+
+            // A label piece: its own frame in its slot, else the label found on the side that
+            // wears it. Either is stitched as a section of the label.
+            PieceRow LabelRow(string name, DiskSide side, FrameRef frame, PieceSlot slot, (DiskSide Side, FrameRef Frame, string Source)? found) =>
+                frame is null && found is { Frame: { } on } wears
+                    ? new()
+                    {
+                        Name = name, Side = wears.Side, Frame = on, Slot = slot, Present = true, Needed = true, Source = wears.Source,
+                        StitchSource = wears.Side switch { DiskSide.Spine => DiskStitch.Spine, DiskSide.LabelBackFound => DiskStitch.Back, _ => DiskStitch.Front },
+                    }
+                    : new()
+                    {
+                        Name = name, Side = side, Frame = frame, Slot = slot, Own = true, Needed = true, Present = frame is not null,
+                        Source = frame is null ? DropHere : said(frame), StitchSource = frame is null ? null : DiskStitch.PartPrefix + frame.Key,
+                    };
+
+            // A side of the sleeve in its slot, stitched with the other side.
+            PieceRow SleeveRow(string name, DiskSide side, FrameRef frame, PieceSlot slot) => new()
+            {
+                Name = name, Side = side, Frame = frame, Slot = slot, Own = true, Needed = true, OfSleeve = true,
+                Present = frame is not null, Source = frame is null ? DropHere : said(frame),
+                StitchSource = frame is null ? null : slot == PieceSlot.SleeveFront ? DiskStitch.SleeveFront : DiskStitch.SleeveBack,
+            };
+
+            // A 5¼" disk with its sleeve: the disk's label, its two sides, then the sleeve's.
+            (string, PieceRow[], PieceRow[], string, bool) Sleeve(FrameRef front, PieceRow sleeveFront, PieceRow sleeveBack) =>
+                ("Disk", [LabelRow("Label", DiskSide.LabelOwn, d.Label, PieceSlot.Label, foundFront)],
+                    [SlotRow("Front", DiskSide.Front, front, PieceSlot.Front), SlotRow("Back", DiskSide.Back, d.Back, PieceSlot.Back), sleeveFront, sleeveBack],
+                    "The disk and its sleeve", true);
+
+            // A sleeve's two sides; a sleeve on its own keeps its one frame in the front slot.
+            (string, PieceRow[], PieceRow[], string, bool) SleeveCard()
+            {
+                var alone = d.Kind is null ? kind : null;
+                return ("Sleeve", [],
+                    [
+                        SleeveRow("Sleeve front", alone == DiskKind.Sleeve ? DiskSide.Front : DiskSide.SleeveFront, alone == DiskKind.Sleeve ? frontFrame : d.SleeveFront, PieceSlot.SleeveFront),
+                        SleeveRow("Sleeve back", alone == DiskKind.SleeveBack ? DiskSide.Front : DiskSide.SleeveBack, alone == DiskKind.SleeveBack ? frontFrame : d.SleeveBack, PieceSlot.SleeveBack),
+                    ],
+                    "The sleeve", false);
+            }
         }
 
         internal static bool IsSleeve(PieceRow piece) => piece.Side == DiskSide.Sleeve;

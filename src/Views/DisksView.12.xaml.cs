@@ -190,13 +190,15 @@ namespace DiskScan.Views
             bool focusHere = PictureList.IsKeyboardFocusWithin;
             if (Root is null) { PictureList.ItemsSource = null; ShowPicture(); return; }
             var project = Shell.Project;
-            var all = Shell.Pictures.Select(n => new PictureItem(n,
-                project.Disks.Disks.Any(d => d.File == n), project.Disks.Skipped.Contains(n))).ToList();
-            // Only discs and skipped pictures are listed, discs first. Pictures marked "rest"
-            // would need to be neither, so that group stays empty here.
-            var cut = all.Where(p => p.Disk).Concat(all.Where(p => p.Skipped)).ToList();
-            if (cut.Any(p => p.Disk))
-                foreach (var rest in cut.Where(p => !p.Disk && !p.Skipped)) rest.Group = "rest";
+            var all = Shell.Pictures.Select(n => new PictureItem
+            {
+                Name = n, Read = _readMarks.TryGetValue(n, out var read) ? read : null, ByHand = project.MarkOf(n), Work = WorkOf(n),
+            }).ToList();
+            // Every picture is listed, the marked ones first; the rest go in a group of their own
+            // once some are marked.
+            var cut = all.Where(p => p.IsMarked).Concat(all.Where(p => !p.IsMarked)).ToList();
+            if (cut.Any(p => p.IsMarked))
+                foreach (var rest in cut.Where(p => !p.IsMarked)) rest.Group = "rest";
             _filling = true;
             var view = new ListCollectionView(cut);
             view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(PictureItem.Group)));
@@ -461,6 +463,15 @@ namespace DiskScan.Views
             var find = new MenuItem { Header = "Find again" };
             find.Click += (_, _) => FindAgain(chosen);
             menu.Items.Add(find);
+            menu.Items.Add(new Separator());
+            // Marking sets what the pictures are by hand; As read drops the mark.
+            foreach (var (header, mark) in new (string, PictureMark?)[] { ("Disks", PictureMark.Disks), ("A label", PictureMark.Label),
+                ("A sleeve", PictureMark.Sleeve), ("Not a disk", PictureMark.None), ("As read", null) })
+            {
+                var item = new MenuItem { Header = "Mark: " + header };
+                item.Click += (_, _) => Shell.MarkPictures([.. chosen.Select(p => p.Name)], mark);
+                menu.Items.Add(item);
+            }
             menu.Items.Add(new Separator());
             var remove = new MenuItem { Header = "Remove from project", InputGestureText = "Del" };
             remove.Click += (_, _) => RemovePickedPictures();

@@ -143,10 +143,10 @@ namespace DiskScan.Views
 			}
 			var sheets = new List<SheetOfDisks>();
 			_unread.Clear();
-			// Only pictures that carry a mark are listed. A picture whose frames are not known yet
+			// Only pictures not marked "not a disk" by hand are listed. A picture whose frames are not known yet
 			// goes into _unread, so DiskOrder.Kept can hold its disks at the end and not drop
 			// them.
-			foreach (var name in Shell.Pictures.Where(n => Shell.Project.MarkOf(n).GetValueOrDefault() != PictureMark.None))
+			foreach (var name in Shell.Pictures.Where(n => Shell.Project.MarkOf(n) != PictureMark.None))
 			{
 				var known = KnownFrames(name);
 				if (known == null) { _unread.Add(name); _readMarks.Remove(name); continue; }
@@ -259,7 +259,7 @@ namespace DiskScan.Views
 			var format = Shell?.Project.Export ?? ExportFormat.Png;
 			var followed = false;
 			var row = 0;
-			var cards = _disks.Select(d => CardFor(d, ++row, format)).ToList();
+			var cards = _disks.Select(d => RowFor(d, ++row, format, ref followed)).ToList();
 			if (followed)
 			{
 				_job.Disks = [.. _disks.Select(d => d.Copy())];

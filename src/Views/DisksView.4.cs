@@ -393,9 +393,9 @@ public partial class DisksView : UserControl
             left = (corners.Min(c => c.X) + corners.Max(c => c.X)) / 2;
             bottom = corners.Max(c => c.Y);
         }
-        // Pieces with a label role were laid out above; the rest stack downwards, each centred at
-        // half its height.
-        foreach (var (maker, cut) in made.Where(m => m.Maker.Placed && !roles.ContainsKey(m.Maker.Label!.Key)).ToList())
+        // Pieces laid out above are passed over; the rest stack downwards, each centred at half
+        // its height.
+        foreach (var (maker, cut) in made.Where(m => !auto.Any(a => a.Piece.Source == m.Maker.Section.Source)).ToList())
         {
             var height = cut.Height * 25.4 / cut.Dpi;
             var y = bottom + height / 2;
@@ -404,6 +404,11 @@ public partial class DisksView : UserControl
             bottom += height;
         }
         return auto;
+
+        // The piece made for a label role, 0 the face, 1 the spine and 2 the back, if one was made.
+        (string Source, CutOut Cut)? One(int role) =>
+            made.FirstOrDefault(m => roles.GetValueOrDefault(m.Maker.Section.Source, -1) == role) is { Maker: not null } m
+                ? (m.Maker.Section.Source, m.Cut) : null;
     }
 
     /// <summary>

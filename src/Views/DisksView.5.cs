@@ -24,53 +24,13 @@ namespace DiskScan.Views
         {
             var join = JoinOf(row.Entry, sleeve);
             // The order of the checks is the order of precedence: a finished stitch (Mode set)
-            // wins over saved layers, and saved layers or sections win over the automatic join.
-            // Only a front with no frame or a one-faced frame is joined automatically; every other
-            // disk and every sleeve falls through to the layers on their own.
+            // wins over saved layers, and saved layers or sections win over the layers on their own.
             if (join?.Mode != null)
                 await ShowStitchedAsync(row, sleeve, what, shown);
             else if (join is { Pieces.Count: > 0 } || join?.Sections != null)
                 await ShowLaidAsync(row, sleeve, what, shown);
-            else if (!sleeve && (!row.Entry.HasFront || OneFace(FrameOf(row.Entry.Front).Kind)))
-                await ShowJoinedAsync(row, sleeve, what, shown);
             else
                 await ShowLaidAsync(row, sleeve, what, shown, onItsOwn: true);
-        }
-
-        private async Task ShowJoinedAsync(DiskRow row, bool sleeve, string what, int shown)
-        {
-            Status = $"Making {what.ToLowerInvariant()}…";
-            Func<MadeLabel?>? label = sleeve ? null : LabelMaker(row.Entry);
-            Func<(CutOut, int, List<List<MmPoint>>)>? unfold = sleeve ? SleeveMaker(row.Entry) : null;
-            var (made, joins) = await Task.Run(() =>
-            {
-                if (unfold is not null)
-                {
-                    var (cut, sleeveWidth, _) = unfold();
-                    // A sleeve width of zero or less gives no join line rather than a line at the
-                    // top edge.
-                    return ((CutOut?)cut, sleeveWidth > 0 ? new[] { sleeveWidth } : Array.Empty<int>());
-                }
-                var m = label!();
-                return m is null ? ((CutOut?)null, Array.Empty<int>()) : ((CutOut?)m.Label, m.Joins);
-            });
-            // _shown changes when another disk or side is asked for while this one is being made
-            // off-thread. A stale result is dropped here so it cannot overwrite what is now on
-            // screen.
-            if (shown != _shown)
-                return;
-            if (made is null)
-            {
-                Status = $"No label on {row.Title.ToLowerInvariant()}'s front: add its frame on the Front.";
-                return;
-            }
-
-            Show(made);
-            // The joins come back in pixels and the viewer takes millimetres: 25.4 mm to the inch
-            // over the picture's dots per inch. For example, a join at 600 px on a 300 dpi label
-            // lies at 600 * 25.4 / 300 = 50.8 mm.
-            View.ShowJoins(joins.Select(j => j * 25.4 / made.Dpi));
-            Status = $"{what}, as it is joined on its own.";
         }
 
         private async Task ShowStitchedAsync(DiskRow row, bool sleeve, string what, int shown)
@@ -432,7 +392,7 @@ namespace DiskScan.Views
                 // A new stitch starts with no strokes and no shared levels or colours, since those
                 // were made for the picture being replaced.
                 join.Strokes.Clear();
-                join.Levels = join.Colours = null;
+                join.Levels = null; join.Colours = null;
                 // This is cleared before the re-show so that the view goes to the stitched picture
                 // rather than back to the layers.
                 _stitched = null;

@@ -111,52 +111,6 @@ public partial class DisksView
             Status = label == null ? "The label's frame removed." : "The label's frame set by hand.";
         }
 
-        Func<MadeLabel> LabelMaker(DiskEntry entry)
-        {
-            var stitched = StitchedMaker(entry, label: false, face: true, spine: true, back: true);
-            if (stitched != null)
-                return () => StitchedFront(entry, stitched());
-
-            var front = Unlooked(PartOf(entry.Front));
-            var frontLabel = KeptLabel(entry.Front);
-            var levels = SharedLevels(entry, label: false);
-            var colours = Resolved(SharedColours(entry, label: false));
-            // The label runs across the spine and back only when the front has the default frame
-            // kind and both Spine and Back exist. Otherwise, just the front label is made.
-            var crossing = front.Frame.Kind == FrameKind.Default
-                && entry.Spine != null && entry.Back != null;
-            var face = OneFace(front.Frame.Kind);
-            var spine = crossing ? Unlooked(PartOf(entry.Spine)) : null;
-            var back = crossing ? Unlooked(PartOf(entry.Back)) : null;
-            var backLabel = crossing ? KeptLabel(entry.Back) : default;
-            int? byHand = frontLabel.Kept ? 0 : null;
-            return () =>
-            {
-                int? addTo = null;
-                {
-                    var look = BorderLooks(front.Path);
-                    // If a border look is found, the label is added to the other side from the one
-                    // it reports, and the label is found by text.
-                    if (look != null) addTo = TheOtherSide(look.Side);
-                }
-                var label = KeptOr(frontLabel, () => LabelCut(front, kept: default, byText: addTo != null));
-                // With no label found, the whole face is cut with no background.
-                var whole = label == null
-                    ? FaceCut(Face(front, addTo, background: null))
-                    : label.Item1;
-
-                if (!crossing)
-                {
-                    return SleeveLabels.Front(whole, label, levels, colours);
-                }
-
-                var pieces = SleeveParts(face, spine, back);
-                return SleeveLabels.Whole(whole, label, levels, colours,
-                    label?.FoundAs ?? FrameKind.Default, face, pieces.Spine, pieces.Back,
-                    backLabel);
-            };
-        }
-
         static (CutOut Cut, CutMapping Map)? LabelCut(Part part,
             (bool Kept, DiskFrame Frame) kept, bool byText = false)
         {

@@ -56,11 +56,6 @@ public partial class DisksView : UserControl
         public IReadOnlyList<RetouchStroke> OnLabel => LabelStrokes ?? Strokes;
     }
 
-    /// <summary>
-    /// Turns defaults to zero when no rotation is given.
-    /// </summary>
-    private sealed record MadeLabel(CutOut Label, int[] Joins, int Turns = 0);
-
     /// <summary>A stitch put together from picked entries.</summary>
     private sealed class FreeStitch
     {

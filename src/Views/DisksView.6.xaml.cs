@@ -259,7 +259,7 @@ public partial class DisksView : UserControl
             return new ExportJob(name + extension, () => stitched?.Invoke(), false);
         }
         var part = PartOf(piece.Frame);
-        if (piece.Side is DiskSide.Front or DiskSide.Back)
+        if (piece.Side is DiskSide.LabelFound or DiskSide.LabelBackFound)
         {
             var kept = KeptLabel(piece.Frame);
             var label = Shared(part, entry, false);

@@ -417,10 +417,10 @@ public partial class DisksView
             // The picture key holds the stitch mode and the serialized pieces, so a change to
             // either counts as a different picture for the levels.
             return new(StitchPicture(free.Key, free.Join), free.Join.Levels,
-                       levels => { Unrestitch(free.Join); free.Join.Levels = levels; SetLevels(); _ = ShowFreeAsync(); },
+                       levels => { free.Join.Levels = levels; _ = ShowFreeAsync(); },
                        FreeMaker(free, strokes: false, levelled: false),
                        free.Listed, free.Join.Colours,
-                       colours => { Unrestitch(free.Join); free.Join.Colours = colours; ReadyJoinColours(free, free.Join); _ = FreeLooked(free); _ = ShowFreeAsync(); },
+                       colours => { free.Join.Colours = colours; _ = FreeLooked(free); _ = ShowFreeAsync(); },
                        FreeMaker(free, strokes: true, levelled: true, coloured: false));
         }
         if (_disk is not { } disk || _section is not null)
@@ -436,10 +436,10 @@ public partial class DisksView
                 return null;
             }
             return new(StitchPicture(StitchStrokesKey(entry, sleeve), join), SharedLevels(entry, sleeve),
-                       levels => { Unrestitch(join); join.Levels = levels; SetSharedLevels(entry, sleeve, levels); _ = ShowSideAsync(); },
+                       levels => { join.Levels = levels; SetSharedLevels(entry, sleeve, levels); _ = ShowSideAsync(); },
                        StitchedMaker(entry, sleeve, false, false, true),
                        true, SharedColours(entry, sleeve),
-                       colours => { Unrestitch(join); join.Colours = colours; SetSharedColours(entry, sleeve, colours); ReadyJoinColours(join, entry); _ = StitchedLooked(entry, sleeve); _ = ShowSideAsync(); },
+                       colours => { join.Colours = colours; SetSharedColours(entry, sleeve, colours); _ = StitchedLooked(entry, sleeve); _ = ShowSideAsync(); },
                        StitchedMaker(entry, sleeve, true, true, false));
         }
         if (FrameOfSide(entry, _side) is not { } frame)
@@ -458,23 +458,23 @@ public partial class DisksView
         ColourSettings? colours = shared is { } c ? SharedColours(entry, c) : _job.Colours.GetValueOrDefault(frame.Key);
         Action<PictureLevels?> set = shared is { } l2
             ? l => SetSharedLevels(entry, l2, l)
-            : l => { Unstitch(frame); SetLevels(frame, l); };
+            : l => SetLevels(frame, l);
         Action<ColourSettings?> setColours = shared is { } c2
             ? c => SetSharedColours(entry, c2, c)
-            : c => { Unstitch(frame); SetColours(frame, c); };
-        if (_side is DiskSide.Back or DiskSide.Front)
+            : c => SetColours(frame, c);
+        if (_side is DiskSide.LabelFound or DiskSide.LabelBackFound)
         {
             var kept = KeptLabel(frame);
-            // For the back and front, the key also holds the kept label and the strokes on the
-            // label, so a change to the label counts as a different picture.
+            // For the label found on the front or back, the key also holds the kept label and the
+            // strokes on the label, so a change to the label counts as a different picture.
             return new($"{KeyOf(part)}|label|{KeyOf(kept)}|{DiskStrokes.KeyOf(part.OnLabel)}",
                        levels, set,
-                       () => DiskExport.Cut(frame, part with { OnLabel = [], Levels = null }, part.OnLabel, kept),
+                       () => LabelOf(part with { LabelStrokes = [] }, kept, true),
                        true, colours, setColours,
-                       () => DiskExport.HeldColour(frame, part with { OnLabel = [], Levels = null }, part.OnLabel, kept));
+                       () => LabelOf(whole, kept, true));
         }
-        return new(KeyOf(part), levels, set, () => Held(frame, part), true, colours, setColours,
-                   () => DiskExport.HeldColour(frame, part));
+        return new(KeyOf(part), levels, set, () => CutOf(part), true, colours, setColours,
+                   () => CutOf(whole));
     }
 
     private static string StitchPicture(string key, StitchJoin join)

@@ -116,7 +116,7 @@ public partial class DisksView : Controls.UserControl
       // The rows chosen in the list, so the scope can act on them.
       var rows = DiskList.Items.Cast<DiskRow>().ToList();
       // Ticked rows become list positions so ItemScope can work with plain indices.
-      var ticked = DiskList.SelectedItems.Cast<DiskRow>().Select(rows.IndexOf).ToList();
+      var ticked = DiskList.SelectedItems.Cast<DiskRow>().Select(r => rows.IndexOf(r)).ToList();
       var scope = new ApplyToDialog("levels", ticked.Count, "item", "items", null)
       {
          Owner = Window.GetWindow(this)

@@ -66,11 +66,11 @@ public partial class DisksView
         var onPicture = PictureStrokesOf(frame.Scan);
 
         // Without a cutter, the part's frame is cut out of its scan with the margin around it.
-        cutter ??= p =>
+        cutter ??= new(p =>
         {
             var cut = DiskCutter.Cut(p.Path, p.Glass, p.Area, p.Frame, margin);
             return (cut, CutMapping.Of(p.Path, p.Frame, margin, cut));
-        };
+        });
 
         Status = "Cutting out " + what.ToLowerInvariant() + "…";
         try
@@ -351,9 +351,9 @@ public partial class DisksView
         var sections = SectionsOf(entry, sleeve);
         var alone = !sleeve && LabelAlone(entry);
 
-        // A sleeve's two sides are unfolded once, when a section asks for them; the key reads both
-        // sides and the back's flaps.
-        Lazy<List<(CutOut Cut, int Normal, int Of)>>? unfolded = null;
+        // A sleeve's two sides are unfolded once, when a section asks for them, as the front, the
+        // back and each flap with where it lies; the key reads both sides and the back's flaps.
+        Lazy<List<(CutOut Cut, int Left, int Top)>>? unfolded = null;
         // Stays empty when the sleeve is not unfolded; sleeve sections then come back missing,
         // since unfolded is null.
         var sleeveKey = "";
@@ -366,8 +366,8 @@ public partial class DisksView
             // The key joins both sides and the kept flaps, so any change to one of them makes a
             // new key for the sleeve sections.
             sleeveKey = $"{KeyOf(front)}|{KeyOf(back)}|{KeyOf(flaps)}";
-            unfolded = new(() => CoverArtist.Unfolded(front, back,
-                CoverArtist.Style.Settings.ApplyResolution(flaps))!.Value.Parts);
+            unfolded = new(() => DiskSleeves.LaidPieces(CutOf(front), CutOf(back),
+                flaps ?? FoundFlaps(back, () => DiskCutter.Cut(back.Path, back.Glass, back.Area, back.Frame, 1))));
         }
 
         return sections.Select(section => MakerOf(entry, section, alone, unfolded, sleeveKey)).ToList();
@@ -377,7 +377,7 @@ public partial class DisksView
     private static Part Unlooked(Part part) => part with { Levels = null, Colours = null };
 
     private SectionMaker MakerOf(DiskEntry entry, StitchSection section, bool alone,
-        Lazy<List<(CutOut Cut, int Normal, int Of)>>? unfolded, string sleeveKey)
+        Lazy<List<(CutOut Cut, int Left, int Top)>>? unfolded, string sleeveKey)
     {
         switch (section.Source)
         {
@@ -402,14 +402,14 @@ public partial class DisksView
                 return new(section, what,
                     $"label|{KeyOf(part)}|{KeyOf(kept)}|{byText}|{DiskStrokes.KeyOf(part.OnLabel)}",
                     () => CutOf(part),
-                    cut => LabelMapping(part.Path, part.Frame, byText, cut.Angle),
+                    cut => kept.Kept ? kept.Frame : FoundLabel(part, () => cut, byText),
                     () => ScanMemory.Open(part.Path),
                     null, frame, null,
                     () =>
                     {
                         var cut = CutOf(part);
                         return new LayerSource(cut, CutMapping.Of(part.Path, part.Frame, 0, cut),
-                            LabelShapeOf(frame, cut), labelKey, under, own, null);
+                            LayerShape.Whole(cut.Width, cut.Height), labelKey, under, own, null);
                     });
             }
             case "spine":
@@ -428,18 +428,14 @@ public partial class DisksView
                 var sideLayer = PartLayer(Unlooked(PartOf(source)), source);
 
                 // The side's own cut out of the unfolded sleeve, taken when it is asked for.
-                CutOut Side() => unfolded.Value.First(p => p.Normal == index && p.Of == 2).Cut;
+                CutOut Side() => unfolded.Value[index].Cut;
 
                 var maker = Layer(section, what, $"sleeve|{index}|{sleeveKey}",
                     Side, () => sideLayer(),
-                    () =>
-                    {
-                        var side = Side();
-                        // Side size in inches: a 3000 pixel wide cut at 300 dpi is 10 inches wide.
-                        return (side.Width / side.Dpi, side.Height / side.Dpi);
-                    });
+                    // Where the side's middle lies on the unfolded sleeve, in millimetres.
+                    () => CentreMm(unfolded.Value[index]));
                 // Only the back side carries flaps, since the flaps were read off the sleeve back.
-                return index == 0 ? maker : maker with { Flaps = () => SleeveFlapsOf(section, unfolded) };
+                return index == 0 ? maker : maker with { Flaps = () => SleeveFlapsOf(unfolded) };
             }
             default:
             {
@@ -466,7 +462,7 @@ public partial class DisksView
                         $"picture|{path}|{File.GetLastWriteTimeUtc(path):O}|{DiskStrokes.KeyOf(own)}",
                         () =>
                         {
-                            var cut = Cut(path);
+                            var cut = DiskStitch.Picture(path);
                             // Unpainted when the picture has no strokes, so the cut is used as it
                             // is.
                             return own.Count > 0 ? DiskStrokes.Painted(cut, CutMapping.Itself, own, null, null) : cut;

@@ -291,7 +291,7 @@ public partial class DisksView : UserControl
         {
             if (_behind != null)
                 return _behind;
-            _behind = new(ReadLeftAsync, () => Root!);
+            _behind = new((root, name) => FindFramesAsync(name, root), () => Root!);
             _behind.Changed += ShowWork;
             return _behind;
         }
