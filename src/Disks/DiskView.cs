@@ -268,7 +268,7 @@ public sealed partial class DiskView : FrameworkElement
 
     /// <summary>
     /// Shows a stitch's pieces to move and turn: each picture in its frame on a sheet of the size
-    /// given, in mm, at the dpi given. The piece taken and the one painted stay while they are there.
+    /// given, in mm, at the dpi given. The piece taken stays while it is there; none is painted on.
     /// </summary>
     public void ShowPieces(IReadOnlyList<(BitmapSource Picture, DiskFrame Frame, StitchSnap.Paper Paper)> pieces, Size bounds, double dpi)
     {
@@ -285,11 +285,8 @@ public sealed partial class DiskView : FrameworkElement
         _frames = [];
         _outlines = [];
         _cut = null;
-        if (_paintedLayer >= _pieces.Count)
-        {
-            _paintedLayer = -1;
-            _paintedPicture = null;
-        }
+        _paintedLayer = -1;
+        _paintedPicture = null;
         Holding = false;
         Shown = new object();
         KeepPicks(_pieces.Count);
