@@ -40,7 +40,7 @@ public sealed class DiskRetouch
     private CutOut? _plain;
 
     private BitmapSource? _plainPicture;
-    private CutMapping? _map;
+    private CutMapping _map;
 
     private PictureLevels? _levels;
 
