@@ -188,6 +188,10 @@ public sealed partial class DiskView
                 Changed();
                 if (snap) FrameLetGo?.Invoke(this, _held);
                 break;
+            case Drag.Frames when Keyboard.Modifiers == ModifierKeys.None:
+                // A click on one of several picked takes it alone.
+                Pick([_held], _held);
+                break;
             case Drag.Draw when moved && Math.Abs(at.X - _from.X) >= 4 && Math.Abs(at.Y - _from.Y) >= 4:
                 Drawn(at);
                 if (snap) FrameLetGo?.Invoke(this, _frames.Count - 1);
