@@ -317,11 +317,12 @@ public partial class DisksView : UserControl
                 // shown pieces.
                 return new StitchLayout(auto, auto, layers, LooksMade(auto, lookOf, source => layers.GetValueOrDefault(source)), lookOf);
             }
-            // Every laid-out piece that was made.
+            // Every laid-out piece that was made, with its cut as the automatic layout cut it (the
+            // back turned, the flaps folded out).
             var all = new List<(CutOut Cut, StitchPiece Piece)>();
             foreach (var piece in laid)
             {
-                var found = made.FirstOrDefault(m => m.Maker.Section.Source == piece.Source);
+                var found = auto.FirstOrDefault(a => a.Piece.Source == piece.Source);
                 // A laid-out piece whose source made no cut is left out.
                 if (found.Cut is not null)
                 {
