@@ -12,11 +12,6 @@ namespace DiskScan.Views;
 
 public partial class DisksView : UserControl
 {
-    private sealed partial record LayerRow
-    {
-        public int Index { get => agf; init => agf = value; }
-    }
-
     private sealed record LevelledItem(
         string Picture,
         PictureLevels Levels,
@@ -159,7 +154,7 @@ public partial class DisksView : UserControl
         string SideCaption,
         bool HasLabel,
         string Exports,
-        IReadOnlyList<(string, PieceRow)> Files)
+        IReadOnlyList<(string Name, PieceRow Piece)> Files)
     {
         /// <summary>
         /// Label rows come before side rows, and rows with no slot are left out.
