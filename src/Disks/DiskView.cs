@@ -268,15 +268,17 @@ public sealed partial class DiskView : FrameworkElement
 
     /// <summary>
     /// Shows a stitch's pieces to move and turn: each picture in its frame on a sheet of the size
-    /// given, in mm, at the dpi given. The piece taken stays while it is there; none is painted on.
+    /// given, in mm, at the dpi given. A piece taken among the last pieces stays; none is painted on.
     /// </summary>
     public void ShowPieces(IReadOnlyList<(BitmapSource Picture, DiskFrame Frame, StitchSnap.Paper Paper)> pieces, Size bounds, double dpi)
     {
         EndDrag();
         if (!Stitching)
         {
+            // Frames taken on a picture are no pieces of a stitch.
             _turn = 0;
             _pieceTurn = null;
+            Pick([], -1);
         }
         _picture = null;
         _mm = bounds;
