@@ -924,7 +924,7 @@ public static partial class DiskLabels
             hole[i] = filled[i] && !mask[i];
         }
         var window = new bool[mask.Length];
-        foreach (var piece in DiskFinder.Pieces(hole, width, height, largest))
+        foreach (var piece in DiskFinder.Pieces(hole, width, height, 0).Where(p => p.Length <= largest))
         {
             foreach (var i in piece)
             {
