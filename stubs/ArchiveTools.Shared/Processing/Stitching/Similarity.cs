@@ -23,5 +23,5 @@ public sealed class StitchInput
     public Similarity? Placed { get; init; }
 }
 
-/// <summary>What is done at the edges where pieces meet.</summary>
-public enum StitchEdges { Leave, Blend }
+/// <summary>What is done at the edges where pieces meet: <see cref="Leave"/> lays each piece over the ones before it as it is.</summary>
+public enum StitchEdges { Leave }
