@@ -198,7 +198,7 @@ public static partial class DiskStitch
                 Unused = unused,
                 Placed = Similarity.Of(p.Piece.Angle, 1, at - (cos * half - sin * halfY), atY - (sin * half + cos * halfY))
             };
-        }).ToList(), progress, token, mode == StitchMode.Placed, false);
+        }).ToList(), progress, token, mode != StitchMode.Matched, false);
         var result = Compositor.Compose(alignment, StitchEdges.Leave, progress, token);
         var sheet = result.Sheet;
         var covered = result.Covered;
