@@ -74,9 +74,10 @@ public sealed class DiskEntry
 /// </summary>
 public sealed class DiskFrame : IJsonOnDeserialized
 {
+    // The kind is written as it stands, so a file read back writes the same text (ProjectStore.IsSaved).
     [JsonInclude]
     [JsonPropertyName(nameof(Kind))]
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    private DiskKind? WrittenKind { get => Kind; set => _kind = value; }
     private DiskKind? _kind;
     
     public double X { get; set; }
