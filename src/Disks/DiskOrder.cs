@@ -51,11 +51,11 @@ public static class DiskOrder {
 
     bool Alive(StitchPiece p) => DiskStitch.FrameOf(p.Source) is { } r && Back(r) is not null;
 
-    // A reference survives only when its scan is not reported unread, its sheet is open and its
-    // index is within that sheet's frames.
-    FrameRef? Back(FrameRef? r) => r is not null && unread?.Invoke(r.Scan) != true
-      && sheets.FirstOrDefault(s => s.Name == r.Scan) is { } sheet
-      && r.Index >= 0 && r.Index < sheet.Frames.Count ? r : null;
+    // A reference survives when its scan is reported unread (its frames are not known yet), or
+    // when its sheet is open and its index is within that sheet's frames.
+    FrameRef? Back(FrameRef? r) => r is not null && (unread?.Invoke(r.Scan) == true
+      || sheets.FirstOrDefault(s => s.Name == r.Scan) is { } sheet
+      && r.Index >= 0 && r.Index < sheet.Frames.Count) ? r : null;
   }
 
   /// picks from a sheet's reading order, skipping frames already parked
