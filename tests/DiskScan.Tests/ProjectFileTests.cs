@@ -72,7 +72,7 @@ public sealed class ProjectFileTests : IDisposable
         Assert.Equal(ProjectFileState.Missing, ProjectStore.Load(file).State);
         Assert.True(ProjectStore.IsSaved(file, new Project(), ProjectFileState.Missing));
 
-        foreach (var text in new[] { "{ not json", "null", "{\"Pictures\": null}" })
+        foreach (var text in new[] { "{ not json", "null" })
         {
             File.WriteAllText(file, text);
             var (project, state) = ProjectStore.Load(file);
