@@ -281,7 +281,7 @@ public partial class ScanView : UserControl
 
 	private void RunGlass(ScannerInfo scanner, GlassRun run)
 	{
-		if (GlassWizard.Run(Window.GetWindow(this)!, scanner, "disks", run))
+		if (GlassWizard.Run(Window.GetWindow(this)!, scanner, run))
 			Shell?.SetStatus(run == GlassRun.Add ? "Glass profile added for " + scanner.Name : "Glass profiles kept for " + scanner.Name);
 		ShowGlassState();
 	}
@@ -532,7 +532,7 @@ public partial class ScanView : UserControl
 				// Each file is entered under its path relative to the folder, with the scanner and
 				// its place on the glass in millimetres.
 				project.Disks.Scans[relative] = new() { ScannerId = scanner.Id, Glass = glassPart };
-				project.List(new(relative));
+				project.List([relative]);
 				// Frames are numbered from 1 in the title; the whole glass has no number.
 				await ShowLastAsync(root, relative, frames.Count == 0 ? null : i + 1);
 			}
@@ -666,7 +666,7 @@ public partial class ScanView : UserControl
 	private void OnDeleteLast(object sender, RoutedEventArgs e)
 	{
 		if (_last is not { } last || Shell is not { } shell || shell.Root is not { } root) return;
-		shell.DeletePictures(new(last));
+		shell.DeletePictures([last]);
 		// The last scan is forgotten only if its file is really gone, in case deletion was refused
 		// or failed.
 		if (!File.Exists(RootPictures.Full(root, last))) ClearLast();
