@@ -1,15 +1,12 @@
 using ArchiveTools.Shared.Dialogs;
 using ArchiveTools.Shared.Infrastructure;
-using ArchiveTools.Shared.Views;
 using DiskScan.Dialogs;
 using DiskScan.Disks;
 using DiskScan.Processing;
-using DiskScan.Views;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 using Serilog;
 using System.ComponentModel;
-using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;

@@ -1,7 +1,5 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
-using DiskScan.Processing;
 
 namespace DiskScan.Dialogs;
 

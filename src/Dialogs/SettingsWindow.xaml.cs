@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using DiskScan.Disks;
-using DiskScan.Infrastructure;
-using DiskScan.Views;
 
 namespace DiskScan.Dialogs;
 
