@@ -1,9 +1,7 @@
 using DiskScan.Disks;
 using DiskScan.Processing;
 using Serilog;
-using ArchiveTools.Shared;
 using Microsoft.Win32;
-using ArchiveTools.Shared.Settings;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
@@ -88,7 +86,7 @@ namespace DiskScan.Views
 			// The card is built with three label pieces so that every slot the new kind offers is
 			// listed. A piece sitting in a slot the kind no longer offers is moved to a free slot
 			// that fits it, and it stays where it is when there is none.
-			foreach (var slot in Enum.GetValues<PieceSlot>().Where(s => s != PieceSlot.None && !offered.Contains(s)))
+			foreach (var slot in Enum.GetValues<PieceSlot>().Where(s => !offered.Contains(s)))
 			{
 				var dragged = SlotOf(entry, slot);
 				if (dragged == null) { continue; }
@@ -145,10 +143,10 @@ namespace DiskScan.Views
 			}
 			var sheets = new List<SheetOfDisks>();
 			_unread.Clear();
-			// Only pictures that carry a mark are listed. A picture whose frames are not known yet
+			// Only pictures not marked "not a disk" by hand are listed. A picture whose frames are not known yet
 			// goes into _unread, so DiskOrder.Kept can hold its disks at the end and not drop
 			// them.
-			foreach (var name in Shell.Pictures.Where(n => Shell.Project.MarkOf(n).GetValueOrDefault() != PictureMark.None))
+			foreach (var name in Shell.Pictures.Where(n => Shell.Project.MarkOf(n) != PictureMark.None))
 			{
 				var known = KnownFrames(name);
 				if (known == null) { _unread.Add(name); _readMarks.Remove(name); continue; }
@@ -255,13 +253,13 @@ namespace DiskScan.Views
 			// The key of the card to keep chosen is taken before ItemsSource is replaced, and the
 			// selected keys and focus are taken too. Each refill builds new row objects, so rows
 			// are matched again by key and not by reference.
-			var shown = _free is { Listed: true } ? _disks.FirstOrDefault(d => !d.IsBlank) is { } first ? CardKey(first) : null : Chosen is { } chosen ? CardKey(chosen.Entry) : null;
+			var shown = _free is { Listed: true } ? _disks.FirstOrDefault(d => ReferenceEquals(d.Stitch, _free.Join)) is { } first ? CardKey(first) : null : Chosen is { } chosen ? CardKey(chosen.Entry) : null;
 			var picked = DiskList.SelectedItems.Cast<DiskRow>().Select(r => r.Key).ToHashSet();
 			var focus = DiskList.IsKeyboardFocusWithin;
 			var format = Shell?.Project.Export ?? ExportFormat.Png;
 			var followed = false;
 			var row = 0;
-			var cards = _disks.Select(d => CardFor(d, ++row, format)).ToList();
+			var cards = _disks.Select(d => RowFor(d, ++row, format, ref followed)).ToList();
 			if (followed)
 			{
 				_job.Disks = [.. _disks.Select(d => d.Copy())];

@@ -1,7 +1,3 @@
-using ArchiveTools.Shared.Env.Extensions;
-using ArchiveTools.Shared.Errors;
-using ArchiveTools.Shared.Files;
-using ArchiveTools.Shared.Mvvm;
 using ArchiveTools.Shared.Processing;
 using Microsoft.Win32;
 using DiskScan.Disks;
@@ -28,59 +24,19 @@ namespace DiskScan.Views
         {
             var join = JoinOf(row.Entry, sleeve);
             // The order of the checks is the order of precedence: a finished stitch (Mode set)
-            // wins over saved layers, and saved layers or sections win over the automatic join.
-            // Only a front with no frame or a one-faced frame is joined automatically; every other
-            // disk and every sleeve falls through to the layers on their own.
+            // wins over saved layers, and saved layers or sections win over the layers on their own.
             if (join?.Mode != null)
                 await ShowStitchedAsync(row, sleeve, what, shown);
             else if (join is { Pieces.Count: > 0 } || join?.Sections != null)
                 await ShowLaidAsync(row, sleeve, what, shown);
-            else if (!sleeve && (!row.Entry.HasFront || OneFace(FrameOf(row.Entry.Front).Kind)))
-                await ShowJoinedAsync(row, sleeve, what, shown);
             else
                 await ShowLaidAsync(row, sleeve, what, shown, onItsOwn: true);
-        }
-
-        private async Task ShowJoinedAsync(DiskRow row, bool sleeve, string what, int shown)
-        {
-            Status = $"Making {what.ToLowerInvariant()}…";
-            Func<MadeLabel?>? label = sleeve ? null : LabelMaker(row.Entry);
-            Func<(CutOut, int, List<List<MmPoint>>)>? unfold = sleeve ? SleeveMaker(row.Entry) : null;
-            var (made, joins) = await Task.Run(() =>
-            {
-                if (unfold is not null)
-                {
-                    var (cut, sleeveWidth, _) = unfold();
-                    // A sleeve width of zero or less gives no join line rather than a line at the
-                    // top edge.
-                    return ((CutOut?)cut, sleeveWidth > 0 ? new[] { sleeveWidth } : Array.Empty<int>());
-                }
-                var m = label!();
-                return m is null ? ((CutOut?)null, Array.Empty<int>()) : ((CutOut?)m.Label, m.Joins);
-            });
-            // _shown changes when another disk or side is asked for while this one is being made
-            // off-thread. A stale result is dropped here so it cannot overwrite what is now on
-            // screen.
-            if (shown != _shown)
-                return;
-            if (made is null)
-            {
-                Status = $"No label on {row.Title.ToLowerInvariant()}'s front: add its frame on the Front.";
-                return;
-            }
-
-            Show(made);
-            // The joins come back in pixels and the viewer takes millimetres: 25.4 mm to the inch
-            // over the picture's dots per inch. For example, a join at 600 px on a 300 dpi label
-            // lies at 600 * 25.4 / 300 = 50.8 mm.
-            View.ShowJoins(joins.Select(j => j * 25.4 / made.Dpi));
-            Status = $"{what}, as it is joined on its own.";
         }
 
         private async Task ShowStitchedAsync(DiskRow row, bool sleeve, string what, int shown)
         {
             Status = $"Making {what.ToLowerInvariant()}…";
-            var make = StitchedMaker(row.Entry, sleeve, over: true, unless: true, under: true);
+            var make = StitchedMaker(row.Entry, sleeve, true, true, true);
             var strokes = StrokesOfStitch(row.Entry, sleeve).Count;
             CutOut? made = await Task.Run(make);
             if (shown != _shown)
@@ -130,7 +86,7 @@ namespace DiskScan.Views
 
         private async Task<Stitched?> LayersOfAsync(DiskRow row, bool sleeve, int shown)
         {
-            var make = PiecesMaker(row.Entry, sleeve, over: true, unless: true);
+            var make = PiecesMaker(row.Entry, sleeve);
             // An empty layout counts as none, so every Stitched built below has at least one
             // piece; ShowPieces relies on this when it reads Pieces[0].
             var layout = await Task.Run(() => make() is { Pieces.Count: > 0 } l ? l : null);
@@ -142,8 +98,8 @@ namespace DiskScan.Views
                 What = Whose(row, sleeve),
                 Row = row,
                 Sleeve = sleeve,
-                Pieces = layout.Pieces.Select(p => new Laid(p.Image, p.Piece,
-                    layout.Shown(p.Piece.Source, p.Image))).ToList(),
+                Pieces = layout.Pieces.Select(p => new Laid(p.Cut, p.Piece,
+                    layout.Shown(p.Piece.Source, p.Cut))).ToList(),
                 Key = StitchStrokesKey(row.Entry, sleeve),
                 LayerOf = p => layout.Layers.GetValueOrDefault(p.Source),
                 LookOf = layout.LookOf,
@@ -436,7 +392,7 @@ namespace DiskScan.Views
                 // A new stitch starts with no strokes and no shared levels or colours, since those
                 // were made for the picture being replaced.
                 join.Strokes.Clear();
-                join.Levels = join.Colours = null;
+                join.Levels = null; join.Colours = null;
                 // This is cleared before the re-show so that the view goes to the stitched picture
                 // rather than back to the layers.
                 _stitched = null;

@@ -2,7 +2,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using ArchiveTools.Shared;
 using ArchiveTools.Shared.Dialogs;
 using ArchiveTools.Shared.Processing;
 using ArchiveTools.Shared.Processing.Imaging;
@@ -292,7 +291,7 @@ public partial class DisksView : UserControl
         {
             if (_behind != null)
                 return _behind;
-            _behind = new(ReadLeftAsync, () => Root!);
+            _behind = new((root, name) => FindFramesAsync(name, root), () => Root!);
             _behind.Changed += ShowWork;
             return _behind;
         }
