@@ -80,9 +80,11 @@ public static class EmptyGlass
 		if (scannerId.Length == 0 || !Directory.Exists(ProfileFolder))
 			return [];
 
-		// The space ends the scanner's part of a file name, so one scanner's name that starts
-		// another's does not take its files.
+		// The space ends the scanner's part of a file name; the files of a known scanner whose name
+		// starts with this one's and a space ("Scanner" and "Scanner V2") are that scanner's own.
 		var prefix = SafeId(scannerId) + " ";
+		var longer = Names().Keys.Select(k => SafeId(k) + " ")
+			.Where(p => p.Length > prefix.Length && p.StartsWith(prefix, StringComparison.Ordinal)).ToList();
 		var found = new List<GlassProfile>();
 
 		foreach (var path in Directory.EnumerateFiles(ProfileFolder))
@@ -91,6 +93,7 @@ public static class EmptyGlass
 			// Only pictures are kept as profiles: the names file and any half-written ".new" file
 			// in the same folder are passed over.
 			if (stem.StartsWith(prefix, StringComparison.Ordinal)
+				&& !longer.Any(p => stem.StartsWith(p, StringComparison.Ordinal))
 				&& Originals.IsImage(path))
 				found.Add(new GlassProfile(path, Shown(stem[prefix.Length..]), File.GetLastWriteTime(path)));
 		}

@@ -48,6 +48,24 @@ public sealed class EmptyGlassTests : IDisposable
     }
 
     [Fact]
+    public void StartingOverLeavesTheProfilesOfAScannerWhoseNameStartsWithThisOnes()
+    {
+        var longer = new ScannerInfo(_scanner.Id + " V2", "Test scanner V2");
+        try
+        {
+            EmptyGlass.StartOver(longer, Picture(".png"), Picture(".png"));
+            EmptyGlass.StartOver(_scanner, Picture(".png"), Picture(".png"));
+
+            Assert.True(EmptyGlass.HasProfiles(longer.Id));
+            Assert.Equal(["Lid open", "Lid closed"], EmptyGlass.List(_scanner.Id).Select(p => p.Name));
+        }
+        finally
+        {
+            foreach (var profile in EmptyGlass.Profiles(longer.Id)) EmptyGlass.Remove(profile);
+        }
+    }
+
+    [Fact]
     public void RemoveTakesOnlyTheGlassFoldersOwnFiles()
     {
         var outside = Path.Combine(Path.GetTempPath(), _scanner.Id + " lid open.png");

@@ -91,7 +91,9 @@ public static class Scanners
             {
                 ScanFormat.Png => ((BitmapEncoder)new PngBitmapEncoder(), ".png"),
                 ScanFormat.Jpeg => (new JpegBitmapEncoder { QualityLevel = 95 }, ".jpg"),
-                _ => (new TiffBitmapEncoder { Compression = TiffCompression(settings.Compression, format == PixelFormats.BlackWhite) }, ".tif"),
+                // Null asks for none; otherwise as ScanTiff chooses, so Saved follows the scan settings as a cut frame does.
+                _ => (new TiffBitmapEncoder { Compression = settings.Compression is null ? TiffCompressOption.None
+                    : ScanTiff.Option(ScanTiff.For(settings.Compression, ScanTiff.KindOf(scanned))) }, ".tif"),
             };
             encoder.Frames.Add(BitmapFrame.Create(scanned));
             using var encoded = new MemoryStream();
@@ -101,12 +103,4 @@ public static class Scanners
             progress?.Report(new(100));
             return new ScannedPicture(encoded.ToArray(), extension);
         }, token);
-
-    static TiffCompressOption TiffCompression(ScanCompression? compression, bool blackWhite) => compression switch
-    {
-        null or ScanCompression.None => TiffCompressOption.None,
-        ScanCompression.Lzw => TiffCompressOption.Lzw,
-        ScanCompression.Zip => TiffCompressOption.Zip,
-        _ => blackWhite ? TiffCompressOption.Ccitt4 : TiffCompressOption.Zip,
-    };
 }

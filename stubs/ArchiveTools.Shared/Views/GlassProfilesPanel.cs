@@ -1,4 +1,5 @@
 // Stand-in for ArchiveTools.Shared (the maker's library): the list of a scanner's empty-glass profiles, written from DiskScan's calls.
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using ArchiveTools.Shared.Infrastructure;
@@ -33,10 +34,16 @@ public class GlassProfilesPanel : UserControl
         _list.Children.Clear();
         _shown.Clear();
         var invalid = Path.GetInvalidFileNameChars();
-        var prefix = new string(scannerId.Select(c => invalid.Contains(c) ? '_' : c).ToArray()) + " ";
+        string Safe(string id) => new string(id.Select(c => invalid.Contains(c) ? '_' : c).ToArray()) + " ";
+        var prefix = Safe(scannerId);
+        // The files of a scanner in the names file whose name starts with this one's and a space are that scanner's own.
+        var names = Path.Combine(Folder, "scanners.json");
+        var longer = (File.Exists(names) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(names))?.Keys : null)?
+            .Select(Safe).Where(p => p.Length > prefix.Length && p.StartsWith(prefix, StringComparison.Ordinal)).ToList() ?? [];
         var profiles = scannerId.Length == 0 || !Directory.Exists(Folder) ? []
             : Directory.EnumerateFiles(Folder)
-                .Where(p => Path.GetFileNameWithoutExtension(p).StartsWith(prefix, StringComparison.Ordinal) && Originals.IsImage(p))
+                .Where(p => Path.GetFileNameWithoutExtension(p) is var stem && stem.StartsWith(prefix, StringComparison.Ordinal)
+                    && !longer.Any(l => stem.StartsWith(l, StringComparison.Ordinal)) && Originals.IsImage(p))
                 .OrderBy(p => Path.GetFileNameWithoutExtension(p)[prefix.Length..] switch { "lid open" => 0, "lid closed" => 1, _ => 2 })
                 .ThenBy(File.GetLastWriteTime)
                 .ToList();
