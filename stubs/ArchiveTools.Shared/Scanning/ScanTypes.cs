@@ -9,7 +9,7 @@ public enum ScanColour { Color, Gray, BlackWhite, Colour = Color, Greyscale = Gr
 
 public enum ScanFormat { Tiff, Png, Jpeg }
 
-/// <summary>How a scan's file is compressed: Default and Saved as the format itself saves (TIFF: CCITT4 for black and white, Zip otherwise), or a TIFF's compression chosen; no compression at all is asked for with null.</summary>
+/// <summary>How a scan's file is compressed: Default as the format itself saves (TIFF: CCITT4 for black and white, Zip otherwise), Saved as the running program's scan settings say, or a TIFF's compression chosen; no compression at all is asked for with null.</summary>
 public enum ScanCompression { Default, Saved, None, Lzw, Zip }
 
 /// <summary>What a scanner can do.</summary>
