@@ -209,6 +209,9 @@ public sealed partial class DiskView
             case Drag.Turn when moved && TakenFrame is not null:
                 Changed();
                 break;
+            case Drag.Turn when moved && _pieceTurn is { } turned:
+                SideTurned?.Invoke(this, turned - _turnFrom);
+                break;
             case Drag.Ruler when _ruler is { } r && r.A == r.B:
                 GiveUpRuler();
                 break;

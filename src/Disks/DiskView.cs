@@ -83,6 +83,8 @@ public sealed partial class DiskView : FrameworkElement
     public event EventHandler<string>? HintChanged;
     /// <summary>The turn shown (TurnShown) may have changed.</summary>
     public event EventHandler? TurnChanged;
+    /// <summary>The side shown was turned by hand (arcs, angle, ruler), by these degrees clockwise.</summary>
+    public event EventHandler<double>? SideTurned;
     /// <summary>The ruler was drawn, moved or given up.</summary>
     public event EventHandler? RulerChanged;
     /// <summary>Enter with the ruler drawn: straighten along it.</summary>
@@ -386,6 +388,7 @@ public sealed partial class DiskView : FrameworkElement
         if (TurnShown is not { } now || now == degrees) return;
         TurnTo(degrees);
         if (TakenFrame is not null) Changed();
+        else SideTurned?.Invoke(this, degrees - now);
     }
 
     /// <summary>Turns the piece taken a quarter.</summary>

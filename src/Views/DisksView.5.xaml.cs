@@ -285,6 +285,14 @@ public partial class DisksView
             };
         }
 
+        // the side shown turned by hand: its frame, label and flaps keep the turn, and it is cut again
+        void OnSideTurned(object sender, double degrees)
+        {
+            if (_sideCut is null || _disk is not { } disk || FrameOfSide(disk.Entry, _side) is not { } frame) return;
+            TurnFrameBy(frame, degrees);
+            _ = ShowSideAsync(true);
+        }
+
         void ShowTurnBar()
         {
             BarTitle.Text = _measuring ? "Ruler" : _rotating ? "Arcs" : "Pointer";

@@ -73,6 +73,8 @@ public class SpinBox : UserControl
 
     private void Typed()
     {
+        // Text left as shown is no change: the value it rounds stays as it was.
+        if (_box.Text == Shown(_value)) return;
         var text = _box.Text.Trim().Replace(',', '.');
         if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var typed) && double.IsFinite(typed))
             Change(typed);
