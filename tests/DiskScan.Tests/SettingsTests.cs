@@ -2,6 +2,7 @@ using System.Text.Json;
 using ArchiveTools.Shared.Infrastructure;
 using ArchiveTools.Shared.Processing.Imaging;
 using ArchiveTools.Shared.Scanning;
+using DiskScan.Disks;
 using DiskScan.Infrastructure;
 
 namespace DiskScan.Tests;
@@ -28,5 +29,17 @@ public class SettingsTests
         Assert.Equal(settings.LastColours, read.LastColours);
         Assert.Equal((ScanColour.Gray, ScanFormat.Png, ScanCompression.Zip), (read.Mode, read.Format, read.ScanCompression));
         Assert.Equal(600, read.Resolution);
+    }
+
+    [Fact]
+    public void OnlyATempFolderWithinTheProjectFolderIsKept()
+    {
+        // As the settings window checks the name before it keeps it (J7).
+        Assert.True(TempStore.IsFolderName("temp"));
+        Assert.True(TempStore.IsFolderName("work/temp"));
+        foreach (var name in new[] { "", " ", ".", "..", "../temp", Path.GetTempPath() })
+            Assert.False(TempStore.IsFolderName(name));
+        // A sibling whose name starts as the root's does is not within it.
+        Assert.Null(TempStore.FolderOf(Path.Combine(Path.GetTempPath(), "Box"), "../Box temp"));
     }
 }
