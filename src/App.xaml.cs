@@ -24,16 +24,9 @@ public partial class App : Application
         Log.Logger = new LoggerConfiguration()
             .WriteTo.File(Path.Combine(AppPaths.Root, "logs", "DiskScan-.log"), rollingInterval: RollingInterval.Day)
             .CreateLogger();
-        // A missing file gives the defaults; so does one that does not read, which is logged.
-        try
-        {
-            if (File.Exists(SettingsFile))
-                Settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsFile), SettingsStore.Options) ?? new();
-        }
-        catch (Exception ex) when (ex is JsonException or IOException)
-        {
-            Log.Warning(ex, "{File} could not be read: the settings start from their defaults", SettingsFile);
-        }
+        // A missing file gives the defaults.
+        if (File.Exists(SettingsFile))
+            Settings = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsFile), SettingsStore.Options) ?? new();
         ScanMemory.FromSettings(Settings);
         Log.Information("DiskScan started");
 
