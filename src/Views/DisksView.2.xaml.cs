@@ -24,7 +24,7 @@ public partial class DisksView
     var token = (_ahead = new()).Token;
     var root = Root;
     var order = PictureList.Items.OfType<PictureItem>().ToList();
-    var i = order.IndexOf(row);
+    var i = order.FindIndex(p => p.Name == row.Name);
     PictureItem? next = i >= 0 && i + 1 < order.Count ? order[i + 1] : null;
     try
     {

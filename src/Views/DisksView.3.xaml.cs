@@ -119,7 +119,7 @@ namespace DiskScan.Views
 			var row = _disks.IndexOf(entry) + 1;
 			ListDisks();
 			if (_disk == null && _framed == scanName) { View.ShowFrames(scan.Frames); }
-			else if (Chosen is { } shown && shown.Entry == entry) { ShowChosen(shown); }
+			else if (Chosen is { } shown && shown.Key == CardKey(entry)) { ShowChosen(shown); }
 			Status = $"Item {row} is a {TypeName(kind).ToLowerInvariant()} now.";
 		}
 
@@ -270,6 +270,8 @@ namespace DiskScan.Views
 			_filling = true;
 			DiskList.ItemsSource = ViewOf(cards);
 			_chosen = cards.FirstOrDefault(r => r.Key == shown);
+			// The item on show is held by its new row too, as the list may hold new entries now.
+			if (_disk is { } was) { _disk = cards.FirstOrDefault(r => r.Key == was.Key) ?? was; }
 			foreach (var r in cards.Where(r => picked.Contains(r.Key))) { DiskList.SelectedItems.Add(r); }
 			_filling = false;
 			if (focus)

@@ -513,6 +513,7 @@ public partial class DisksView : UserControl
                 _framed = row.Name;
                 MarkListed();
                 PickWhenShown(row.Name);
+                ShowAddBar();
                 SaidOnScreen = SaidByHand(row.Name, mine);
                 WorkAhead(row);
                 return;
@@ -543,6 +544,7 @@ public partial class DisksView : UserControl
             PickWhenShown(row.Name);
             SaidOnScreen = Said(row.Name, found);
             ListDisks();
+            ShowAddBar();
             WorkAhead(row);
         }
     }

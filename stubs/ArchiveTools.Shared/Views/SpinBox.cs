@@ -74,6 +74,8 @@ public class SpinBox : UserControl
     private void Typed()
     {
         var text = _box.Text.Trim().Replace(',', '.');
+        // The number as shown, untouched, is the value itself and not a change to it.
+        if (text == Shown(_value).Replace(',', '.')) return;
         if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var typed) && double.IsFinite(typed))
             Change(typed);
         else
