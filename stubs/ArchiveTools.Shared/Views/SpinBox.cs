@@ -73,8 +73,6 @@ public class SpinBox : UserControl
 
     private void Typed()
     {
-        // Text left as shown is no change: the value it rounds stays as it was.
-        if (_box.Text == Shown(_value)) return;
         var text = _box.Text.Trim().Replace(',', '.');
         // The number as shown, untouched, is the value itself and not a change to it.
         if (text == Shown(_value).Replace(',', '.')) return;
