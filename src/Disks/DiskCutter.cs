@@ -72,11 +72,11 @@ public static class DiskCutter
 
     /// <summary>
     /// A frame with <paramref name="roomMm"/> round it, read off the scan upright: the colours (B, G, R)
-    /// and how far each stands off the ground (0 without one, and beyond the scan's edge, where the
-    /// ground's own colour is given), at <paramref name="dpi"/> (null: the scan's own).
+    /// and how far each stands off the ground (0 beyond the scan's edge, where the ground's own
+    /// colour is given), at <paramref name="dpi"/> (null: the scan's own).
     /// </summary>
     public static (byte[] Colour, byte[] Grey, int Width, int Height, double Dpi) Sample(
-        string scan, DiskFinder.Ground? ground, DiskFrame frame, double roomMm, double? dpi)
+        string scan, DiskFinder.Ground ground, DiskFrame frame, double roomMm, double? dpi)
     {
         var full = ScanMemory.Full(scan);
         var at = dpi ?? full.Dpi;
@@ -100,8 +100,7 @@ public static class DiskCutter
                 double fx = sx * scanPerMm - 0.5, fy = sy * scanPerMm - 0.5;
                 if (fx < -0.5 || fy < -0.5 || fx > full.Width - 0.5 || fy > full.Height - 0.5)
                 {
-                    var under = ground is null ? new ArchiveTools.Shared.Processing.Imaging.Bgr(255, 255, 255)
-                        : ground.Glass is { } glass ? DiskFinder.GlassAt(glass, ground.LeftMm + sx, ground.TopMm + sy) : ground.Lid;
+                    var under = ground.Glass is { } glass ? DiskFinder.GlassAt(glass, ground.LeftMm + sx, ground.TopMm + sy) : ground.Lid;
                     (colour[o * 3], colour[o * 3 + 1], colour[o * 3 + 2]) = (under.B, under.G, under.R);
                     continue;
                 }
@@ -114,7 +113,7 @@ public static class DiskCutter
                     double bottom = pixels[(y1 * full.Width + x0) * 3 + c] * (1 - dx) + pixels[(y1 * full.Width + x1) * 3 + c] * dx;
                     colour[o * 3 + c] = (byte)Math.Round(top * (1 - dy) + bottom * dy);
                 }
-                if (ground is not null) grey[o] = DiskFinder.Off(ground, colour, o * 3, sx, sy);
+                grey[o] = DiskFinder.Off(ground, colour, o * 3, sx, sy);
             }
         });
         return (colour, grey, width, height, at);
