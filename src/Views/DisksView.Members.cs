@@ -42,7 +42,7 @@ public partial class DisksView
     /// A side's stitched picture as it is shown, made when asked for; null when the side is not
     /// stitched. Strokes and levels are read now, as FreeMaker's are.
     /// </summary>
-    private Func<CutOut>? StitchedMaker(DiskEntry entry, bool sleeve, bool strokes, bool levelled = true, bool coloured = true)
+    private Func<CutOut>? StitchedMaker(DiskEntry entry, bool sleeve, bool strokes, bool levelled, bool coloured)
     {
         if (StitchedLooked(entry, sleeve, levelled, coloured) is not { } looked) return null;
         IReadOnlyList<RetouchStroke> painted = strokes ? StrokesOfStitch(entry, sleeve) : [];
