@@ -214,17 +214,15 @@ public sealed partial class DiskView : FrameworkElement
     // --- Showing ---------------------------------------------------------------------------------
 
     /// <summary>
-    /// Shows a picture, its size in mm and its dpi (none gives them from the picture), or nothing;
-    /// what was shown over the last one goes.
+    /// Shows a picture, its size in mm and its dpi, or nothing; what was shown over the last one goes.
     /// </summary>
     public void Show(BitmapSource? picture, Size mm = default, double dpi = 0)
     {
         bool stitched = Stitching, picked = _taken >= 0 || _picked.Count > 0;
         EndDrag();
         _picture = picture;
-        _dpi = dpi > 0 ? dpi : picture is { DpiX: > 0 } ? picture.DpiX : 96;
-        _mm = mm.Width > 0 && mm.Height > 0 ? mm
-            : picture is null ? default : new Size(picture.PixelWidth * 25.4 / _dpi, picture.PixelHeight * 25.4 / _dpi);
+        _dpi = dpi > 0 ? dpi : 96;
+        _mm = mm;
         _pieces = [];
         _frames = [];
         _outlines = [];
