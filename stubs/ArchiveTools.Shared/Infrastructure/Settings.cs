@@ -4,13 +4,10 @@ using ArchiveTools.Shared.Scanning;
 namespace ArchiveTools.Shared.Infrastructure;
 
 /// <summary>Light, dark, or as the system is set.</summary>
-public enum ColorScheme { System, Light, Dark }
+public enum ColorScheme { System }
 
 /// <summary>The settings every tool has.</summary>
-public interface IToolSettings
-{
-    ColorScheme ColorScheme { get; set; }
-}
+public interface IToolSettings;
 
 /// <summary>The settings of a tool that scans.</summary>
 public interface IScanSettings

@@ -8,7 +8,7 @@ using ArchiveTools.Shared.Processing.Imaging;
 
 namespace ArchiveTools.Shared.Views;
 
-/// <summary>A colour edited by its hex code or its red, green and blue sliders; <see cref="Edited"/> follows each change.</summary>
+/// <summary>A colour edited by its hex code or its red, green and blue sliders.</summary>
 internal sealed class ColourDial : StackPanel
 {
     private readonly Rectangle _sample = new() { Height = 24, Stroke = Brushes.Gray, Margin = new Thickness(0, 0, 0, 4) };
@@ -31,9 +31,7 @@ internal sealed class ColourDial : StackPanel
             Children.Add(row);
             slider.ValueChanged += (_, _) =>
             {
-                if (_setting) return;
-                Value = new Bgr((byte)_b.Value, (byte)_g.Value, (byte)_r.Value);
-                Edited?.Invoke(Value);
+                if (!_setting) Value = new Bgr((byte)_b.Value, (byte)_g.Value, (byte)_r.Value);
             };
         }
         _hex.LostKeyboardFocus += (_, _) => Typed();
@@ -44,8 +42,6 @@ internal sealed class ColourDial : StackPanel
             e.Handled = true;
         };
     }
-
-    public event Action<Bgr>? Edited;
 
     public Bgr Value
     {
@@ -66,12 +62,7 @@ internal sealed class ColourDial : StackPanel
     {
         var text = _hex.Text.Trim().TrimStart('#');
         if (text.Length == 6 && int.TryParse(text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgb))
-        {
-            var colour = new Bgr((byte)rgb, (byte)(rgb >> 8), (byte)(rgb >> 16));
-            if (colour == Value) return;
-            Value = colour;
-            Edited?.Invoke(colour);
-        }
+            Value = new Bgr((byte)rgb, (byte)(rgb >> 8), (byte)(rgb >> 16));
         else
             Value = Value;
     }
