@@ -157,7 +157,6 @@ public class RetouchTools : UserControl
     /// <summary>No paint tool is chosen: the pointer is, with the page's pointer bar shown.</summary>
     public bool Pointing
     {
-        get => _pointing;
         set
         {
             _pointing = value;
@@ -175,7 +174,6 @@ public class RetouchTools : UserControl
     /// <summary>There is a selection to drop.</summary>
     public bool CanSelectNone
     {
-        get => _selectNone.IsEnabled;
         set => _selectNone.IsEnabled = value;
     }
 
@@ -218,7 +216,6 @@ public class RetouchTools : UserControl
     /// <summary>The swatches shown in the strip (null: none); a click takes one as the foreground, a right-click as the background.</summary>
     public PaletteShown? SwatchPalette
     {
-        get => _swatches;
         set
         {
             _swatches = value;

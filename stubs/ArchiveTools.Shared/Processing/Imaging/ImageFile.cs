@@ -18,7 +18,7 @@ public static partial class ImageFile
         var start = Read(file, 8);
         if (start[0] == 0x89 && start[1] == (byte)'P' && start[2] == (byte)'N' && start[3] == (byte)'G') return Png(file);
         if (start[0] == 0xFF && start[1] == 0xD8) return Jpeg(file);
-        if ((start[0] == 'I' && start[1] == 'I') || (start[0] == 'M' && start[1] == 'M')) return Tiff(file, 0, true)!;
+        if ((start[0] == 'I' && start[1] == 'I') || (start[0] == 'M' && start[1] == 'M')) return Tiff(file, true)!;
         throw new InvalidDataException($"{path} is not a TIFF, PNG or JPEG picture.");
     }
 
@@ -88,7 +88,7 @@ public static partial class ImageFile
             else if (marker == 0xE1 && length > 14)
             {
                 var app = Read(s, length);
-                if (Encoding.ASCII.GetString(app, 0, 6) == "Exif\0\0" && Tiff(new MemoryStream(app, 6, length - 6), 0, false) is { DpiX: > 0 } exif)
+                if (Encoding.ASCII.GetString(app, 0, 6) == "Exif\0\0" && Tiff(new MemoryStream(app, 6, length - 6), false) is { DpiX: > 0 } exif)
                     (dpiX, dpiY) = (exif.DpiX, exif.DpiY);
             }
             else if (marker == 0xD9) break;
@@ -97,16 +97,16 @@ public static partial class ImageFile
         throw new InvalidDataException("The JPEG has no frame header.");
     }
 
-    /// <summary>The first directory of a TIFF structure beginning at <paramref name="at"/>; without <paramref name="sized"/> only the resolution counts.</summary>
-    static ImageHeader? Tiff(Stream s, long at, bool sized)
+    /// <summary>The first directory of a TIFF structure beginning the stream; without <paramref name="sized"/> only the resolution counts.</summary>
+    static ImageHeader? Tiff(Stream s, bool sized)
     {
-        s.Position = at;
+        s.Position = 0;
         var head = Read(s, 8);
         bool little = head[0] == 'I';
         uint U32(ReadOnlySpan<byte> b) => little ? BinaryPrimitives.ReadUInt32LittleEndian(b) : BinaryPrimitives.ReadUInt32BigEndian(b);
         ushort U16(ReadOnlySpan<byte> b) => little ? BinaryPrimitives.ReadUInt16LittleEndian(b) : BinaryPrimitives.ReadUInt16BigEndian(b);
         if (U16(head.AsSpan(2)) != 42) throw new InvalidDataException("The TIFF header is broken.");
-        s.Position = at + U32(head.AsSpan(4));
+        s.Position = U32(head.AsSpan(4));
         int count = U16(Read(s, 2));
         var entries = Read(s, count * 12);
         long width = 0, height = 0;
@@ -114,7 +114,7 @@ public static partial class ImageFile
         int unit = 2;
         double Rational(uint offset)
         {
-            s.Position = at + offset;
+            s.Position = offset;
             var r = Read(s, 8);
             uint den = U32(r.AsSpan(4));
             return den == 0 ? 0 : (double)U32(r) / den;
