@@ -58,7 +58,7 @@ public class DiskFinderTests
     }
 
     [Fact]
-    public void Two_disks_are_found_on_the_glass_at_their_size_and_angle()
+    public void TwoDisksAreFoundOnTheGlassAtTheirSizeAndAngle()
     {
         var found = DiskFinder.Find(Reading.Value);
 
@@ -80,7 +80,7 @@ public class DiskFinderTests
     }
 
     [Fact]
-    public void A_frame_let_go_near_a_disk_snaps_onto_it_and_keeps_its_own_way_round()
+    public void AFrameLetGoNearADiskSnapsOntoItAndKeepsItsOwnWayRound()
     {
         // Turned a quarter from the disk, 3° and a few mm off it, the sides the other way.
         var frame = new DiskFrame { X = 58, Y = 59, Width = 96, Height = 88, Angle = 99, Turns = 1 };
@@ -93,7 +93,7 @@ public class DiskFinderTests
     }
 
     [Fact]
-    public void A_frame_let_go_on_bare_glass_snaps_to_nothing()
+    public void AFrameLetGoOnBareGlassSnapsToNothing()
     {
         var frame = new DiskFrame { X = 160, Y = 60, Width = 40, Height = 40 };
 
@@ -101,7 +101,7 @@ public class DiskFinderTests
     }
 
     [Fact]
-    public void Shrinking_takes_off_from_the_pictures_edge_and_closing_does_not()
+    public void ShrinkingTakesOffFromThePicturesEdgeAndClosingDoesNot()
     {
         var whole = Enumerable.Repeat(true, 10 * 10).ToArray();
 

@@ -5,7 +5,7 @@ namespace DiskScan.Tests;
 public class SoftEdgeTests
 {
     [Fact]
-    public void The_edge_fades_toward_the_clear_ground_but_not_at_the_pictures_border()
+    public void TheEdgeFadesTowardTheClearGroundButNotAtThePicturesBorder()
     {
         // A 10 × 10 opaque square in the middle of a clear 20 × 20 cut, and a cut opaque all over.
         var square = new byte[20 * 20];
