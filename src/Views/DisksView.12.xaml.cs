@@ -44,7 +44,7 @@ namespace DiskScan.Views
                 "Undo stitch", null, "Cancel", true, null, null) != Answer.Primary) return;
             // Read before the stitch is removed, because ShowDisks below rebuilds the list and the
             // shown disc is compared against the entry as it was.
-            bool wasShown = _disk?.Entry == row.Entry && _side == (sleeve ? DiskSide.Sleeve : DiskSide.Front);
+            bool wasShown = _disk?.Entry == row.Entry && _side == (sleeve ? DiskSide.Sleeve : DiskSide.Label);
             string key = StitchStrokesKey(row.Entry, sleeve);
             // Held strokes for this stitch would otherwise outlive it and be offered again on a
             // later stitch with the same key.

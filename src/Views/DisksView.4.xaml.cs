@@ -202,6 +202,7 @@ public partial class DisksView : UserControl
             return;
 
         _free = null;
+        _stitched = null;
         ShowStrip();
         // Each call takes a new number and keeps it. After every await, the work goes on only
         // while it is still the latest, so a slow cut for a side the user has already left never
@@ -247,7 +248,6 @@ public partial class DisksView : UserControl
         TurnLeftButton.IsEnabled = TurnRightButton.IsEnabled =
             _section is null &&
             side is not (DiskSide.Label or DiskSide.Sleeve or DiskSide.LabelFound or DiskSide.LabelBackFound);
-        _stitched = null;
         try
         {
             if (_section is { } shots)

@@ -158,7 +158,7 @@ public partial class DisksView
                 return;
             }
             if (_disk is not { } disk
-                || _side is not (DiskSide.Front or DiskSide.Back or DiskSide.Label or DiskSide.Sleeve or DiskSide.Spine)
+                || _side is DiskSide.Label or DiskSide.Sleeve or DiskSide.LabelFound or DiskSide.LabelBackFound
                 || FrameOfSide(disk.Entry, _side) is not { } frame) return;
 
             // the part turns in its own scan

@@ -269,7 +269,7 @@ public partial class DisksView
     /// is written back.
     /// </summary>
     private List<StitchSection> SectionsOf(DiskEntry entry, bool sleeve) =>
-        JoinOf(entry, sleeve)?.Sections.Select(s => s.Copy()).ToList() ?? DefaultSections(entry, sleeve);
+        JoinOf(entry, sleeve)?.Sections?.Select(s => s.Copy()).ToList() ?? DefaultSections(entry, sleeve);
 
     /// <summary>The start a stitch takes until its section list is made: the label's pieces in print
     /// order, or a sleeve's two sides.</summary>
@@ -401,7 +401,7 @@ public partial class DisksView
                 // strokes, so a change to any of them gives a different key.
                 return new(section, what,
                     $"label|{KeyOf(part)}|{KeyOf(kept)}|{byText}|{DiskStrokes.KeyOf(part.OnLabel)}",
-                    () => CutOf(part),
+                    () => CutOf(part with { Strokes = [.. part.Strokes, .. own] }),
                     cut => kept.Kept ? kept.Frame : FoundLabel(part, () => cut, byText),
                     () => ScanMemory.Open(part.Path),
                     null, frame, null,

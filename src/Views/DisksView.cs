@@ -212,13 +212,13 @@ public partial class DisksView : UserControl
         PaletteChanged(palette.Name + " deleted.");
     }
 
-    /// <summary>One colour of the winning palette set, and every piece made with it remade; without a palette,
-    /// the colour of the piece itself.</summary>
+    /// <summary>One colour of the winning palette set, and every piece made with it remade; for a piece not
+    /// reduced to a palette, the colour of the piece itself.</summary>
     private void SetPaletteColour(int index, Bgr colour)
     {
-        // Without a palette in view, the index refers to the piece's own colours rather than to a
-        // palette.
-        if (PaletteInView() is null)
+        // Unless the piece is reduced to a palette, the swatches are the piece's own colours and
+        // the index refers to them rather than to a palette.
+        if (ItemWithLevels()?.Colours is not { ReduceColours: true, ReduceTo: ReduceTarget.ThisPalette })
         {
             SetPieceColour(index, colour);
             return;
