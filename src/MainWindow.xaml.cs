@@ -760,7 +760,8 @@ public partial class MainWindow : Window
             DisksPage.ExportFormatChanged();
         }
 
-        await DisksPage.ExportAsync(format);
+        try { await DisksPage.ExportAsync(format); }
+        catch (Exception exception) { Log.Error(exception, "Exporting failed"); SetStatus("Export failed: " + exception.Message); }
     }
 
     // Closing

@@ -28,13 +28,13 @@ public sealed record CutOut(byte[] Pixels, int Width, int Height, double Dpi)
 		// Write to temporary file to avoid accidental partially complete image file.
 		string tmpFile = path + ".tmp";
 
-		// CreateNew throws if a leftover .tmp file exists, so an earlier failed save blocks this
-		// one until that file is removed.
-		using (var outStream = new FileStream(tmpFile, FileMode.CreateNew))
-			encoder.Save(outStream);
-
 		try
 		{
+			// CreateNew throws if a .tmp file is there already; any failure here removes the .tmp,
+			// so the next save is not blocked by it.
+			using (var outStream = new FileStream(tmpFile, FileMode.CreateNew))
+				encoder.Save(outStream);
+
 			File.Move(tmpFile, path, overwrite);
 		}
 		catch

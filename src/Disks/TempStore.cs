@@ -97,7 +97,8 @@ public static partial class TempStore
 
         var value = make();
 
-        if (at is not null) Save(stored, at, value);
+        // A store closed or moved while the value was made no longer holds this path.
+        if (at is not null && at == PathOf(stored, key)) Save(stored, at, value);
 
         return value;
     }

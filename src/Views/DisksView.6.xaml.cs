@@ -228,8 +228,11 @@ public partial class DisksView : UserControl
             + (entry.Finished != wasDone ? entry.Finished ? $" {row.Title} is finished." : $" {row.Title} is not finished." : "");
     }
 
-    void ExportSelected(IReadOnlyCollection<DiskEntry> picked) =>
-        ExportAsync(Shell?.Project.Export ?? ExportFormat.Png, picked);
+    async void ExportSelected(IReadOnlyCollection<DiskEntry> picked)
+    {
+        try { await ExportAsync(Shell?.Project.Export ?? ExportFormat.Png, picked); }
+        catch (Exception ex) { Log.Error(ex, "Exporting the picked items failed"); Status = "Export failed: " + ex.Message; }
+    }
 
     IEnumerable<ExportJob> JobsOf(DiskEntry entry, int number, ExportFormat format)
     {

@@ -315,9 +315,10 @@ public partial class DisksView : Controls.UserControl
             || (entry.Kind is null && kind is DiskKind.Sleeve or DiskKind.SleeveBack);
       }
 
-      // A three-and-a-half or five-and-a-quarter, tape or cartridge and a
-      // label-only image is that one picture, too.
-      return kind is DiskKind.ThreeAndHalf or DiskKind.FiveAndQuarter
+      // Its own label pictures carry it; a three-and-a-half or five-and-a-quarter, tape or
+      // cartridge and a label-only image is that one picture, too.
+      return entry.Label is not null || entry.LabelSpine is not null || entry.LabelBack is not null
+            || kind is DiskKind.ThreeAndHalf or DiskKind.FiveAndQuarter
             or DiskKind.Tape or DiskKind.Cartridge
             or DiskKind.LabelFront or DiskKind.LabelBack or DiskKind.CartridgeLabel;
    }

@@ -526,8 +526,8 @@ public partial class DisksView : UserControl
             catch (Exception error)
             {
                 Log.Error(error, "Finding the disks on {Path} failed", PathOf(row));
-                if (shown == _shown) Status = "The disks on " + row.Name + " could not be found: " + error.Message;
-                _pickWhenShown = null;
+                // The pick waiting is the newer scan's once another is shown, so it is left to it.
+                if (shown == _shown) { Status = "The disks on " + row.Name + " could not be found: " + error.Message; _pickWhenShown = null; }
                 return;
             }
             // A different folder by now makes the result worthless.
