@@ -126,8 +126,8 @@ public sealed class DisksJob
     /// later frames of that scan slide down by one.</summary>
     public void FrameRemoved(string scan, int index)
     {
-        // Only frames of the named scan, in any case, move. The removed index is dropped and later ones shift
-        // down: removing #2 turns "s#3" into "s#2", while "s#1" stays.
+        // Only frames of the named scan, in any case, move. The removed index is dropped and later
+        // ones shift down: removing #2 turns "s#3" into "s#2", while "s#1" stays.
         FrameRef Moved(FrameRef r) => r == null || !string.Equals(r.Scan, scan, System.StringComparison.OrdinalIgnoreCase) ? r
             : r.Index == index ? null : r.Index > index ? r with { Index = r.Index - 1 } : r;
         Labels = Labels.Select(l => (f: Moved(Parse(l.Key)), l.Value)).Where(l => l.f != null)
