@@ -294,7 +294,7 @@ public partial class MainWindow : Window
                 // A project file opens its own folder with that file. A lone picture is added
                 // through AddFiles, which can open its folder. Any other file just opens the
                 // folder it is in.
-                if (path.EndsWith(".DiskScan", StringComparison.OrdinalIgnoreCase))
+                if (path.EndsWith(ProjectStore.Extension, StringComparison.OrdinalIgnoreCase))
                     OpenRoot(folder, projectFile: path, read: true);
                 else if (RootPictures.IsPicture(path)) AddFiles([path]);
                 else OpenRoot(folder, read: true);
@@ -606,7 +606,7 @@ public partial class MainWindow : Window
     /// copied.</summary>
     private (List<string> Paths, int Copied) Bring(string root, IEnumerable<string> pictures)
     {
-        var imported = Path.Combine(root, "imported");
+        var imported = Path.Combine(root, RootPictures.ImportedFolder);
         var copied = 0;
         var paths = new List<string>();
         foreach (var picture in pictures)
@@ -693,7 +693,7 @@ public partial class MainWindow : Window
         var temp = TempStore.FolderOf(root, App.Settings.TempFolder);
         // The export check uses forward slashes, so RootPictures.Relative must return paths with
         // '/' separators.
-        return relative.StartsWith("export/", StringComparison.OrdinalIgnoreCase) ||
+        return relative.StartsWith(RootPictures.ExportFolder + "/", StringComparison.OrdinalIgnoreCase) ||
             (temp is not null && RootPictures.IsUnder(temp, picture)) || TempStore.IsMade(picture);
     }
 
