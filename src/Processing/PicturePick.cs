@@ -51,9 +51,7 @@ public sealed class PicturePick
     {
         get
         {
-            var paths = new List<string>();
-            paths.AddRange(ToAdd.Select(r => r.Full));
-            return paths;
+            return ToAdd.Select(r => r.Full).ToList();
         }
     }
 
