@@ -36,9 +36,7 @@ public sealed class Project
     public IReadOnlyList<string> NotListed(IEnumerable<string> pictures)
     {
         var listed = new HashSet<string>(ListedPictures(), StringComparer.OrdinalIgnoreCase);
-        var missing = new List<string>();
-        missing.AddRange(pictures.Where(p => !listed.Contains(p)));
-        return missing.AsReadOnly();
+        return pictures.Where(p => !listed.Contains(p)).ToList().AsReadOnly();
     }
 
     /// <summary>Take pictures off the list, returning how many lines went.</summary>
