@@ -99,8 +99,8 @@ public partial class GlassWizard : Window
 		{
 			HeadingText.Text = "Add a background";
 			MessageText.Text = $"Lay the background on the glass of {_scanner.Name} with "
-				+ $"nothing on it — the lid open or closed, or a cutting mat — give it a name, "
-				+ $"and press Scan.";
+				+ "nothing on it — the lid open or closed, or a cutting mat — give it a name, "
+				+ "and press Scan.";
 
 			return;
 		}
@@ -110,13 +110,13 @@ public partial class GlassWizard : Window
 			case Lid.Open:
 				HeadingText.Text = "Scan with the lid open";
 				MessageText.Text = $"Take everything off the glass of {_scanner.Name}, leave the lid open, "
-					+ $"and press Scan.";
+					+ "and press Scan.";
 
 				break;
 
 			case Lid.Closed:
 				HeadingText.Text = "Scan with the lid closed";
-				MessageText.Text = $"Close the lid, with nothing on the glass, and press Scan.";
+				MessageText.Text = "Close the lid, with nothing on the glass, and press Scan.";
 
 				break;
 
