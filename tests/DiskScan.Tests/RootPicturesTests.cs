@@ -2,7 +2,7 @@ using DiskScan.Processing;
 
 namespace DiskScan.Tests;
 
-/// <summary>Finding a folder's pictures (J2) and choosing those to add (J3), on a project folder made for each test.</summary>
+/// <summary>Finding a folder's pictures and choosing those to add, on a project folder made for each test.</summary>
 public sealed class RootPicturesTests : IDisposable
 {
     const string Made = "0123456789abcdef0123456789abcdef";

@@ -34,7 +34,7 @@ public class SettingsTests
     [Fact]
     public void OnlyATempFolderWithinTheProjectFolderIsKept()
     {
-        // As the settings window checks the name before it keeps it (J7).
+        // As the settings window checks the name before it keeps it.
         Assert.True(TempStore.IsFolderName("temp"));
         Assert.True(TempStore.IsFolderName("work/temp"));
         foreach (var name in new[] { "", " ", ".", "..", "../temp", Path.GetTempPath() })
