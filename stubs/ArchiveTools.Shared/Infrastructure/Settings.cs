@@ -3,7 +3,7 @@ using ArchiveTools.Shared.Scanning;
 
 namespace ArchiveTools.Shared.Infrastructure;
 
-/// <summary>Light, dark, or as the system is set.</summary>
+/// <summary>The colour scheme of windows: as the system is set.</summary>
 public enum ColorScheme { System }
 
 /// <summary>The settings every tool has.</summary>
