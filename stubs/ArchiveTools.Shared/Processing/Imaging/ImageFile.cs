@@ -16,7 +16,7 @@ public static partial class ImageFile
         using var file = File.OpenRead(path);
         if (file.Length < 8) throw new InvalidDataException($"{path} is too short to be a picture.");
         var start = Read(file, 8);
-        if (start[0] == 0x89 && start[1] == (byte)'P' && start[2] == (byte)'N' && start[3] == (byte)'G') return Png(file);
+        if (start[0] == 0x89 && start[1] == 'P' && start[2] == 'N' && start[3] == 'G') return Png(file);
         if (start[0] == 0xFF && start[1] == 0xD8) return Jpeg(file);
         if ((start[0] == 'I' && start[1] == 'I') || (start[0] == 'M' && start[1] == 'M')) return Tiff(file, true)!;
         throw new InvalidDataException($"{path} is not a TIFF, PNG or JPEG picture.");
