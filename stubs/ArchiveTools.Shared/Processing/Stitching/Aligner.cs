@@ -217,7 +217,7 @@ public static class Aligner
         Parallel.For(0, best.Length, new ParallelOptions { CancellationToken = token }, k =>
         {
             double deg = prior + (k - turns) * step, r = deg * Math.PI / 180, cos = Math.Cos(r), sin = Math.Sin(r);
-            var corners = new[] { (0.0, 0.0), (bc.Width, 0.0), (0.0, bc.Height), ((double)bc.Width, (double)bc.Height) }
+            var corners = new[] { (0.0, 0.0), (bc.Width, 0.0), (0.0, bc.Height), (bc.Width, bc.Height) }
                 .Select(c => (X: cos * c.Item1 - sin * c.Item2, Y: sin * c.Item1 + cos * c.Item2)).ToList();
             double ox = -corners.Min(c => c.X), oy = -corners.Min(c => c.Y);
             int rw = (int)Math.Ceiling(corners.Max(c => c.X) + ox), rh = (int)Math.Ceiling(corners.Max(c => c.Y) + oy);
