@@ -10,8 +10,7 @@ public class ReadBehindTests
         string? root = "C:/scans";
         var read = new List<string>();
         var gate = new TaskCompletionSource();
-        ReadBehind? behind = null;
-        behind = new ReadBehind(async (r, n) =>
+        var behind = new ReadBehind(async (r, n) =>
         {
             if (n == "a.tif") await gate.Task;
             read.Add(n);
