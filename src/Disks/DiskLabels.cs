@@ -336,10 +336,10 @@ public static partial class DiskLabels
                         _ => plotX + fromEdge <= reach,
                     };
                     var index = y * small.Width + x;
-                    var plastic_here = inStrip && edged[index];
-                    strippedDisk[index * 3] = plastic_here ? small.Colour[index * 3] : plastic.B;
-                    strippedDisk[index * 3 + 1] = plastic_here ? small.Colour[index * 3 + 1] : plastic.G;
-                    strippedDisk[index * 3 + 2] = plastic_here ? small.Colour[index * 3 + 2] : plastic.R;
+                    var kept = inStrip && edged[index];
+                    strippedDisk[index * 3] = kept ? small.Colour[index * 3] : plastic.B;
+                    strippedDisk[index * 3 + 1] = kept ? small.Colour[index * 3 + 1] : plastic.G;
+                    strippedDisk[index * 3 + 2] = kept ? small.Colour[index * 3 + 2] : plastic.R;
                 }
             }
             var stripped = FaceFinder.Find(new Raster(small.Width, small.Height, 3, strippedDisk, small.Dpi, small.Dpi), default);
