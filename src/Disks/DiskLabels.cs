@@ -421,7 +421,7 @@ public static partial class DiskLabels
         var inside = Inside(small, px(EdgeMm));
         var metallish = threeAndHalf ? Shutter(inside, small, px) : new bool[inside.Length];
         // The same factor Small reduces by.
-        var halvedOnce = Math.Max(1, (int)Math.Round(disk.Dpi / FindDpi));
+        var factor = Math.Max(1, (int)Math.Round(disk.Dpi / FindDpi));
         var perMm = disk.Dpi / 25.4;
         var halfWidth = width / perMm / 2;
         var halfHeight = height / perMm / 2;
@@ -439,14 +439,14 @@ public static partial class DiskLabels
                 // Maps a full-resolution pixel to its reduced one by the same factor Small uses.
                 // The clamp covers the rows and columns Small drops when the size doesn't divide
                 // evenly.
-                var before = Math.Min(small.Height - 1, i / width / halvedOnce) * small.Width + Math.Min(small.Width - 1, i % width / halvedOnce);
-                var onThe = !metallish[before] && inside[before] ? disk.Pixels[i * 4 + 3] : 0;
+                var inSmall = Math.Min(small.Height - 1, i / width / factor) * small.Width + Math.Min(small.Width - 1, i % width / factor);
+                var weight = !metallish[inSmall] && inside[inSmall] ? disk.Pixels[i * 4 + 3] : 0;
                 // Alpha-weighted blend over the body colour, rounded to nearest. For example,
                 // pixel 200, body 100 and alpha 128 give (25600 + 12700 + 127) / 255 = 150.
-                // Masked-out pixels take onThe = 0 and become exactly the body colour.
-                plot[i * 3] = (byte)((disk.Pixels[i * 4] * onThe + body.B * (255 - onThe) + 127) / 255);
-                plot[i * 3 + 1] = (byte)((disk.Pixels[i * 4 + 1] * onThe + body.G * (255 - onThe) + 127) / 255);
-                plot[i * 3 + 2] = (byte)((disk.Pixels[i * 4 + 2] * onThe + body.R * (255 - onThe) + 127) / 255);
+                // Masked-out pixels take weight = 0 and become exactly the body colour.
+                plot[i * 3] = (byte)((disk.Pixels[i * 4] * weight + body.B * (255 - weight) + 127) / 255);
+                plot[i * 3 + 1] = (byte)((disk.Pixels[i * 4 + 1] * weight + body.G * (255 - weight) + 127) / 255);
+                plot[i * 3 + 2] = (byte)((disk.Pixels[i * 4 + 2] * weight + body.R * (255 - weight) + 127) / 255);
             }
             var found = FaceFinder.Find(new Raster(width, height, 3, plot, disk.Dpi, disk.Dpi), default);
             if (found is not null)
