@@ -647,14 +647,14 @@ public static partial class DiskLabels
     {
         var perMm = small.Dpi / 25.4;
         double halfWidth = small.Width / perMm / 2.0, halfHeight = small.Height / perMm / 2.0;
-        var acrossHub = halfWidth - OutlineMm;
-        var alongHub = halfHeight - OutlineMm;
+        var edgeX = halfWidth - OutlineMm;
+        var edgeY = halfHeight - OutlineMm;
         for (var i = 0; i < mask.Length; i++)
         {
             var plotX = (i % small.Width + 0.5) / perMm - halfWidth;
             var plotY = (i / small.Width + 0.5) / perMm - halfHeight;
             // Clears within 9 mm across and 13 mm along of each corner of the outline.
-            if (acrossHub - Math.Abs(plotX) <= WindowAcrossMm && alongHub - Math.Abs(plotY) <= WindowDownMm)
+            if (edgeX - Math.Abs(plotX) <= WindowAcrossMm && edgeY - Math.Abs(plotY) <= WindowDownMm)
             {
                 mask[i] = false;
             }
