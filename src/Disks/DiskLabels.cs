@@ -604,7 +604,6 @@ public static partial class DiskLabels
         var halfHeight = disk.Height / (disk.Dpi / 25.4) / 2;
         var edgeX = halfWidth - OutlineMm;
         var edgeY = halfHeight - OutlineMm;
-        var merge = RoomMm;
         // Largest regions first. The first that is not a metal part is returned.
         foreach (var (pixels, _) in DiskFinder.Regions(closed, width, small.Height, SmallestMm2 * perMm * perMm).OrderByDescending(r => r.Item2))
         {
@@ -615,19 +614,19 @@ public static partial class DiskLabels
             var bottom = found.CentreY + found.Height / 2 - halfHeight;
             // Edges within 2.5 mm of the outline are snapped onto it. For example, edgeX 44 and
             // left −42.5 give 1.5, so left becomes −44.
-            if (left + edgeX < merge)
+            if (left + edgeX < RoomMm)
             {
                 left = -edgeX;
             }
-            if (edgeX - right < merge)
+            if (edgeX - right < RoomMm)
             {
                 right = edgeX;
             }
-            if (top + edgeY < merge)
+            if (top + edgeY < RoomMm)
             {
                 top = -edgeY;
             }
-            if (edgeY - bottom < merge)
+            if (edgeY - bottom < RoomMm)
             {
                 bottom = edgeY;
             }
