@@ -745,11 +745,11 @@ public static partial class DiskLabels
         // At 150 dpi, 0.5 mm is round(2.95) = 3 pixels and 1 mm is 6.
         stripped = DiskFinder.Close(stripped, width, height, px(ThinMm * 0.5));
         stripped = DiskFinder.Grow(DiskFinder.Grow(stripped, width, height, px(ThinMm), false), width, height, px(ThinMm), fromOutside: true);
-        var settled = Inside(small, px(EdgeMm * 3));
+        var deep = Inside(small, px(EdgeMm * 3));
         // A piece is kept only if at least one of its pixels lies outside the mask Inside gives at
         // three times EdgeMm.
         return DiskFinder.Pieces(stripped, width, height, ShutterMm2 * small.Dpi / 25.4 * small.Dpi / 25.4)
-            .Where(piece => !piece.All(i => settled[i])).ToList();
+            .Where(piece => !piece.All(i => deep[i])).ToList();
     }
 
     /// <summary>
