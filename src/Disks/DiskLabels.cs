@@ -957,13 +957,13 @@ public static partial class DiskLabels
         var radius = Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0));
         var differs = SmoothedDifference(colour, width, height, radius, body.Colour);
         var plastic = SmoothedDifference(colour, width, height, 1, body.Colour);
-        var jewelCases = DiskCutter.Smoothed(grey, width, height, Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0)));
+        var offGround = DiskCutter.Smoothed(grey, width, height, Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0)));
         var painted = new bool[width * height];
         for (var i = 0; i < painted.Length; i++)
         {
             // A pixel counts as painted when it stands out from the plastic. Beyond the inner
             // frame, it also has to stand out from the glass ground.
-            painted[i] = differs[i] >= body.Grow && (InFrame(i) || jewelCases[i] >= ground.Grow);
+            painted[i] = differs[i] >= body.Grow && (InFrame(i) || offGround[i] >= ground.Grow);
         }
         painted = Only(DiskFinder.Pieces(painted, width, height, SolidMm * perMm * perMm), painted.Length);
         var reach = Math.Max(1, (int)Math.Round(EdgeMm * perMm));
@@ -995,7 +995,7 @@ public static partial class DiskLabels
         var cut = new bool[painted.Length];
         for (var i = 0; i < painted.Length; i++)
         {
-            paper[i] = !painted[i] && (InFrame(i) || jewelCases[i] >= ground.Grow);
+            paper[i] = !painted[i] && (InFrame(i) || offGround[i] >= ground.Grow);
             cut[i] = painted[i] && !touching[i];
         }
         // white is the level 90% of the paper's differences stay under. plasticGrow is at least
