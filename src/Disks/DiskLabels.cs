@@ -1179,13 +1179,12 @@ public static partial class DiskLabels
         int left, right;
         left = Math.Clamp(Across(n.Left), 0, width - 1);
         right = Math.Clamp(Across(n.Right), 1, width);
-        var centre = left;
         const int TakeOfTheEdge = 20;
         // Trims 1 in 20 of the span at each end, so ragged corners don't count.
-        var margin = (right - centre) / TakeOfTheEdge;
+        var margin = (right - left) / TakeOfTheEdge;
         var offsets = new List<int>();
         var lengths = new List<int>();
-        for (int x = centre + margin, last = right - margin; x < last; x++)
+        for (int x = left + margin, last = right - margin; x < last; x++)
         {
             var top = -1; var bottom = -1;
             for (var y = 0; y < height; y++)
