@@ -198,7 +198,7 @@ public static partial class DiskLabels
             return values[values.Count / 2];
         }
         var plastic = BodyOf(disk);
-        var dpi = disk.Dpi / 25.4;
+        var perMm = disk.Dpi / 25.4;
         var map = label.Mapping();
         double halfWidth = label.Width / 2, halfHeight = label.Height / 2;
         var channels = new[] { new List<byte>(), new List<byte>(), new List<byte>() };
@@ -208,7 +208,7 @@ public static partial class DiskLabels
         {
             for (var x = 0; x < disk.Width; x += 2)
             {
-                var (u, v) = map.FromScan((x + 0.5) / dpi - disk.Width / dpi / 2, (y + 0.5) / dpi - disk.Height / dpi / 2);
+                var (u, v) = map.FromScan((x + 0.5) / perMm - disk.Width / perMm / 2, (y + 0.5) / perMm - disk.Height / perMm / 2);
                 if (Math.Abs(u) > halfWidth || Math.Abs(v) > halfHeight)
                 {
                     continue;
@@ -1172,13 +1172,13 @@ public static partial class DiskLabels
 
     private static (int top, int bottom, int left, int right) PaperOf(CutOut piece)
     {
-        var n = StitchSnap.PaperOf(piece);
-        var dpi = piece.Dpi / 25.4;
+        var paper = StitchSnap.PaperOf(piece);
+        var perMm = piece.Dpi / 25.4;
         var (width, height) = (piece.Width, piece.Height);
-        int Across(double mm) => (int)Math.Round(width / 2.0 + mm * dpi);
+        int Across(double mm) => (int)Math.Round(width / 2.0 + mm * perMm);
         int left, right;
-        left = Math.Clamp(Across(n.Left), 0, width - 1);
-        right = Math.Clamp(Across(n.Right), 1, width);
+        left = Math.Clamp(Across(paper.Left), 0, width - 1);
+        right = Math.Clamp(Across(paper.Right), 1, width);
         const int TakeOfTheEdge = 20;
         // Trims 1 in 20 of the span at each end, so ragged corners don't count.
         var margin = (right - left) / TakeOfTheEdge;
