@@ -1321,8 +1321,8 @@ public static partial class DiskLabels
         var small = Small(disk);
         var band = Band(small);
         var taken = Enumerable.Range(0, band.Length).Where(i => band[i]).ToList();
-        var window = CommonestOf(small.Colour, taken);
-        var body = BodyIn(small.Colour, taken, window);
+        var commonest = CommonestOf(small.Colour, taken);
+        var body = BodyIn(small.Colour, taken, commonest);
         var perMm = small.Dpi / 25.4;
 
         // Each side of the band cut into boxes of about ten millimetres.
@@ -1361,7 +1361,7 @@ public static partial class DiskLabels
         }
         var read = boxes.Select(s => s.Select(p => p.Count == 0 ? (Bgr?)null : CommonestOf(small.Colour, p)).ToArray()).ToArray();
 
-        bool agrees(Bgr? c) => c == null || Same(c.Value, window);
+        bool agrees(Bgr? c) => c == null || Same(c.Value, commonest);
         Bgr? first(int s) => read[s].FirstOrDefault(c => c != null);
         Bgr? last(int s) => read[s].LastOrDefault(c => c != null);
         // Both ends of every side, corner by corner.
@@ -1386,7 +1386,7 @@ public static partial class DiskLabels
         // no face, so Find goes straight to ByColour.
         foreach (var c in ends)
         {
-            if (c == null || Same(c.Value, window) || colours.Any(t => Same(t, c.Value)))
+            if (c == null || Same(c.Value, commonest) || colours.Any(t => Same(t, c.Value)))
             {
                 continue;
             }
