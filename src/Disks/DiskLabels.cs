@@ -1326,12 +1326,12 @@ public static partial class DiskLabels
         var perMm = small.Dpi / 25.4;
 
         // Each side of the band cut into boxes of about ten millimetres.
-        const int EndOfFilmInMm = 10;
+        const int BoxMm = 10;
         var count = small.Width; var depth = small.Height;
         var dims = new[] { count, depth, count, depth };
         // Boxes of about 10 mm along each side, at least 4. For example, a 90 mm side gives 9
         // boxes and a 30 mm side gives max(4, 3) = 4.
-        var spacing = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / EndOfFilmInMm))).ToArray();
+        var spacing = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / BoxMm))).ToArray();
         // Side, index along the edge, and the pixels of the box there.
         var boxes = spacing.Select(c => Enumerable.Range(0, c).Select(_ => new List<int>()).ToArray()).ToArray();
         for (var y = 0; y < depth; y++)
