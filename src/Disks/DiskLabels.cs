@@ -1327,36 +1327,36 @@ public static partial class DiskLabels
 
         // Each side of the band cut into boxes of about ten millimetres.
         const int BoxMm = 10;
-        var count = small.Width; var depth = small.Height;
-        var dims = new[] { count, depth, count, depth };
+        var width = small.Width; var height = small.Height;
+        var dims = new[] { width, height, width, height };
         // Boxes of about 10 mm along each side, at least 4. For example, a 90 mm side gives 9
         // boxes and a 30 mm side gives max(4, 3) = 4.
-        var spacing = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / BoxMm))).ToArray();
+        var perSide = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / BoxMm))).ToArray();
         // Side, index along the edge, and the pixels of the box there.
-        var boxes = spacing.Select(c => Enumerable.Range(0, c).Select(_ => new List<int>()).ToArray()).ToArray();
-        for (var y = 0; y < depth; y++)
+        var boxes = perSide.Select(c => Enumerable.Range(0, c).Select(_ => new List<int>()).ToArray()).ToArray();
+        for (var y = 0; y < height; y++)
         {
-            for (var x = 0; x < count; x++)
+            for (var x = 0; x < width; x++)
             {
-                var at = y * count + x;
+                var at = y * width + x;
                 if (!band[at])
                 {
                     continue;
                 }
                 // Top, right, bottom, left: each pixel goes to the side it lies nearest.
-                int[] across = { y, count - 1 - x, depth - 1 - y, x };
+                int[] across = { y, width - 1 - x, height - 1 - y, x };
                 // A pixel equally near two sides goes to the first in top, right, bottom, left
-                // order. depthOnSide runs clockwise: along the top left to right, down the right,
+                // order. position runs clockwise: along the top left to right, down the right,
                 // along the bottom right to left, up the left.
-                int side = Array.IndexOf(across, across.Min()), depthOnSide = side switch
+                int side = Array.IndexOf(across, across.Min()), position = side switch
                 {
                     0 => x,
                     1 => y,
-                    2 => count - 1 - x,
-                    _ => depth - 1 - y,
+                    2 => width - 1 - x,
+                    _ => height - 1 - y,
                 };
-                var along = side % 2 == 0 ? count : depth;
-                boxes[side][Math.Min(spacing[side] - 1, depthOnSide * spacing[side] / along)].Add(at);
+                var along = side % 2 == 0 ? width : height;
+                boxes[side][Math.Min(perSide[side] - 1, position * perSide[side] / along)].Add(at);
             }
         }
         var read = boxes.Select(s => s.Select(p => p.Count == 0 ? (Bgr?)null : CommonestOf(small.Colour, p)).ToArray()).ToArray();
