@@ -123,7 +123,7 @@ public static partial class DiskLabels
     /// ConditionalWeakTable keys on reference identity, so a copied CutOut, even an equal record,
     /// is read afresh. An entry lasts as long as its cut does.
     /// </summary>
-    private static Reading Read(CutOut disk) => Readings.GetValue(disk, Shown);
+    private static Reading Read(CutOut disk) => Readings.GetValue(disk, ReadFresh);
 
     public sealed record Body(Bgr Colour, double Grow);
 
@@ -169,7 +169,7 @@ public static partial class DiskLabels
         var threeAndHalf = kind == DiskKind.ThreeAndHalf;
         var reading = Read(disk);
         var metal = new List<DiskFrame>(reading.Metal);
-        // Where Shown already ran FacedOn (Tried), its face is reused as a copy rather than
+        // Where ReadFresh already ran FacedOn (Tried), its face is reused as a copy rather than
         // searched again. ByColour is the fallback either way. metal is a fresh list, so anything
         // FacedOn adds here never changes the kept Reading.
         var frame = (reading.Tried ? reading.Faced?.Copy() : FacedOn(disk, reading.Body, threeAndHalf, metal))
@@ -1316,7 +1316,7 @@ public static partial class DiskLabels
         return band;
     }
 
-    private static Reading Shown(CutOut disk)
+    private static Reading ReadFresh(CutOut disk)
     {
         var small = Small(disk);
         var band = Band(small);
