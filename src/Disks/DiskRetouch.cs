@@ -195,10 +195,8 @@ public sealed class DiskRetouch
         _pixels = DiskStrokes.ColourOf(painted).Pixels;
         _before = new byte[_pixels.Length];
         _shown = (byte[])painted.Pixels.Clone();
-        var alpha = AlphaOf(painted);
-        var alphaBefore = new byte[_width * _height];
-        _alpha = alpha;
-        _alphaBefore = alphaBefore;
+        _alpha = AlphaOf(painted);
+        _alphaBefore = new byte[_width * _height];
         // Softening applies only when the picture is shown on its own (PaintedLayer below zero).
         // Soften and Show read this flag.
         _softens = _view.PaintedLayer < 0;
