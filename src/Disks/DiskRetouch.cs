@@ -613,11 +613,6 @@ public sealed class DiskRetouch
 
         RetouchTool tool = Settings.Tool;
         RetouchPen pen = Settings.PenOf(tool);
-        byte[] pixels = _pixels;
-        byte[] before = _before;
-        int width = _width;
-        int height = _height;
-        int stride = width * 3;
         // The live stroke paints in seen space, while FinishStroke stores Kept(colour). A later
         // rebuild therefore yields the same pixels through Seen.
         Bgr colour = Painting(tool == RetouchTool.Eraser ? Settings.Background : Settings.Foreground);
@@ -627,7 +622,7 @@ public sealed class DiskRetouch
         // Clearing strokes get the alpha pair in the clearing slot, and all other strokes get it
         // in the last slot. Exactly one of the two is ever given, so a stroke either takes alpha
         // away or adds it.
-        _stroke = LiveStroke.Of(tool, pen, pixels, before, width, height, stride, colour,
+        _stroke = LiveStroke.Of(tool, pen, _pixels, _before, _width, _height, _width * 3, colour,
             clone ? _drawingOffset : null,
             false,
             false,
