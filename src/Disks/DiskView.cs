@@ -74,7 +74,7 @@ public sealed partial class DiskView : FrameworkElement
     /// <summary>A flap was outlined, moved or taken off; all outlines in mm.</summary>
     public event EventHandler<IReadOnlyList<IReadOnlyList<Point>>>? OutlinesChanged;
     /// <summary>A kind was chosen from a frame's menu: the frame's index and the kind.</summary>
-    public event EventHandler<(int Picture, DiskKind Kind)>? TypeChosen;
+    public event EventHandler<(int Frame, DiskKind Kind)>? TypeChosen;
     /// <summary>A piece let go snapped to another: the one moved and the one it met.</summary>
     public event EventHandler<(int, int)>? PieceSnapped;
     /// <summary>A piece is asked back where the automatic join puts it.</summary>

@@ -140,7 +140,7 @@ namespace DiskScan.Views
             ShowSnap();
             View.TypeChoices = [.. Types.Select(t => (t, TypeName(t)))];
             View.ReadyChoices = [.. ReadyTypes.Select(t => (t, TypeName(t)))];
-            View.TypeChosen += (_, chosen) => SetFrameType(chosen.Picture, chosen.Kind);
+            View.TypeChosen += (_, chosen) => SetFrameType(chosen.Frame, chosen.Kind);
             View.SideTurned += OnSideTurned;
             FrameTypeBox.ItemsSource = Types.Select(TypeName).ToList();
         }
