@@ -112,16 +112,16 @@ public static class DiskText
 
         byte[] shades = new byte[width * height];
 
-        for (int at = 0; at < height; at++) for (int from = 0; from < width; from++)
+        for (int y = 0; y < height; y++) for (int x = 0; x < width; x++)
         {
             // Four bytes to a pixel, the fourth being alpha; the edge is stepped over only along
             // the long side.
-            int source = ((wide ? at : at + edge) * cut.Width + (wide ? from + edge : from)) * 4;
+            int source = ((wide ? y : y + edge) * cut.Width + (wide ? x + edge : x)) * 4;
 
             // a single rule tells a bar of paper from one of ink, on a sleeve as on a
             // disk's cut: floppy sleeves are white, so a fixed one called their ink paper.
             // A cell the disk did not fill is not dark.
-            shades[at * width + from] = cut.Pixels[source + 3] < 128 ? (byte)255
+            shades[y * width + x] = cut.Pixels[source + 3] < 128 ? (byte)255
                 : Math.Min(cut.Pixels[source], Math.Min(cut.Pixels[source + 1], cut.Pixels[source + 2]));
         }
 
