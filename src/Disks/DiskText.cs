@@ -132,9 +132,9 @@ public static class DiskText
         // shades, as the shade below which the given share of them lies.
         byte Share(double share)
         {
-            int at = 0;
+            int counted = 0;
             for (int shade = 0; shade < 256; shade++)
-                if ((at += counts[shade]) > share * shades.Length) return (byte)shade;
+                if ((counted += counts[shade]) > share * shades.Length) return (byte)shade;
             // Reached only when the share is at or above one, and the constants here never ask for
             // that.
             return 255;
