@@ -146,7 +146,7 @@ public static class DiskStrokes
         var list = new List<RetouchStroke>();
         // Each stroke is copied with its colour levelled, so the caller's list and strokes are
         // left unchanged.
-        list.AddRange(strokes.Select<RetouchStroke, RetouchStroke>(s => s with { Colour = levels.Levelled(s.Colour) }));
+        list.AddRange(strokes.Select(s => s with { Colour = levels.Levelled(s.Colour) }));
         return list;
     }
 
