@@ -1626,7 +1626,7 @@ public sealed class DiskRetouch
                 press.Running = true;
 
                 List<List<(double X, double Y)>> found = await Task.Run(() => SimilarColours.Area(press.Pixels, press.Width, press.Height, press.Stride,
-                    press.Seed.Item1, press.Seed.Item2, threshold, press.Antialias,
+                    press.Seed.X, press.Seed.Y, threshold, press.Antialias,
                     null, press.Diagonal, press.Anywhere));
 
                 press.Running = false;
