@@ -605,7 +605,7 @@ public static partial class DiskLabels
         var edgeX = halfWidth - OutlineMm;
         var edgeY = halfHeight - OutlineMm;
         // Largest regions first. The first that is not a metal part is returned.
-        foreach (var (pixels, _) in DiskFinder.Regions(closed, width, small.Height, SmallestMm2 * perMm * perMm).OrderByDescending(r => r.Item2))
+        foreach (var (pixels, _) in DiskFinder.Regions(closed, width, small.Height, SmallestMm2 * perMm * perMm).OrderByDescending(r => r.Area))
         {
             var found = Sharpened(DiskFinder.Box(pixels, small.Dpi), disk, plastic.Colour);
             var left = found.CentreX - found.Width / 2 - halfWidth;
