@@ -11,7 +11,7 @@ public sealed partial class DiskView
     private const string OutlineHint =
         "Click round a flap to outline it, and on its first corner again to close it. Drag a corner to move it; Delete over a flap takes it off.";
 
-    private static readonly (int, int)[] Grips = [(-1, -1), (0, -1), (1, -1), (1, 0), (1, 1), (0, 1), (-1, 1), (-1, 0)];
+    private static readonly (int Sx, int Sy)[] Grips = [(-1, -1), (0, -1), (1, -1), (1, 0), (1, 1), (0, 1), (-1, 1), (-1, 0)];
 
     private enum Drag { None, Frames, Size, Draw, Turn, Piece, Ruler, Vertex, Picture }
 
@@ -73,7 +73,7 @@ public sealed partial class DiskView
             _held = hit;
             return hit >= 0 ? (_arcTool ? Drag.None : Drag.Piece) : CarriesPicture ? Drag.Picture : Drag.None;
         }
-        if (_framing && _sizing && TakenFrame is { } taken && Grips.FirstOrDefault(g => Near(GripPoint(taken, g.Item1, g.Item2), at)) is var (sx, sy) && (sx, sy) != (0, 0))
+        if (_framing && _sizing && TakenFrame is { } taken && Grips.FirstOrDefault(g => Near(GripPoint(taken, g.Sx, g.Sy), at)) is var (sx, sy) && (sx, sy) != (0, 0))
         {
             (_grip, _held) = ((sx, sy), _taken);
             return Drag.Size;
@@ -456,7 +456,7 @@ public sealed partial class DiskView
             return Cursors.Hand;
         if (Stitching) return PieceAt(at) >= 0 ? Cursors.SizeAll : null;
         if (!_framing) return null;
-        if (_sizing && TakenFrame is { } taken && Grips.FirstOrDefault(g => Near(GripPoint(taken, g.Item1, g.Item2), at)) is var (sx, sy) && (sx, sy) != (0, 0))
+        if (_sizing && TakenFrame is { } taken && Grips.FirstOrDefault(g => Near(GripPoint(taken, g.Sx, g.Sy), at)) is var (sx, sy) && (sx, sy) != (0, 0))
             return sx == 0 ? Cursors.SizeNS : sy == 0 ? Cursors.SizeWE : sx == sy ? Cursors.SizeNWSE : Cursors.SizeNESW;
         return FrameAt(at) >= 0 ? Cursors.SizeAll : _drawsFrames ? Cursors.Cross : null;
     }
