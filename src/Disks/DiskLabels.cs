@@ -123,7 +123,7 @@ public static partial class DiskLabels
     /// ConditionalWeakTable keys on reference identity, so a copied CutOut, even an equal record,
     /// is read afresh. An entry lasts as long as its cut does.
     /// </summary>
-    private static Reading Read(CutOut disk) => Readings.GetValue(disk, Shown);
+    private static Reading Read(CutOut disk) => Readings.GetValue(disk, ReadFresh);
 
     public sealed record Body(Bgr Colour, double Grow);
 
@@ -169,7 +169,7 @@ public static partial class DiskLabels
         var threeAndHalf = kind == DiskKind.ThreeAndHalf;
         var reading = Read(disk);
         var metal = new List<DiskFrame>(reading.Metal);
-        // Where Shown already ran FacedOn (Tried), its face is reused as a copy rather than
+        // Where ReadFresh already ran FacedOn (Tried), its face is reused as a copy rather than
         // searched again. ByColour is the fallback either way. metal is a fresh list, so anything
         // FacedOn adds here never changes the kept Reading.
         var frame = (reading.Tried ? reading.Faced?.Copy() : FacedOn(disk, reading.Body, threeAndHalf, metal))
@@ -198,7 +198,7 @@ public static partial class DiskLabels
             return values[values.Count / 2];
         }
         var plastic = BodyOf(disk);
-        var dpi = disk.Dpi / 25.4;
+        var perMm = disk.Dpi / 25.4;
         var map = label.Mapping();
         double halfWidth = label.Width / 2, halfHeight = label.Height / 2;
         var channels = new[] { new List<byte>(), new List<byte>(), new List<byte>() };
@@ -208,7 +208,7 @@ public static partial class DiskLabels
         {
             for (var x = 0; x < disk.Width; x += 2)
             {
-                var (u, v) = map.FromScan((x + 0.5) / dpi - disk.Width / dpi / 2, (y + 0.5) / dpi - disk.Height / dpi / 2);
+                var (u, v) = map.FromScan((x + 0.5) / perMm - disk.Width / perMm / 2, (y + 0.5) / perMm - disk.Height / perMm / 2);
                 if (Math.Abs(u) > halfWidth || Math.Abs(v) > halfHeight)
                 {
                     continue;
@@ -336,10 +336,10 @@ public static partial class DiskLabels
                         _ => plotX + fromEdge <= reach,
                     };
                     var index = y * small.Width + x;
-                    var plastic_here = inStrip && edged[index];
-                    strippedDisk[index * 3] = plastic_here ? small.Colour[index * 3] : plastic.B;
-                    strippedDisk[index * 3 + 1] = plastic_here ? small.Colour[index * 3 + 1] : plastic.G;
-                    strippedDisk[index * 3 + 2] = plastic_here ? small.Colour[index * 3 + 2] : plastic.R;
+                    var kept = inStrip && edged[index];
+                    strippedDisk[index * 3] = kept ? small.Colour[index * 3] : plastic.B;
+                    strippedDisk[index * 3 + 1] = kept ? small.Colour[index * 3 + 1] : plastic.G;
+                    strippedDisk[index * 3 + 2] = kept ? small.Colour[index * 3 + 2] : plastic.R;
                 }
             }
             var stripped = FaceFinder.Find(new Raster(small.Width, small.Height, 3, strippedDisk, small.Dpi, small.Dpi), default);
@@ -421,7 +421,7 @@ public static partial class DiskLabels
         var inside = Inside(small, px(EdgeMm));
         var metallish = threeAndHalf ? Shutter(inside, small, px) : new bool[inside.Length];
         // The same factor Small reduces by.
-        var halvedOnce = Math.Max(1, (int)Math.Round(disk.Dpi / FindDpi));
+        var factor = Math.Max(1, (int)Math.Round(disk.Dpi / FindDpi));
         var perMm = disk.Dpi / 25.4;
         var halfWidth = width / perMm / 2;
         var halfHeight = height / perMm / 2;
@@ -439,14 +439,14 @@ public static partial class DiskLabels
                 // Maps a full-resolution pixel to its reduced one by the same factor Small uses.
                 // The clamp covers the rows and columns Small drops when the size doesn't divide
                 // evenly.
-                var before = Math.Min(small.Height - 1, i / width / halvedOnce) * small.Width + Math.Min(small.Width - 1, i % width / halvedOnce);
-                var onThe = !metallish[before] && inside[before] ? disk.Pixels[i * 4 + 3] : 0;
+                var inSmall = Math.Min(small.Height - 1, i / width / factor) * small.Width + Math.Min(small.Width - 1, i % width / factor);
+                var weight = !metallish[inSmall] && inside[inSmall] ? disk.Pixels[i * 4 + 3] : 0;
                 // Alpha-weighted blend over the body colour, rounded to nearest. For example,
                 // pixel 200, body 100 and alpha 128 give (25600 + 12700 + 127) / 255 = 150.
-                // Masked-out pixels take onThe = 0 and become exactly the body colour.
-                plot[i * 3] = (byte)((disk.Pixels[i * 4] * onThe + body.B * (255 - onThe) + 127) / 255);
-                plot[i * 3 + 1] = (byte)((disk.Pixels[i * 4 + 1] * onThe + body.G * (255 - onThe) + 127) / 255);
-                plot[i * 3 + 2] = (byte)((disk.Pixels[i * 4 + 2] * onThe + body.R * (255 - onThe) + 127) / 255);
+                // Masked-out pixels take weight = 0 and become exactly the body colour.
+                plot[i * 3] = (byte)((disk.Pixels[i * 4] * weight + body.B * (255 - weight) + 127) / 255);
+                plot[i * 3 + 1] = (byte)((disk.Pixels[i * 4 + 1] * weight + body.G * (255 - weight) + 127) / 255);
+                plot[i * 3 + 2] = (byte)((disk.Pixels[i * 4 + 2] * weight + body.R * (255 - weight) + 127) / 255);
             }
             var found = FaceFinder.Find(new Raster(width, height, 3, plot, disk.Dpi, disk.Dpi), default);
             if (found is not null)
@@ -604,9 +604,8 @@ public static partial class DiskLabels
         var halfHeight = disk.Height / (disk.Dpi / 25.4) / 2;
         var edgeX = halfWidth - OutlineMm;
         var edgeY = halfHeight - OutlineMm;
-        var merge = RoomMm;
         // Largest regions first. The first that is not a metal part is returned.
-        foreach (var (pixels, _) in DiskFinder.Regions(closed, width, small.Height, SmallestMm2 * perMm * perMm).OrderByDescending(r => r.Item2))
+        foreach (var (pixels, _) in DiskFinder.Regions(closed, width, small.Height, SmallestMm2 * perMm * perMm).OrderByDescending(r => r.Area))
         {
             var found = Sharpened(DiskFinder.Box(pixels, small.Dpi), disk, plastic.Colour);
             var left = found.CentreX - found.Width / 2 - halfWidth;
@@ -615,19 +614,19 @@ public static partial class DiskLabels
             var bottom = found.CentreY + found.Height / 2 - halfHeight;
             // Edges within 2.5 mm of the outline are snapped onto it. For example, edgeX 44 and
             // left −42.5 give 1.5, so left becomes −44.
-            if (left + edgeX < merge)
+            if (left + edgeX < RoomMm)
             {
                 left = -edgeX;
             }
-            if (edgeX - right < merge)
+            if (edgeX - right < RoomMm)
             {
                 right = edgeX;
             }
-            if (top + edgeY < merge)
+            if (top + edgeY < RoomMm)
             {
                 top = -edgeY;
             }
-            if (edgeY - bottom < merge)
+            if (edgeY - bottom < RoomMm)
             {
                 bottom = edgeY;
             }
@@ -647,14 +646,14 @@ public static partial class DiskLabels
     {
         var perMm = small.Dpi / 25.4;
         double halfWidth = small.Width / perMm / 2.0, halfHeight = small.Height / perMm / 2.0;
-        var acrossHub = halfWidth - OutlineMm;
-        var alongHub = halfHeight - OutlineMm;
+        var edgeX = halfWidth - OutlineMm;
+        var edgeY = halfHeight - OutlineMm;
         for (var i = 0; i < mask.Length; i++)
         {
             var plotX = (i % small.Width + 0.5) / perMm - halfWidth;
             var plotY = (i / small.Width + 0.5) / perMm - halfHeight;
             // Clears within 9 mm across and 13 mm along of each corner of the outline.
-            if (acrossHub - Math.Abs(plotX) <= WindowAcrossMm && alongHub - Math.Abs(plotY) <= WindowDownMm)
+            if (edgeX - Math.Abs(plotX) <= WindowAcrossMm && edgeY - Math.Abs(plotY) <= WindowDownMm)
             {
                 mask[i] = false;
             }
@@ -746,11 +745,11 @@ public static partial class DiskLabels
         // At 150 dpi, 0.5 mm is round(2.95) = 3 pixels and 1 mm is 6.
         stripped = DiskFinder.Close(stripped, width, height, px(ThinMm * 0.5));
         stripped = DiskFinder.Grow(DiskFinder.Grow(stripped, width, height, px(ThinMm), false), width, height, px(ThinMm), fromOutside: true);
-        var settled = Inside(small, px(EdgeMm * 3));
+        var deep = Inside(small, px(EdgeMm * 3));
         // A piece is kept only if at least one of its pixels lies outside the mask Inside gives at
         // three times EdgeMm.
         return DiskFinder.Pieces(stripped, width, height, ShutterMm2 * small.Dpi / 25.4 * small.Dpi / 25.4)
-            .Where(piece => !piece.All(i => settled[i])).ToList();
+            .Where(piece => !piece.All(i => deep[i])).ToList();
     }
 
     /// <summary>
@@ -958,13 +957,13 @@ public static partial class DiskLabels
         var radius = Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0));
         var differs = SmoothedDifference(colour, width, height, radius, body.Colour);
         var plastic = SmoothedDifference(colour, width, height, 1, body.Colour);
-        var jewelCases = DiskCutter.Smoothed(grey, width, height, Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0)));
+        var offGround = DiskCutter.Smoothed(grey, width, height, Math.Max(1, (int)Math.Round(dpi / FindDpi / 2.0)));
         var painted = new bool[width * height];
         for (var i = 0; i < painted.Length; i++)
         {
             // A pixel counts as painted when it stands out from the plastic. Beyond the inner
             // frame, it also has to stand out from the glass ground.
-            painted[i] = differs[i] >= body.Grow && (InFrame(i) || jewelCases[i] >= ground.Grow);
+            painted[i] = differs[i] >= body.Grow && (InFrame(i) || offGround[i] >= ground.Grow);
         }
         painted = Only(DiskFinder.Pieces(painted, width, height, SolidMm * perMm * perMm), painted.Length);
         var reach = Math.Max(1, (int)Math.Round(EdgeMm * perMm));
@@ -996,7 +995,7 @@ public static partial class DiskLabels
         var cut = new bool[painted.Length];
         for (var i = 0; i < painted.Length; i++)
         {
-            paper[i] = !painted[i] && (InFrame(i) || jewelCases[i] >= ground.Grow);
+            paper[i] = !painted[i] && (InFrame(i) || offGround[i] >= ground.Grow);
             cut[i] = painted[i] && !touching[i];
         }
         // white is the level 90% of the paper's differences stay under. plasticGrow is at least
@@ -1173,20 +1172,19 @@ public static partial class DiskLabels
 
     private static (int top, int bottom, int left, int right) PaperOf(CutOut piece)
     {
-        var n = StitchSnap.PaperOf(piece);
-        var dpi = piece.Dpi / 25.4;
+        var paper = StitchSnap.PaperOf(piece);
+        var perMm = piece.Dpi / 25.4;
         var (width, height) = (piece.Width, piece.Height);
-        int Across(double mm) => (int)Math.Round(width / 2.0 + mm * dpi);
+        int Across(double mm) => (int)Math.Round(width / 2.0 + mm * perMm);
         int left, right;
-        left = Math.Clamp(Across(n.Left), 0, width - 1);
-        right = Math.Clamp(Across(n.Right), 1, width);
-        var centre = left;
+        left = Math.Clamp(Across(paper.Left), 0, width - 1);
+        right = Math.Clamp(Across(paper.Right), 1, width);
         const int TakeOfTheEdge = 20;
         // Trims 1 in 20 of the span at each end, so ragged corners don't count.
-        var margin = (right - centre) / TakeOfTheEdge;
+        var margin = (right - left) / TakeOfTheEdge;
         var offsets = new List<int>();
         var lengths = new List<int>();
-        for (int x = centre + margin, last = right - margin; x < last; x++)
+        for (int x = left + margin, last = right - margin; x < last; x++)
         {
             var top = -1; var bottom = -1;
             for (var y = 0; y < height; y++)
@@ -1318,52 +1316,52 @@ public static partial class DiskLabels
         return band;
     }
 
-    private static Reading Shown(CutOut disk)
+    private static Reading ReadFresh(CutOut disk)
     {
         var small = Small(disk);
         var band = Band(small);
         var taken = Enumerable.Range(0, band.Length).Where(i => band[i]).ToList();
-        var window = CommonestOf(small.Colour, taken);
-        var body = BodyIn(small.Colour, taken, window);
+        var commonest = CommonestOf(small.Colour, taken);
+        var body = BodyIn(small.Colour, taken, commonest);
         var perMm = small.Dpi / 25.4;
 
         // Each side of the band cut into boxes of about ten millimetres.
-        const int EndOfFilmInMm = 10;
-        var count = small.Width; var depth = small.Height;
-        var dims = new[] { count, depth, count, depth };
+        const int BoxMm = 10;
+        var width = small.Width; var height = small.Height;
+        var dims = new[] { width, height, width, height };
         // Boxes of about 10 mm along each side, at least 4. For example, a 90 mm side gives 9
         // boxes and a 30 mm side gives max(4, 3) = 4.
-        var spacing = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / EndOfFilmInMm))).ToArray();
+        var perSide = dims.Select(l => Math.Max(4, (int)Math.Round(l / perMm / BoxMm))).ToArray();
         // Side, index along the edge, and the pixels of the box there.
-        var boxes = spacing.Select(c => Enumerable.Range(0, c).Select(_ => new List<int>()).ToArray()).ToArray();
-        for (var y = 0; y < depth; y++)
+        var boxes = perSide.Select(c => Enumerable.Range(0, c).Select(_ => new List<int>()).ToArray()).ToArray();
+        for (var y = 0; y < height; y++)
         {
-            for (var x = 0; x < count; x++)
+            for (var x = 0; x < width; x++)
             {
-                var at = y * count + x;
+                var at = y * width + x;
                 if (!band[at])
                 {
                     continue;
                 }
                 // Top, right, bottom, left: each pixel goes to the side it lies nearest.
-                int[] across = { y, count - 1 - x, depth - 1 - y, x };
+                int[] across = { y, width - 1 - x, height - 1 - y, x };
                 // A pixel equally near two sides goes to the first in top, right, bottom, left
-                // order. depthOnSide runs clockwise: along the top left to right, down the right,
+                // order. position runs clockwise: along the top left to right, down the right,
                 // along the bottom right to left, up the left.
-                int side = Array.IndexOf(across, across.Min()), depthOnSide = side switch
+                int side = Array.IndexOf(across, across.Min()), position = side switch
                 {
                     0 => x,
                     1 => y,
-                    2 => count - 1 - x,
-                    _ => depth - 1 - y,
+                    2 => width - 1 - x,
+                    _ => height - 1 - y,
                 };
-                var along = side % 2 == 0 ? count : depth;
-                boxes[side][Math.Min(spacing[side] - 1, depthOnSide * spacing[side] / along)].Add(at);
+                var along = side % 2 == 0 ? width : height;
+                boxes[side][Math.Min(perSide[side] - 1, position * perSide[side] / along)].Add(at);
             }
         }
         var read = boxes.Select(s => s.Select(p => p.Count == 0 ? (Bgr?)null : CommonestOf(small.Colour, p)).ToArray()).ToArray();
 
-        bool agrees(Bgr? c) => c == null || Same(c.Value, window);
+        bool agrees(Bgr? c) => c == null || Same(c.Value, commonest);
         Bgr? first(int s) => read[s].FirstOrDefault(c => c != null);
         Bgr? last(int s) => read[s].LastOrDefault(c => c != null);
         // Both ends of every side, corner by corner.
@@ -1388,7 +1386,7 @@ public static partial class DiskLabels
         // no face, so Find goes straight to ByColour.
         foreach (var c in ends)
         {
-            if (c == null || Same(c.Value, window) || colours.Any(t => Same(t, c.Value)))
+            if (c == null || Same(c.Value, commonest) || colours.Any(t => Same(t, c.Value)))
             {
                 continue;
             }

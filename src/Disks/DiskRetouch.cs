@@ -195,10 +195,8 @@ public sealed class DiskRetouch
         _pixels = DiskStrokes.ColourOf(painted).Pixels;
         _before = new byte[_pixels.Length];
         _shown = (byte[])painted.Pixels.Clone();
-        var alpha = AlphaOf(painted);
-        var alphaBefore = new byte[_width * _height];
-        _alpha = alpha;
-        _alphaBefore = alphaBefore;
+        _alpha = AlphaOf(painted);
+        _alphaBefore = new byte[_width * _height];
         // Softening applies only when the picture is shown on its own (PaintedLayer below zero).
         // Soften and Show read this flag.
         _softens = _view.PaintedLayer < 0;
@@ -615,11 +613,6 @@ public sealed class DiskRetouch
 
         RetouchTool tool = Settings.Tool;
         RetouchPen pen = Settings.PenOf(tool);
-        byte[] pixels = _pixels;
-        byte[] before = _before;
-        int width = _width;
-        int height = _height;
-        int stride = width * 3;
         // The live stroke paints in seen space, while FinishStroke stores Kept(colour). A later
         // rebuild therefore yields the same pixels through Seen.
         Bgr colour = Painting(tool == RetouchTool.Eraser ? Settings.Background : Settings.Foreground);
@@ -629,7 +622,7 @@ public sealed class DiskRetouch
         // Clearing strokes get the alpha pair in the clearing slot, and all other strokes get it
         // in the last slot. Exactly one of the two is ever given, so a stroke either takes alpha
         // away or adds it.
-        _stroke = LiveStroke.Of(tool, pen, pixels, before, width, height, stride, colour,
+        _stroke = LiveStroke.Of(tool, pen, _pixels, _before, _width, _height, _width * 3, colour,
             clone ? _drawingOffset : null,
             false,
             false,
@@ -1633,7 +1626,7 @@ public sealed class DiskRetouch
                 press.Running = true;
 
                 List<List<(double X, double Y)>> found = await Task.Run(() => SimilarColours.Area(press.Pixels, press.Width, press.Height, press.Stride,
-                    press.Seed.Item1, press.Seed.Item2, threshold, press.Antialias,
+                    press.Seed.X, press.Seed.Y, threshold, press.Antialias,
                     null, press.Diagonal, press.Anywhere));
 
                 press.Running = false;
