@@ -97,12 +97,12 @@ public static class DiskSizes
     /// </summary>
     private static readonly (DiskKind Kind, double Width, double Height)[] Sizes =
     [
-        (DiskKind.ThreeAndHalf,   90,     94),
-        (DiskKind.FiveAndQuarter, 133.35, 133.35),
-        (DiskKind.Sleeve,         120,    146),
-        (DiskKind.Sleeve,         99,     142),
-        (DiskKind.ThreeInch,      80,     100),
-        (DiskKind.Tape,           64,     100),
+        (DiskKind.ThreeAndHalf,   ThreeAndHalfWidth, ThreeAndHalfHeight),
+        (DiskKind.FiveAndQuarter, FiveAndQuarter,    FiveAndQuarter),
+        (DiskKind.Sleeve,         SleeveHeight,      SleeveWidth),
+        (DiskKind.Sleeve,         SleeveFrontHeight, SleeveFrontWidth),
+        (DiskKind.ThreeInch,      ThreeInchWidth,    ThreeInchHeight),
+        (DiskKind.Tape,           TapeWidth,         TapeHeight),
         (DiskKind.CassetteCase,   CassetteCaseWidth,  CassetteCaseHeight),
         (DiskKind.CassetteCase,   CassetteCaseSpine, CassetteCaseHeight),
     ];
