@@ -210,7 +210,7 @@ public static class StitchSnap {
         var (width, height) = (piece.Width, piece.Height);
         var perMm = piece.Dpi / 25.4;
         var (left, top, right, bottom) = DiskSleeves.Paper(Solid, width, height);
-        // The band is at least one pixel wide at any Dpi. Lines 195 and 196 keep it no deeper than
+        // The band is at least one pixel wide at any Dpi. The two lines below keep it no deeper than
         // the paper's own height or width.
         var band = Math.Max(1, (int)Math.Round(BandMm * perMm));
         var rowBand = Math.Min(band, bottom - top + 1);
