@@ -215,10 +215,10 @@ public static class StitchSnap {
         var band = Math.Max(1, (int)Math.Round(BandMm * perMm));
         var rowBand = Math.Min(band, bottom - top + 1);
         var columnBand = Math.Min(band, right - left + 1);
-        var topRuns = Runs(width, rowBand, (x, _) => Solid(x, top + _));
-        var bottomRuns = Runs(width, rowBand, (x, _) => Solid(x, bottom - _));
-        var leftRuns = Runs(height, columnBand, (y, _) => Solid(left + _, y));
-        var rightRuns = Runs(height, columnBand, (y, _) => Solid(right - _, y));
+        var topRuns = Runs(width, rowBand, (x, depth) => Solid(x, top + depth));
+        var bottomRuns = Runs(width, rowBand, (x, depth) => Solid(x, bottom - depth));
+        var leftRuns = Runs(height, columnBand, (y, depth) => Solid(left + depth, y));
+        var rightRuns = Runs(height, columnBand, (y, depth) => Solid(right - depth, y));
         var reach = Math.Max(1, (int)Math.Round(EdgeReachMm * perMm));
         var topEdge = Have(topRuns, top, -1, (x, y) => Inside(x, y));
         var bottomEdge = Have(bottomRuns, bottom, +1, (x, y) => Inside(x, y));
