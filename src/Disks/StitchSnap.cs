@@ -220,16 +220,16 @@ public static class StitchSnap {
         var leftRuns = Runs(height, columnBand, (y, depth) => Solid(left + depth, y));
         var rightRuns = Runs(height, columnBand, (y, depth) => Solid(right - depth, y));
         var reach = Math.Max(1, (int)Math.Round(EdgeReachMm * perMm));
-        var topEdge = Have(topRuns, top, -1, (x, y) => Inside(x, y));
-        var bottomEdge = Have(bottomRuns, bottom, +1, (x, y) => Inside(x, y));
-        var leftEdge = Have(leftRuns, left, -1, (y, x) => Inside(x, y));
-        var rightEdge = Have(rightRuns, right, +1, (y, x) => Inside(x, y));
+        var topEdge = Measured(topRuns, top, -1, (x, y) => Inside(x, y));
+        var bottomEdge = Measured(bottomRuns, bottom, +1, (x, y) => Inside(x, y));
+        var leftEdge = Measured(leftRuns, left, -1, (y, x) => Inside(x, y));
+        var rightEdge = Measured(rightRuns, right, +1, (y, x) => Inside(x, y));
         // Pixels are four bytes each, and byte 3 is alpha. A pixel counts as paper when it is at
         // least half opaque.
         bool Solid(int x, int y) => piece.Pixels[(y * width + x) * 4 + 3] >= 128;
         bool Inside(int x, int y) => x >= 0 && y >= 0 && x < width && y < height
             && Solid(x, y);
-        int Have((int Start, int Stop) run, int edge, int step, Func<int, int, bool> paper) {
+        int Measured((int Start, int Stop) run, int edge, int step, Func<int, int, bool> paper) {
             // Ends are cut by `EndsMm`, but never by more than a tenth of the run. For example, at
             // 300 dpi that is 35 px, yet a 200 px run loses only 20 px at each end.
             var ends = Math.Min((int)Math.Round(EndsMm * perMm), (run.Stop - run.Start) / 10);
