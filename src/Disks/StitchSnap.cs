@@ -99,10 +99,10 @@ public static class StitchSnap {
                     // -180 to 180. Adding it to the piece's angle makes the two edges parallel.
                     var turning = System.Math.Atan2(
                         Cross(edge.Normal, wall), Dot(edge.Normal, wall)) * 180 / Math.PI;
-                    var cut = mine with { Angle = mine.Angle + turning };
+                    var turned = mine with { Angle = mine.Angle + turning };
                     // The edge is taken again from the turned piece, so the push is measured after
                     // turning rather than before.
-                    var runs = Edges(cut)[row];
+                    var runs = Edges(turned)[row];
                     // This is the signed distance of our turned edge from their line along their
                     // outward normal. Positive means it lies outside their paper, negative means
                     // it overlaps.
@@ -136,7 +136,7 @@ public static class StitchSnap {
                     var shifted = -across * theirs.Normal.X + slide * along.X;
                     var by = -across * theirs.Normal.Y + slide * along.Y;
                     var landing = new Snapped(
-                        mine.X + shifted, mine.Y + by, cut.Angle, other,
+                        mine.X + shifted, mine.Y + by, turned.Angle, other,
                         theirs.From, theirs.To);
                     // Pushes within 1e-9 mm of each other count as equal, so rounding cannot beat
                     // a smaller turn. Among equal pushes, the first one found keeps its place
