@@ -277,8 +277,8 @@ public static class StitchSnap {
     /// <summary>Line a placed edge was measured along, in sheet millimetres.</summary>
     public sealed record Paper(
         double Top, double Right, double Bottom, double Left,
-        (double Lateral, double) TopRun, (double Lateral, double) RightRun,
-        (double, double Lateral) BottomRun, (double, double Lateral) LeftRun);
+        (double Start, double Stop) TopRun, (double Start, double Stop) RightRun,
+        (double Start, double Stop) BottomRun, (double Start, double Stop) LeftRun);
 
     /// <summary>A piece placed on the sheet.</summary>
     public sealed record Placed(double X, double Y, double Angle, Paper Paper);
