@@ -187,9 +187,9 @@ public static class DiskUpright
 
         // a disk lies longer one way than the other, so the side the shutter takes up must
         // be the one this disk is shorter along, or none of the above has anything to say
-        double width_ = (right - left + 1) / dpm, height_ = (bottom - top + 1) / dpm;
+        double widthMm = (right - left + 1) / dpm, heightMm = (bottom - top + 1) / dpm;
         // Within 2 mm of square both are false and no side is ruled out.
-        bool isWide = width_ + LongerMm <= height_, isLong = height_ + LongerMm <= width_;
+        bool isWide = widthMm + LongerMm <= heightMm, isLong = heightMm + LongerMm <= widthMm;
 
         if ((best % 2 == 0 && isLong) || (best % 2 == 1 && isWide)) return new(null, scores);
 
@@ -259,11 +259,11 @@ public static class DiskUpright
         }
 
         int[] ranked = Enumerable.Range(0, 4).OrderByDescending(s => scores[s]).ToArray();
-        double best = scores[ranked[0]], next_ = scores[ranked[1]];
+        double best = scores[ranked[0]], next = scores[ranked[1]];
 
         // The best side must score at least 2 and three times the next one, and every side must
         // have been seen on the disk.
-        if (!seen || best < LeastSlot || best < SlotOver * next_) return new(null, scores);
+        if (!seen || best < LeastSlot || best < SlotOver * next) return new(null, scores);
 
         return new(Bottom(ranked[0]), scores);
     }
