@@ -74,21 +74,21 @@ public static class DiskUpright
     /// <summary>reads which way up a cut of a tape lies, from where its label sits</summary>
     private static Upright Tape(CutOut disk)
     {
-        DiskFrame here = DiskLabels.Find(disk);
+        DiskFrame label = DiskLabels.Find(disk);
         // With no label found, the tape abstains with all four scores at zero.
-        if (here is null) return new(null, new double[4]);
+        if (label is null) return new(null, new double[4]);
 
         double wideMm = disk.Width * 25.4 / disk.Dpi, longMm = disk.Height * 25.4 / disk.Dpi;
         bool wides = wideMm >= longMm;
         // In the mm form of the cut; the label's longer side must reach 60 per cent of the cut's
         // longer side before its place is trusted.
-        double wideSize = Math.Max(here.Width, here.Height), longSize = Math.Max(wideMm, longMm);
+        double wideSize = Math.Max(label.Width, label.Height), longSize = Math.Max(wideMm, longMm);
 
         if (wideSize < TapeLabelShare * longSize) return new(null, new double[4]);
 
         // Its offset from the middle across the long side, in mm and signed; the side it leans
         // towards gets the distance as its score.
-        double along = wides ? here.Y : here.X;
+        double along = wides ? label.Y : label.X;
         double[] scores = wides ? [Math.Max(0, -along), 0, Math.Max(0, along), 0]
             : [0, Math.Max(0, along), 0, Math.Max(0, -along)];
 
