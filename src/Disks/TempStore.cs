@@ -56,12 +56,12 @@ public static partial class TempStore
             || FolderOf(root, to) is not { } now
             || !Directory.Exists(was)) return null;
 
-        var toTheNew = was + Path.DirectorySeparatorChar;
-        var fromTheOld = now + Path.DirectorySeparatorChar;
+        var underWas = was + Path.DirectorySeparatorChar;
+        var underNow = now + Path.DirectorySeparatorChar;
 
         // A move into an existing folder, into itself, or into its own parent path is refused, and
         // the folder stays put.
-        if (Directory.Exists(now) || now.StartsWith(toTheNew, StringComparison.OrdinalIgnoreCase) || was.StartsWith(fromTheOld, StringComparison.OrdinalIgnoreCase))
+        if (Directory.Exists(now) || now.StartsWith(underWas, StringComparison.OrdinalIgnoreCase) || was.StartsWith(underNow, StringComparison.OrdinalIgnoreCase))
             return "Settings saved; the temp folder " + Path.GetRelativePath(root, was) + " is left where it is";
 
         // Closing first makes PathOf give null, so no new save can start. Flush then waits for the
