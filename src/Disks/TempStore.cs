@@ -139,10 +139,10 @@ public static partial class TempStore
                 Log.Warning(e, "{File} could not be written to temp", at);
 
                 // The message goes out once per Open. Later failures are only logged.
-                bool told;
-                lock (Gate) { told = !_unwritableSaid; _unwritableSaid = true; }
+                bool tell;
+                lock (Gate) { tell = !_unwritableSaid; _unwritableSaid = true; }
 
-                if (told) Unwritable?.Invoke("The temp folder could not be written, so DiskScan works from memory: " + e.Message);
+                if (tell) Unwritable?.Invoke("The temp folder could not be written, so DiskScan works from memory: " + e.Message);
             }
             finally
             {
