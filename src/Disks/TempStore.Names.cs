@@ -10,12 +10,12 @@ public static partial class TempStore
     {
         if (string.IsNullOrWhiteSpace(name) || Path.IsPathRooted(name)) return null;
 
-        var machine = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(root, name)));
+        var folder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(root, name)));
         // The trailing separator stops a sibling such as root "C:\T" passing for "C:\TX". A name
         // like "." or "..\x" resolves to the root itself or outside it, and gives null.
         var holder = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)) + Path.DirectorySeparatorChar;
 
-        return machine.StartsWith(holder, StringComparison.OrdinalIgnoreCase) ? machine : null;
+        return folder.StartsWith(holder, StringComparison.OrdinalIgnoreCase) ? folder : null;
     }
 
     /// <summary>
