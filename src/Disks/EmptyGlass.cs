@@ -342,11 +342,11 @@ public static class EmptyGlass
 
 		// The key holds the picture's and every profile's last write time, in UTC round-trip form,
 		// so a change to any of them means choosing again.
-		var show = $"{picture}|{File.GetLastWriteTimeUtc(picture):O}"
+		var stamp = $"{picture}|{File.GetLastWriteTimeUtc(picture):O}"
 			+ $"|{string.Join("|", all.Select(p => File.GetLastWriteTimeUtc(p).ToString("O")))}";
 
 		// Kept while neither the picture nor the profiles have changed.
-		if (Chosen.TryGetValue(picture, out var kept) && kept.Show == show)
+		if (Chosen.TryGetValue(picture, out var kept) && kept.Stamp == stamp)
 			return kept.Profile;
 
 		var lid = DiskFinder.LidOf(picture, sheet: false);
@@ -355,7 +355,7 @@ public static class EmptyGlass
 		// gives max(10,2,40) = 40.
 		var chosen = all.MinBy(p => Distance(lid, LidOf(p)))!;
 
-		Chosen[picture] = (show, chosen);
+		Chosen[picture] = (stamp, chosen);
 
 		return chosen;
 	}
@@ -445,7 +445,7 @@ public static class EmptyGlass
 	};
 
 	// The profile chosen for each picture, with what it was chosen on.
-	static readonly ConcurrentDictionary<string, (string Show, string Profile)> Chosen = new(StringComparer.OrdinalIgnoreCase);
+	static readonly ConcurrentDictionary<string, (string Stamp, string Profile)> Chosen = new(StringComparer.OrdinalIgnoreCase);
 
 	// Each profile's lid colour, measured once.
 	static readonly ConcurrentDictionary<string, Bgr> Lids = new(StringComparer.OrdinalIgnoreCase);
