@@ -241,12 +241,12 @@ public static class EmptyGlass
 	{
 		// Counting starts one past the profiles there are: with three kept, "Background 4" is
 		// tried first, then 5, 6 and on until one is free.
-		var taken = List(scannerId).Count + 1;
+		var number = List(scannerId).Count + 1;
 
-		while (NameRefused(scannerId, "Background " + taken) is not null)
-			taken++;
+		while (NameRefused(scannerId, "Background " + number) is not null)
+			number++;
 
-		return "Background " + taken;
+		return "Background " + number;
 	}
 
 	/// <summary>
