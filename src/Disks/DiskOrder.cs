@@ -31,7 +31,7 @@ public static class DiskOrder {
     // A null list yields an empty one rather than throwing.
     if (kept is null) return [];
     return kept.Select(entry =>
-      entry.Stitch is StitchJoin stitch ? Surviving(stitch) : entry.Mapped(Back))
+      entry.Stitch is StitchJoin stitch ? Surviving(stitch) : entry.Mapped(Remaining))
       .OfType<DiskEntry>().ToList();
 
     DiskEntry? Surviving(StitchJoin stitch) {
@@ -49,11 +49,11 @@ public static class DiskOrder {
       return DiskStitch.Frames(stitch).FirstOrDefault() is {} front ? new DiskEntry { Front = front, Stitch = stitch } : null;
     }
 
-    bool Alive(StitchPiece p) => DiskStitch.FrameOf(p.Source) is { } r && Back(r) is not null;
+    bool Alive(StitchPiece p) => DiskStitch.FrameOf(p.Source) is { } r && Remaining(r) is not null;
 
     // A reference survives when its scan is reported unread (its frames are not known yet), or
     // when its sheet is open and its index is within that sheet's frames.
-    FrameRef? Back(FrameRef? r) => r is not null && (unread?.Invoke(r.Scan) == true
+    FrameRef? Remaining(FrameRef? r) => r is not null && (unread?.Invoke(r.Scan) == true
       || sheets.FirstOrDefault(s => s.Name == r.Scan) is { } sheet
       && r.Index >= 0 && r.Index < sheet.Frames.Count) ? r : null;
   }
