@@ -185,10 +185,10 @@ public sealed class DisksJob
         OneLevels = LooksFollowing(OneLevels, Moved);
         OneColours = LooksFollowing(OneColours, Moved);
 
-        bool PieceOn(string source) => string.Equals(source, "picture:" + scan,
+        bool PieceOn(string source) => string.Equals(source, DiskStitch.PicturePrefix + scan,
             System.StringComparison.OrdinalIgnoreCase);
 
-        bool SectionOn(string source) => string.Equals(source, "picture:" + scan,
+        bool SectionOn(string source) => string.Equals(source, DiskStitch.PicturePrefix + scan,
             System.StringComparison.OrdinalIgnoreCase);
 
         if (Disks == null) return;
@@ -208,7 +208,7 @@ public sealed class DisksJob
     {
         var pipe = key.IndexOf('|');
         // "new:" parts name no frame yet, so no frame removal can touch them.
-        if (pipe > 0 && key[(pipe + 1)..].StartsWith("new:",
+        if (pipe > 0 && key[(pipe + 1)..].StartsWith(DiskStitch.NewPrefix,
             System.StringComparison.Ordinal))
             return key;
         // A key with no '|' after its first character, or whose tail is not a frame, maps to null
@@ -223,10 +223,10 @@ public sealed class DisksJob
     {
         string Source(string source)
         {
-            if (!source.StartsWith("part:", System.StringComparison.Ordinal))
+            if (!source.StartsWith(DiskStitch.PartPrefix, System.StringComparison.Ordinal))
                 return source;
-            var frame = moved(Parse(source["part:".Length..]));
-            return frame == null ? null : "part:" + frame.Key;
+            var frame = moved(Parse(source[DiskStitch.PartPrefix.Length..]));
+            return frame == null ? null : DiskStitch.PartPrefix + frame.Key;
         }
         // The join is copied before its sources are rewritten, so the dictionary's original join
         // is left as it was.
@@ -248,7 +248,7 @@ public sealed class DisksJob
         // could return null for a dropped frame, and .Key would throw.
         stitch.Pieces.RemoveAll(p => moved(DiskStitch.FrameOf(p.Source)) == null);
         foreach (var p in stitch.Pieces)
-            p.Source = "part:" + moved(DiskStitch.FrameOf(p.Source)).Key;
+            p.Source = DiskStitch.PartPrefix + moved(DiskStitch.FrameOf(p.Source)).Key;
         // Once a piece is lost, the join's mode, strokes and looks were made for a different set
         // of pieces, so they are cleared rather than kept.
         if (stitch.Pieces.Count < was)
