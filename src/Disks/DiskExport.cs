@@ -64,7 +64,7 @@ public static class DiskExport
     {
         // A null mode falls back to the enum's default value, and only the joined cut from the
         // join's result is kept.
-        return DiskStrokes.Painted(DiskStitch.Join(pieces, mode.GetValueOrDefault()).Item1, CutMapping.Itself, strokes, levels, colours);
+        return DiskStrokes.Painted(DiskStitch.Join(pieces, mode.GetValueOrDefault()).Join, CutMapping.Itself, strokes, levels, colours);
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ public static partial class DiskStitch
         // together is only done once, including the layout worked out to go with them.
         return ScanMemory.Remember("join|" + KeyOf(pieces, mode), () => new Made(mode == StitchMode.Layered
             ? Flattened(pieces, dpi, token)
-            : JoinFresh(pieces, mode, dpi, progress, token)), m => m.Join.Item1.Pixels.Length, "", JoinStored).Join;
+            : JoinFresh(pieces, mode, dpi, progress, token)), m => m.Join.Join.Pixels.Length, "", JoinStored).Join;
     }
 
     /// <summary>
