@@ -95,7 +95,6 @@ public static partial class DiskStitch
             token.ThrowIfCancellationRequested();
             int w = l.Cut.Width, h = l.Cut.Height;
             var src = l.Cut.Pixels;
-            int pw = w, ph = h;
             double hw = w / 2.0, hh = h / 2.0;
             Parallel.For(0, height, y =>
             {
@@ -110,7 +109,7 @@ public static partial class DiskStitch
                     double gx = l.Cos * dx + l.Sin * dy + hw - 0.5, gy = -l.Sin * dx + l.Cos * dy + hh - 0.5;
                     // The bounds reach one pixel past each edge, so a page pixel half over the rim
                     // still takes the edge pixels at partial weight rather than being cut off.
-                    if (gx <= -1 || gy <= -1 || gx >= pw || gy >= ph)
+                    if (gx <= -1 || gy <= -1 || gx >= w || gy >= h)
                         continue;
                     // Bilinear over the four neighbours, each by the opacity of the piece there.
                     int x0 = (int)Math.Floor(gx), y0 = (int)Math.Floor(gy);
@@ -128,9 +127,9 @@ public static partial class DiskStitch
                         // Neighbours that have no weight or fall outside the piece are left out.
                         // pa then stays below one near the rim, which is what fades the edge into
                         // the page.
-                        if (weight <= 0 || sx < 0 || sy < 0 || sx >= pw || sy >= ph)
+                        if (weight <= 0 || sx < 0 || sy < 0 || sx >= w || sy >= h)
                             continue;
-                        int s = (sy * pw + sx) * 4;
+                        int s = (sy * w + sx) * 4;
                         // The opacity is scaled to 0..1 and multiplied in, so the sums pr, pg and
                         // pb are already premultiplied by alpha.
                         double a = src[s + 3] / 255.0 * weight;
