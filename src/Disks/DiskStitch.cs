@@ -205,23 +205,23 @@ public static partial class DiskStitch
         var pixels = new byte[sheet.Width * sheet.Height * 4];
         Parallel.For(0, sheet.Height, y =>
         {
-            for (int x = y * sheet.Width; x < (y + 1) * sheet.Width; x++)
+            for (int i = y * sheet.Width; i < (y + 1) * sheet.Width; i++)
             {
                 // Only pixels that the composition covered are written, and they are written fully
                 // opaque. Everything else stays zero.
-                if (!covered[x])
+                if (!covered[i])
                     continue;
-                int s = x * sheet.Channels;
+                int s = i * sheet.Channels;
                 // A one-channel sheet is spread into grey across the red, green and blue bytes.
                 if (sheet.Channels == 1)
-                    pixels[x * 4] = pixels[x * 4 + 1] = pixels[x * 4 + 2] = sheet.Pixels[s];
+                    pixels[i * 4] = pixels[i * 4 + 1] = pixels[i * 4 + 2] = sheet.Pixels[s];
                 else
                 {
-                    pixels[x * 4] = sheet.Pixels[s];
-                    pixels[x * 4 + 1] = sheet.Pixels[s + 1];
-                    pixels[x * 4 + 2] = sheet.Pixels[s + 2];
+                    pixels[i * 4] = sheet.Pixels[s];
+                    pixels[i * 4 + 1] = sheet.Pixels[s + 1];
+                    pixels[i * 4 + 2] = sheet.Pixels[s + 2];
                 }
-                pixels[x * 4 + 3] = 255;
+                pixels[i * 4 + 3] = 255;
             }
         });
         // Where each one landed, or where it already was if it was not placed.
