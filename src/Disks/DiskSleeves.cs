@@ -295,7 +295,7 @@ public static class DiskSleeves
     /// <summary>The front's printed rows and, below them, the back with its
     /// flaps out and turned round, each with where it lies; the two are
     /// centred on each other's paper.</summary>
-    public static System.Collections.Generic.List<System.ValueTuple<CutOut, int, int>> UnfoldedPieces(
+    public static List<(CutOut, int, int)> UnfoldedPieces(
         CutOut front, CutOut back, IReadOnlyList<IReadOnlyList<MmPoint>> flaps)
     {
         // Resolutions may differ by up to a hundredth before the two can't be laid together.
@@ -327,7 +327,7 @@ public static class DiskSleeves
     /// front's printed rows, the back turned round below them, and each
     /// folded-out flap as its own piece, as far as it reaches below the
     /// back's paper top.</summary>
-    public static System.Collections.Generic.List<System.ValueTuple<CutOut, int, int>> LaidPieces(
+    public static List<(CutOut, int, int)> LaidPieces(
         CutOut front, CutOut back, IReadOnlyList<IReadOnlyList<MmPoint>> flaps)
     {
         if (Math.Abs(back.Dpi - front.Dpi) > front.Dpi / 100)
