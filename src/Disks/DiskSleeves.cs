@@ -346,20 +346,20 @@ public static class DiskSleeves
         var width = turned.Width;
         var height = turned.Height;
         // Where the turned back's paper lies.
-        var backApex = width - 1 - folded.Panel.Right;
-        var backBase = height - 1 - folded.Panel.Bottom;
-        var frontApex = width - 1 - folded.Panel.Left;
+        var turnedLeft = width - 1 - folded.Panel.Right;
+        var turnedTop = height - 1 - folded.Panel.Bottom;
+        var turnedRight = width - 1 - folded.Panel.Left;
         var (paperLeft, paperTop, paperRight, paperBottom) = Paper(
             (x, y) => front.Pixels[(y * front.Width + x) * 4 + 3] >= 128,
             front.Width, front.Height);
-        var offset = (int)Math.Round(((backApex + frontApex) - (paperLeft + paperRight)) / 2.0);
+        var offset = (int)Math.Round(((turnedLeft + turnedRight) - (paperLeft + paperRight)) / 2.0);
         var frontAt = Math.Max(0, offset);
         var backAt = Math.Max(0, -offset);
         var printedStart = paperBottom + 1;
         List<(CutOut, int, int)> pieces =
         [
             (Rows(front, 0, printedStart), frontAt, 0),
-            (Rows(turned, backBase, height - backBase), backAt, printedStart),
+            (Rows(turned, turnedTop, height - turnedTop), backAt, printedStart),
         ];
         // Each flap turned with the back, without the rows above the back's paper.
         foreach (var (cut, _, left, top) in folded.Covered)
@@ -369,10 +369,10 @@ public static class DiskSleeves
             var cutTop = height - top - cut.Height;
             // Rows of the turned flap above the back's paper top are left off, as the back piece
             // starts there.
-            var skipped = Math.Max(0, backBase - cutTop);
+            var skipped = Math.Max(0, turnedTop - cutTop);
             if (skipped < cut.Height)
                 pieces.Add((Rows(Turned(cut), skipped, cut.Height - skipped),
-                    backAt + cutLeft, printedStart + cutTop + skipped - backBase));
+                    backAt + cutLeft, printedStart + cutTop + skipped - turnedTop));
         }
         return pieces;
     }
