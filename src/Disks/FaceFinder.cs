@@ -267,14 +267,14 @@ public static class FaceFinder
    {
       const double Span = 30, Step = 0.5;
       // Spanning ±30 degrees in 0.5-degree steps gives 121 angle bins.
-      int itheta = (int)Math.Round(Span * 2 / Step) + 1;
-      // retill is one more than the diagonal length. It offsets rho so that negative distances
+      int bins = (int)Math.Round(Span * 2 / Step) + 1;
+      // rhoOffset is one more than the diagonal length. It offsets rho so that negative distances
       // land at non-negative indices.
-      int retill = (int)Math.Ceiling(Math.Sqrt((double)width * width + (double)height * height)) + 1;
-      var accounts = new float[itheta, 2 * retill + 1];
-      var theta = new double[itheta];
-      var unit = new double[itheta];
-      for (int i = 0; i < itheta; i++)
+      int rhoOffset = (int)Math.Ceiling(Math.Sqrt((double)width * width + (double)height * height)) + 1;
+      var votes = new float[bins, 2 * rhoOffset + 1];
+      var theta = new double[bins];
+      var unit = new double[bins];
+      for (int i = 0; i < bins; i++)
       {
          double t = baseTheta + (-Span + i * Step) * Math.PI / 180;
          // theta[] holds the cosine and unit[] holds the sine of each bin's angle.
@@ -294,11 +294,11 @@ public static class FaceFinder
          float weight = Math.Min(magnitude / strong, 4);
          // Each point votes only in the bins within 6 degrees of its own direction.
          int from = Math.Max(0, (int)Math.Ceiling((aim - 6 + Span) / Step));
-         int to = Math.Min(itheta - 1, (int)Math.Floor((aim + 6 + Span) / Step));
+         int to = Math.Min(bins - 1, (int)Math.Floor((aim + 6 + Span) / Step));
          for (int i = from; i <= to; i++)
          {
-            int rho = (int)Math.Round(x * theta[i] + y * unit[i]) + retill;
-            accounts[i, rho] += weight;
+            int rho = (int)Math.Round(x * theta[i] + y * unit[i]) + rhoOffset;
+            votes[i, rho] += weight;
          }
       }
 
@@ -307,19 +307,19 @@ public static class FaceFinder
       {
          float most = 0;
          int bt = -1, br = -1;
-         for (int i = 0; i < itheta; i++)
-            for (int r = 0; r < accounts.GetLength(1); r++)
-               if (accounts[i, r] > most) { most = accounts[i, r]; (bt, br) = (i, r); }
+         for (int i = 0; i < bins; i++)
+            for (int r = 0; r < votes.GetLength(1); r++)
+               if (votes[i, r] > most) { most = votes[i, r]; (bt, br) = (i, r); }
          // bt stays at -1 once every remaining bin is zero, so fewer than count lines may come
          // back.
          if (bt < 0) break;
 
-         lines.Add(new(baseTheta + (-Span + bt * Step) * Math.PI / 180, br - retill));
+         lines.Add(new(baseTheta + (-Span + bt * Step) * Math.PI / 180, br - rhoOffset));
          // After each peak, 6 bins (3 degrees) and 8 rho steps either side are cleared, so the
          // next peak is a different line.
-         for (int r = Math.Max(0, bt - 6); r <= Math.Min(itheta - 1, bt + 6); r++)
-            for (int q = Math.Max(0, br - 8); q <= Math.Min(accounts.GetLength(1) - 1, br + 8); q++)
-               accounts[r, q] = 0;
+         for (int r = Math.Max(0, bt - 6); r <= Math.Min(bins - 1, bt + 6); r++)
+            for (int q = Math.Max(0, br - 8); q <= Math.Min(votes.GetLength(1) - 1, br + 8); q++)
+               votes[r, q] = 0;
       }
 
       // Each line is fitted to its evidence, and lines that end up the same are kept once.
