@@ -272,14 +272,14 @@ public static class FaceFinder
       // land at non-negative indices.
       int rhoOffset = (int)Math.Ceiling(Math.Sqrt((double)width * width + (double)height * height)) + 1;
       var votes = new float[bins, 2 * rhoOffset + 1];
-      var theta = new double[bins];
-      var unit = new double[bins];
+      var cosines = new double[bins];
+      var sines = new double[bins];
       for (int i = 0; i < bins; i++)
       {
          double t = baseTheta + (-Span + i * Step) * Math.PI / 180;
-         // theta[] holds the cosine and unit[] holds the sine of each bin's angle.
-         theta[i] = Math.Cos(t);
-         unit[i] = Math.Sin(t);
+         // cosines[] holds the cosine and sines[] holds the sine of each bin's angle.
+         cosines[i] = Math.Cos(t);
+         sines[i] = Math.Sin(t);
       }
       foreach (var (x, y, angle, magnitude) in edges)
       {
@@ -297,7 +297,7 @@ public static class FaceFinder
          int to = Math.Min(bins - 1, (int)Math.Floor((aim + 6 + Span) / Step));
          for (int i = from; i <= to; i++)
          {
-            int rho = (int)Math.Round(x * theta[i] + y * unit[i]) + rhoOffset;
+            int rho = (int)Math.Round(x * cosines[i] + y * sines[i]) + rhoOffset;
             votes[i, rho] += weight;
          }
       }
