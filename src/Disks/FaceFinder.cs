@@ -326,12 +326,12 @@ public static class FaceFinder
       var fits = new Line[lines.Count];
       // Fit only reads edges, and each n writes its own slot.
       Parallel.For(0, lines.Count, n => fits[n] = Fit(lines[n], edges));
-      var across = new List<Candidate>();
+      var unique = new List<Candidate>();
       foreach (var fit in fits)
-         if (!across.Any(f => Math.Abs(Math.Sin(f.Line.Theta - fit.Theta)) < 0.01 &&
+         if (!unique.Any(f => Math.Abs(Math.Sin(f.Line.Theta - fit.Theta)) < 0.01 &&
                               Math.Abs(f.Line.Rho - fit.Rho * Math.Cos(f.Line.Theta - fit.Theta)) < 3))
-            across.Add(new(fit, false));
-      return across;
+            unique.Add(new(fit, false));
+      return unique;
    }
 
    // Refits a line to the edge points near it and running along it, narrowing the band on each pass.
