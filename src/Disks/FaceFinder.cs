@@ -234,9 +234,9 @@ public static class FaceFinder
          var there = c[(i + 3) % 4] - c[i];
          // This is the cosine of the corner angle. The clamp keeps rounding just past ±1 from
          // making Acos return NaN.
-         double turn = (here.X * there.X + here.Y * there.Y)
+         double cosine = (here.X * there.X + here.Y * there.Y)
             / (Math.Sqrt(here.X * here.X + here.Y * here.Y) * Math.Sqrt(there.X * there.X + there.Y * there.Y));
-         worst = Math.Max(worst, Math.Abs(90 - Math.Acos(Math.Clamp(turn, -1, 1)) * 180 / Math.PI));
+         worst = Math.Max(worst, Math.Abs(90 - Math.Acos(Math.Clamp(cosine, -1, 1)) * 180 / Math.PI));
       }
       return worst;
    }
