@@ -102,22 +102,22 @@ public static class StitchSnap {
                     var turned = mine with { Angle = mine.Angle + turning };
                     // The edge is taken again from the turned piece, so the push is measured after
                     // turning rather than before.
-                    var runs = Edges(turned)[row];
+                    var ours = Edges(turned)[row];
                     // This is the signed distance of our turned edge from their line along their
                     // outward normal. Positive means it lies outside their paper, negative means
                     // it overlaps.
-                    var across = Dot(Minus(runs.From, theirs.From), theirs.Normal);
+                    var across = Dot(Minus(ours.From, theirs.From), theirs.Normal);
                     if (Math.Abs(across) > reach) {
                         continue;
                     }
                     var along = Unit(Minus(theirs.To, theirs.From));
                     var strip = Length(Minus(theirs.To, theirs.From));
                     var low = Math.Min(
-                        Dot(Minus(runs.From, theirs.From), along),
-                        Dot(Minus(runs.To, theirs.From), along));
+                        Dot(Minus(ours.From, theirs.From), along),
+                        Dot(Minus(ours.To, theirs.From), along));
                     var high = Math.Max(
-                        Dot(Minus(runs.From, theirs.From), along),
-                        Dot(Minus(runs.To, theirs.From), along));
+                        Dot(Minus(ours.From, theirs.From), along),
+                        Dot(Minus(ours.To, theirs.From), along));
                     // This is the overlap of our edge, projected onto their line, with their run
                     // from 0 to `strip`. Edges that only line up beyond an end of theirs are
                     // skipped.
