@@ -133,10 +133,10 @@ public static class StitchSnap {
                         : Math.Abs(far) <= reach ? far : 0;
                     // The push cancels `across` along their normal, then the slide runs along
                     // their edge.
-                    var shifted = -across * theirs.Normal.X + slide * along.X;
-                    var by = -across * theirs.Normal.Y + slide * along.Y;
+                    var byX = -across * theirs.Normal.X + slide * along.X;
+                    var byY = -across * theirs.Normal.Y + slide * along.Y;
                     var landing = new Snapped(
-                        mine.X + shifted, mine.Y + by, turned.Angle, other,
+                        mine.X + byX, mine.Y + byY, turned.Angle, other,
                         theirs.From, theirs.To);
                     // Pushes within 1e-9 mm of each other count as equal, so rounding cannot beat
                     // a smaller turn. Among equal pushes, the first one found keeps its place
