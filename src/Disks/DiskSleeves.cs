@@ -168,16 +168,16 @@ public static class DiskSleeves
         // The edges found across the rows, grouped into runs that follow
         // each other; the longest run is taken as the layer edge.
         var groups = new List<List<(int y, int s)>>();
-        foreach (var cut in edges)
+        foreach (var found in edges)
         {
             // A found edge joins the last run whose newest edge is at most a gap above it and has
             // moved at most move per skipped step; e.g. with step 6 and a skip of 12 rows, twice
             // move is allowed.
             var run = groups.LastOrDefault(r =>
-                cut.y - r[^1].y <= gap
-                && Math.Abs(cut.s - r[^1].s) <= move * Math.Max(1, (cut.y - r[^1].y) / (double)step));
-            if (run != null) run.Add(cut);
-            else groups.Add([cut]);
+                found.y - r[^1].y <= gap
+                && Math.Abs(found.s - r[^1].s) <= move * Math.Max(1, (found.y - r[^1].y) / (double)step));
+            if (run != null) run.Add(found);
+            else groups.Add([found]);
         }
         if (groups.Count == 0) return null;
         var rows = groups.MaxBy(r => r.Count)!;
