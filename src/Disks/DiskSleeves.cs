@@ -500,10 +500,10 @@ public static class DiskSleeves
         var paper = Paper((x, y) => back.Pixels[(y * w + x) * 4 + 3] >= 128, w, h);
         // Each flap's outline in back-picture pixels, and the paper side it
         // lies nearest.
-        var group = flaps.Where(f => f.Count >= 3)
+        var outlines = flaps.Where(f => f.Count >= 3)
             .Select(f => f.Select(p => new Point((p.X + w / perMm / 2) * perMm,
                 (p.Y + h / perMm / 2) * perMm)).ToList()).ToList();
-        var sides = group.Select(o =>
+        var sides = outlines.Select(o =>
         {
             var facing = o.Average(p => p.X);
             var longways = o.Average(p => p.Y);
@@ -517,7 +517,7 @@ public static class DiskSleeves
         }).ToList();
         // The hinge is the outline's extreme coordinate on the side it faces: its least X for the
         // left side, its greatest X for the right, and likewise in Y.
-        var hinge = group.Select((o, k) => sides[k] switch
+        var hinge = outlines.Select((o, k) => sides[k] switch
         {
             0 => o.Min(p => p.X), 1 => o.Max(p => p.X),
             2 => o.Min(p => p.Y), _ => o.Max(p => p.Y),
@@ -525,9 +525,9 @@ public static class DiskSleeves
         // The margins: as far as a flap reaches past the scan once folded
         // about its hinge.
         var marginLeft = 0; var marginRight = 0; var marginTop = 0; var marginBottom = 0;
-        for (int k = 0; k < group.Count; k++)
+        for (int k = 0; k < outlines.Count; k++)
         {
-            var o = group[k];
+            var o = outlines[k];
             var s = hinge[k];
             switch (sides[k])
             {
@@ -548,9 +548,9 @@ public static class DiskSleeves
         for (int y = 0; y < h; y++)
             Array.Copy(back.Pixels, y * w * 4, image, ((marginTop + y) * width + marginLeft) * 4, w * 4);
         var covered = new List<(CutOut, bool[], int, int)>();
-        for (int k = 0; k < group.Count; k++)
+        for (int k = 0; k < outlines.Count; k++)
         {
-            var o = group[k];
+            var o = outlines[k];
             var s = hinge[k];
             var fromX = Math.Max(0, (int)Math.Floor(o.Min(p => p.X)));
             var toX = Math.Min(w - 1, (int)Math.Ceiling(o.Max(p => p.X)));
