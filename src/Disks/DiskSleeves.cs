@@ -505,14 +505,14 @@ public static class DiskSleeves
                 (p.Y + h / perMm / 2) * perMm)).ToList()).ToList();
         var sides = outlines.Select(o =>
         {
-            var facing = o.Average(p => p.X);
-            var longways = o.Average(p => p.Y);
+            var meanX = o.Average(p => p.X);
+            var meanY = o.Average(p => p.Y);
             // The side whose edge lies nearest the outline's mean point is the one the flap folds
             // about; ties go to the earlier entry.
             return new[]
         {
-            (side: 0, push: facing - paper.left), (side: 1, push: paper.right + 1 - facing),
-            (side: 2, push: longways - paper.top), (side: 3, push: paper.bottom + 1 - longways),
+            (side: 0, push: meanX - paper.left), (side: 1, push: paper.right + 1 - meanX),
+            (side: 2, push: meanY - paper.top), (side: 3, push: paper.bottom + 1 - meanY),
         }.MinBy(s => s.push).side;
         }).ToList();
         // The hinge is the outline's extreme coordinate on the side it faces: its least X for the
