@@ -82,9 +82,9 @@ public static class DiskUpright
         bool wides = wideMm >= longMm;
         // In the mm form of the cut; the label's longer side must reach 60 per cent of the cut's
         // longer side before its place is trusted.
-        double wideSize = Math.Max(label.Width, label.Height), longSize = Math.Max(wideMm, longMm);
+        double labelLongest = Math.Max(label.Width, label.Height), cutLongest = Math.Max(wideMm, longMm);
 
-        if (wideSize < TapeLabelShare * longSize) return new(null, new double[4]);
+        if (labelLongest < TapeLabelShare * cutLongest) return new(null, new double[4]);
 
         // Its offset from the middle across the long side, in mm and signed; the side it leans
         // towards gets the distance as its score.
