@@ -174,12 +174,12 @@ public static class DiskUpright
         {
             // where no piece of shutter was found at all, the side the labels report the
             // shutter on is taken instead; otherwise abstain.
-            if (scores.Max() <= 0 && DiskLabels.ShutterSide(disk) is int emptyBottom)
+            if (scores.Max() <= 0 && DiskLabels.ShutterSide(disk) is int shutterSide)
             {
                 // The fallback is given exactly the least score, so what is logged shows it passed
                 // on the floor alone.
-                scores[emptyBottom] = LeastShutterMm2;
-                best = emptyBottom;
+                scores[shutterSide] = LeastShutterMm2;
+                best = shutterSide;
             }
             else
                 return new(null, scores);
