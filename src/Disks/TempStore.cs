@@ -281,12 +281,12 @@ public static partial class TempStore
         => new(kind, version,
             Read: at =>
             {
-                var section = ReadJson<CutNumbers>(at);
-                var cut = ReadCut(at, section.Dpi);
+                var numbers = ReadJson<CutNumbers>(at);
+                var cut = ReadCut(at, numbers.Dpi);
 
                 // The .png size must match the .json, or the set is treated as damaged and made
                 // again.
-                return cut.Width == section.Width && cut.Height == section.Height
+                return cut.Width == numbers.Width && cut.Height == numbers.Height
                     ? cut
                     : throw new InvalidDataException(at + ".png is not the size kept");
             },
@@ -330,11 +330,11 @@ public static partial class TempStore
         => new("small", version,
             Read: at =>
             {
-                var section = ReadJson<SmallNumbers>(at);
+                var numbers = ReadJson<SmallNumbers>(at);
                 var (pixels, width, height) = ReadPng(at + ".png", PixelFormats.Bgr24);
 
-                return width == section.Width && height == section.Height
-                    ? new DiskFinder.Picture(pixels, width, height, section.Dpi)
+                return width == numbers.Width && height == numbers.Height
+                    ? new DiskFinder.Picture(pixels, width, height, numbers.Dpi)
                     : throw new InvalidDataException(at + ".png is not the size kept");
             },
             Write: (picture, at) =>
@@ -349,14 +349,14 @@ public static partial class TempStore
         => new("reading", version,
             Read: at =>
             {
-                var section = ReadJson<ReadingNumbers>(at);
+                var numbers = ReadJson<ReadingNumbers>(at);
                 var difference = ReadPng(at + ".difference.png", PixelFormats.Gray8);
                 var mask = ReadPng(at + ".mask.png", PixelFormats.Gray8);
                 var colour = ReadPng(at + ".colour.png", PixelFormats.Bgr24);
 
-                if (difference.Width != section.Width || difference.Height != section.Height
-                    || mask.Width != section.Width || mask.Height != section.Height
-                    || colour.Width != section.Width || colour.Height != section.Height)
+                if (difference.Width != numbers.Width || difference.Height != numbers.Height
+                    || mask.Width != numbers.Width || mask.Height != numbers.Height
+                    || colour.Width != numbers.Width || colour.Height != numbers.Height)
                     throw new InvalidDataException(at + " is not the size kept");
 
                 return new DiskFinder.Reading
@@ -365,16 +365,16 @@ public static partial class TempStore
 
                     Mask = Array.ConvertAll(mask.Pixels, p => p != 0),
 
-                    Width = section.Width,
-                    Height = section.Height,
-                    Dpi = section.Dpi,
+                    Width = numbers.Width,
+                    Height = numbers.Height,
+                    Dpi = numbers.Dpi,
                     Scan = scan,
 
                     Colour = colour.Pixels,
 
-                    Strip = new DiskFinder.Blank(section.Left, section.Top, section.Right, section.Bottom),
+                    Strip = new DiskFinder.Blank(numbers.Left, numbers.Top, numbers.Right, numbers.Bottom),
 
-                    AgainstGlass = section.AgainstGlass,
+                    AgainstGlass = numbers.AgainstGlass,
                 };
             },
             Write: (reading, at) =>
