@@ -168,16 +168,16 @@ public static class DiskSleeves
         // The edges found across the rows, grouped into runs that follow
         // each other; the longest run is taken as the layer edge.
         var groups = new List<List<(int y, int s)>>();
-        foreach (var cut in edges)
+        foreach (var found in edges)
         {
             // A found edge joins the last run whose newest edge is at most a gap above it and has
             // moved at most move per skipped step; e.g. with step 6 and a skip of 12 rows, twice
             // move is allowed.
             var run = groups.LastOrDefault(r =>
-                cut.y - r[^1].y <= gap
-                && Math.Abs(cut.s - r[^1].s) <= move * Math.Max(1, (cut.y - r[^1].y) / (double)step));
-            if (run != null) run.Add(cut);
-            else groups.Add([cut]);
+                found.y - r[^1].y <= gap
+                && Math.Abs(found.s - r[^1].s) <= move * Math.Max(1, (found.y - r[^1].y) / (double)step));
+            if (run != null) run.Add(found);
+            else groups.Add([found]);
         }
         if (groups.Count == 0) return null;
         var rows = groups.MaxBy(r => r.Count)!;
@@ -295,7 +295,7 @@ public static class DiskSleeves
     /// <summary>The front's printed rows and, below them, the back with its
     /// flaps out and turned round, each with where it lies; the two are
     /// centred on each other's paper.</summary>
-    public static System.Collections.Generic.List<System.ValueTuple<CutOut, int, int>> UnfoldedPieces(
+    public static List<(CutOut, int, int)> UnfoldedPieces(
         CutOut front, CutOut back, IReadOnlyList<IReadOnlyList<MmPoint>> flaps)
     {
         // Resolutions may differ by up to a hundredth before the two can't be laid together.
@@ -327,7 +327,7 @@ public static class DiskSleeves
     /// front's printed rows, the back turned round below them, and each
     /// folded-out flap as its own piece, as far as it reaches below the
     /// back's paper top.</summary>
-    public static System.Collections.Generic.List<System.ValueTuple<CutOut, int, int>> LaidPieces(
+    public static List<(CutOut, int, int)> LaidPieces(
         CutOut front, CutOut back, IReadOnlyList<IReadOnlyList<MmPoint>> flaps)
     {
         if (Math.Abs(back.Dpi - front.Dpi) > front.Dpi / 100)
@@ -346,20 +346,20 @@ public static class DiskSleeves
         var width = turned.Width;
         var height = turned.Height;
         // Where the turned back's paper lies.
-        var backApex = width - 1 - folded.Panel.Right;
-        var backBase = height - 1 - folded.Panel.Bottom;
-        var frontApex = width - 1 - folded.Panel.Left;
+        var turnedLeft = width - 1 - folded.Panel.Right;
+        var turnedTop = height - 1 - folded.Panel.Bottom;
+        var turnedRight = width - 1 - folded.Panel.Left;
         var (paperLeft, paperTop, paperRight, paperBottom) = Paper(
             (x, y) => front.Pixels[(y * front.Width + x) * 4 + 3] >= 128,
             front.Width, front.Height);
-        var offset = (int)Math.Round(((backApex + frontApex) - (paperLeft + paperRight)) / 2.0);
+        var offset = (int)Math.Round(((turnedLeft + turnedRight) - (paperLeft + paperRight)) / 2.0);
         var frontAt = Math.Max(0, offset);
         var backAt = Math.Max(0, -offset);
         var printedStart = paperBottom + 1;
         List<(CutOut, int, int)> pieces =
         [
             (Rows(front, 0, printedStart), frontAt, 0),
-            (Rows(turned, backBase, height - backBase), backAt, printedStart),
+            (Rows(turned, turnedTop, height - turnedTop), backAt, printedStart),
         ];
         // Each flap turned with the back, without the rows above the back's paper.
         foreach (var (cut, _, left, top) in folded.Covered)
@@ -369,10 +369,10 @@ public static class DiskSleeves
             var cutTop = height - top - cut.Height;
             // Rows of the turned flap above the back's paper top are left off, as the back piece
             // starts there.
-            var skipped = Math.Max(0, backBase - cutTop);
+            var skipped = Math.Max(0, turnedTop - cutTop);
             if (skipped < cut.Height)
                 pieces.Add((Rows(Turned(cut), skipped, cut.Height - skipped),
-                    backAt + cutLeft, printedStart + cutTop + skipped - backBase));
+                    backAt + cutLeft, printedStart + cutTop + skipped - turnedTop));
         }
         return pieces;
     }
@@ -500,24 +500,24 @@ public static class DiskSleeves
         var paper = Paper((x, y) => back.Pixels[(y * w + x) * 4 + 3] >= 128, w, h);
         // Each flap's outline in back-picture pixels, and the paper side it
         // lies nearest.
-        var group = flaps.Where(f => f.Count >= 3)
+        var outlines = flaps.Where(f => f.Count >= 3)
             .Select(f => f.Select(p => new Point((p.X + w / perMm / 2) * perMm,
                 (p.Y + h / perMm / 2) * perMm)).ToList()).ToList();
-        var sides = group.Select(o =>
+        var sides = outlines.Select(o =>
         {
-            var facing = o.Average(p => p.X);
-            var longways = o.Average(p => p.Y);
+            var meanX = o.Average(p => p.X);
+            var meanY = o.Average(p => p.Y);
             // The side whose edge lies nearest the outline's mean point is the one the flap folds
             // about; ties go to the earlier entry.
             return new[]
         {
-            (side: 0, push: facing - paper.left), (side: 1, push: paper.right + 1 - facing),
-            (side: 2, push: longways - paper.top), (side: 3, push: paper.bottom + 1 - longways),
+            (side: 0, push: meanX - paper.left), (side: 1, push: paper.right + 1 - meanX),
+            (side: 2, push: meanY - paper.top), (side: 3, push: paper.bottom + 1 - meanY),
         }.MinBy(s => s.push).side;
         }).ToList();
         // The hinge is the outline's extreme coordinate on the side it faces: its least X for the
         // left side, its greatest X for the right, and likewise in Y.
-        var hinge = group.Select((o, k) => sides[k] switch
+        var hinge = outlines.Select((o, k) => sides[k] switch
         {
             0 => o.Min(p => p.X), 1 => o.Max(p => p.X),
             2 => o.Min(p => p.Y), _ => o.Max(p => p.Y),
@@ -525,9 +525,9 @@ public static class DiskSleeves
         // The margins: as far as a flap reaches past the scan once folded
         // about its hinge.
         var marginLeft = 0; var marginRight = 0; var marginTop = 0; var marginBottom = 0;
-        for (int k = 0; k < group.Count; k++)
+        for (int k = 0; k < outlines.Count; k++)
         {
-            var o = group[k];
+            var o = outlines[k];
             var s = hinge[k];
             switch (sides[k])
             {
@@ -548,9 +548,9 @@ public static class DiskSleeves
         for (int y = 0; y < h; y++)
             Array.Copy(back.Pixels, y * w * 4, image, ((marginTop + y) * width + marginLeft) * 4, w * 4);
         var covered = new List<(CutOut, bool[], int, int)>();
-        for (int k = 0; k < group.Count; k++)
+        for (int k = 0; k < outlines.Count; k++)
         {
-            var o = group[k];
+            var o = outlines[k];
             var s = hinge[k];
             var fromX = Math.Max(0, (int)Math.Floor(o.Min(p => p.X)));
             var toX = Math.Min(w - 1, (int)Math.Ceiling(o.Max(p => p.X)));

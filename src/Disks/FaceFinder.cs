@@ -234,9 +234,9 @@ public static class FaceFinder
          var there = c[(i + 3) % 4] - c[i];
          // This is the cosine of the corner angle. The clamp keeps rounding just past ±1 from
          // making Acos return NaN.
-         double turn = (here.X * there.X + here.Y * there.Y)
+         double cosine = (here.X * there.X + here.Y * there.Y)
             / (Math.Sqrt(here.X * here.X + here.Y * here.Y) * Math.Sqrt(there.X * there.X + there.Y * there.Y));
-         worst = Math.Max(worst, Math.Abs(90 - Math.Acos(Math.Clamp(turn, -1, 1)) * 180 / Math.PI));
+         worst = Math.Max(worst, Math.Abs(90 - Math.Acos(Math.Clamp(cosine, -1, 1)) * 180 / Math.PI));
       }
       return worst;
    }
@@ -267,19 +267,19 @@ public static class FaceFinder
    {
       const double Span = 30, Step = 0.5;
       // Spanning ±30 degrees in 0.5-degree steps gives 121 angle bins.
-      int itheta = (int)Math.Round(Span * 2 / Step) + 1;
-      // retill is one more than the diagonal length. It offsets rho so that negative distances
+      int bins = (int)Math.Round(Span * 2 / Step) + 1;
+      // rhoOffset is one more than the diagonal length. It offsets rho so that negative distances
       // land at non-negative indices.
-      int retill = (int)Math.Ceiling(Math.Sqrt((double)width * width + (double)height * height)) + 1;
-      var accounts = new float[itheta, 2 * retill + 1];
-      var theta = new double[itheta];
-      var unit = new double[itheta];
-      for (int i = 0; i < itheta; i++)
+      int rhoOffset = (int)Math.Ceiling(Math.Sqrt((double)width * width + (double)height * height)) + 1;
+      var votes = new float[bins, 2 * rhoOffset + 1];
+      var cosines = new double[bins];
+      var sines = new double[bins];
+      for (int i = 0; i < bins; i++)
       {
          double t = baseTheta + (-Span + i * Step) * Math.PI / 180;
-         // theta[] holds the cosine and unit[] holds the sine of each bin's angle.
-         theta[i] = Math.Cos(t);
-         unit[i] = Math.Sin(t);
+         // cosines[] holds the cosine and sines[] holds the sine of each bin's angle.
+         cosines[i] = Math.Cos(t);
+         sines[i] = Math.Sin(t);
       }
       foreach (var (x, y, angle, magnitude) in edges)
       {
@@ -294,11 +294,11 @@ public static class FaceFinder
          float weight = Math.Min(magnitude / strong, 4);
          // Each point votes only in the bins within 6 degrees of its own direction.
          int from = Math.Max(0, (int)Math.Ceiling((aim - 6 + Span) / Step));
-         int to = Math.Min(itheta - 1, (int)Math.Floor((aim + 6 + Span) / Step));
+         int to = Math.Min(bins - 1, (int)Math.Floor((aim + 6 + Span) / Step));
          for (int i = from; i <= to; i++)
          {
-            int rho = (int)Math.Round(x * theta[i] + y * unit[i]) + retill;
-            accounts[i, rho] += weight;
+            int rho = (int)Math.Round(x * cosines[i] + y * sines[i]) + rhoOffset;
+            votes[i, rho] += weight;
          }
       }
 
@@ -307,31 +307,31 @@ public static class FaceFinder
       {
          float most = 0;
          int bt = -1, br = -1;
-         for (int i = 0; i < itheta; i++)
-            for (int r = 0; r < accounts.GetLength(1); r++)
-               if (accounts[i, r] > most) { most = accounts[i, r]; (bt, br) = (i, r); }
+         for (int i = 0; i < bins; i++)
+            for (int r = 0; r < votes.GetLength(1); r++)
+               if (votes[i, r] > most) { most = votes[i, r]; (bt, br) = (i, r); }
          // bt stays at -1 once every remaining bin is zero, so fewer than count lines may come
          // back.
          if (bt < 0) break;
 
-         lines.Add(new(baseTheta + (-Span + bt * Step) * Math.PI / 180, br - retill));
+         lines.Add(new(baseTheta + (-Span + bt * Step) * Math.PI / 180, br - rhoOffset));
          // After each peak, 6 bins (3 degrees) and 8 rho steps either side are cleared, so the
          // next peak is a different line.
-         for (int r = Math.Max(0, bt - 6); r <= Math.Min(itheta - 1, bt + 6); r++)
-            for (int q = Math.Max(0, br - 8); q <= Math.Min(accounts.GetLength(1) - 1, br + 8); q++)
-               accounts[r, q] = 0;
+         for (int r = Math.Max(0, bt - 6); r <= Math.Min(bins - 1, bt + 6); r++)
+            for (int q = Math.Max(0, br - 8); q <= Math.Min(votes.GetLength(1) - 1, br + 8); q++)
+               votes[r, q] = 0;
       }
 
       // Each line is fitted to its evidence, and lines that end up the same are kept once.
       var fits = new Line[lines.Count];
       // Fit only reads edges, and each n writes its own slot.
       Parallel.For(0, lines.Count, n => fits[n] = Fit(lines[n], edges));
-      var across = new List<Candidate>();
+      var unique = new List<Candidate>();
       foreach (var fit in fits)
-         if (!across.Any(f => Math.Abs(Math.Sin(f.Line.Theta - fit.Theta)) < 0.01 &&
+         if (!unique.Any(f => Math.Abs(Math.Sin(f.Line.Theta - fit.Theta)) < 0.01 &&
                               Math.Abs(f.Line.Rho - fit.Rho * Math.Cos(f.Line.Theta - fit.Theta)) < 3))
-            across.Add(new(fit, false));
-      return across;
+            unique.Add(new(fit, false));
+      return unique;
    }
 
    // Refits a line to the edge points near it and running along it, narrowing the band on each pass.

@@ -99,25 +99,25 @@ public static class StitchSnap {
                     // -180 to 180. Adding it to the piece's angle makes the two edges parallel.
                     var turning = System.Math.Atan2(
                         Cross(edge.Normal, wall), Dot(edge.Normal, wall)) * 180 / Math.PI;
-                    var cut = mine with { Angle = mine.Angle + turning };
+                    var turned = mine with { Angle = mine.Angle + turning };
                     // The edge is taken again from the turned piece, so the push is measured after
                     // turning rather than before.
-                    var runs = Edges(cut)[row];
+                    var ours = Edges(turned)[row];
                     // This is the signed distance of our turned edge from their line along their
                     // outward normal. Positive means it lies outside their paper, negative means
                     // it overlaps.
-                    var across = Dot(Minus(runs.From, theirs.From), theirs.Normal);
+                    var across = Dot(Minus(ours.From, theirs.From), theirs.Normal);
                     if (Math.Abs(across) > reach) {
                         continue;
                     }
                     var along = Unit(Minus(theirs.To, theirs.From));
                     var strip = Length(Minus(theirs.To, theirs.From));
                     var low = Math.Min(
-                        Dot(Minus(runs.From, theirs.From), along),
-                        Dot(Minus(runs.To, theirs.From), along));
+                        Dot(Minus(ours.From, theirs.From), along),
+                        Dot(Minus(ours.To, theirs.From), along));
                     var high = Math.Max(
-                        Dot(Minus(runs.From, theirs.From), along),
-                        Dot(Minus(runs.To, theirs.From), along));
+                        Dot(Minus(ours.From, theirs.From), along),
+                        Dot(Minus(ours.To, theirs.From), along));
                     // This is the overlap of our edge, projected onto their line, with their run
                     // from 0 to `strip`. Edges that only line up beyond an end of theirs are
                     // skipped.
@@ -133,10 +133,10 @@ public static class StitchSnap {
                         : Math.Abs(far) <= reach ? far : 0;
                     // The push cancels `across` along their normal, then the slide runs along
                     // their edge.
-                    var shifted = -across * theirs.Normal.X + slide * along.X;
-                    var by = -across * theirs.Normal.Y + slide * along.Y;
+                    var byX = -across * theirs.Normal.X + slide * along.X;
+                    var byY = -across * theirs.Normal.Y + slide * along.Y;
                     var landing = new Snapped(
-                        mine.X + shifted, mine.Y + by, cut.Angle, other,
+                        mine.X + byX, mine.Y + byY, turned.Angle, other,
                         theirs.From, theirs.To);
                     // Pushes within 1e-9 mm of each other count as equal, so rounding cannot beat
                     // a smaller turn. Among equal pushes, the first one found keeps its place
@@ -210,26 +210,26 @@ public static class StitchSnap {
         var (width, height) = (piece.Width, piece.Height);
         var perMm = piece.Dpi / 25.4;
         var (left, top, right, bottom) = DiskSleeves.Paper(Solid, width, height);
-        // The band is at least one pixel wide at any Dpi. Lines 195 and 196 keep it no deeper than
+        // The band is at least one pixel wide at any Dpi. The two lines below keep it no deeper than
         // the paper's own height or width.
         var band = Math.Max(1, (int)Math.Round(BandMm * perMm));
         var rowBand = Math.Min(band, bottom - top + 1);
         var columnBand = Math.Min(band, right - left + 1);
-        var topRuns = Runs(width, rowBand, (x, _) => Solid(x, top + _));
-        var bottomRuns = Runs(width, rowBand, (x, _) => Solid(x, bottom - _));
-        var leftRuns = Runs(height, columnBand, (y, _) => Solid(left + _, y));
-        var rightRuns = Runs(height, columnBand, (y, _) => Solid(right - _, y));
+        var topRuns = Runs(width, rowBand, (x, depth) => Solid(x, top + depth));
+        var bottomRuns = Runs(width, rowBand, (x, depth) => Solid(x, bottom - depth));
+        var leftRuns = Runs(height, columnBand, (y, depth) => Solid(left + depth, y));
+        var rightRuns = Runs(height, columnBand, (y, depth) => Solid(right - depth, y));
         var reach = Math.Max(1, (int)Math.Round(EdgeReachMm * perMm));
-        var topEdge = Have(topRuns, top, -1, (x, y) => Inside(x, y));
-        var bottomEdge = Have(bottomRuns, bottom, +1, (x, y) => Inside(x, y));
-        var leftEdge = Have(leftRuns, left, -1, (y, x) => Inside(x, y));
-        var rightEdge = Have(rightRuns, right, +1, (y, x) => Inside(x, y));
+        var topEdge = Measured(topRuns, top, -1, (x, y) => Inside(x, y));
+        var bottomEdge = Measured(bottomRuns, bottom, +1, (x, y) => Inside(x, y));
+        var leftEdge = Measured(leftRuns, left, -1, (y, x) => Inside(x, y));
+        var rightEdge = Measured(rightRuns, right, +1, (y, x) => Inside(x, y));
         // Pixels are four bytes each, and byte 3 is alpha. A pixel counts as paper when it is at
         // least half opaque.
         bool Solid(int x, int y) => piece.Pixels[(y * width + x) * 4 + 3] >= 128;
         bool Inside(int x, int y) => x >= 0 && y >= 0 && x < width && y < height
             && Solid(x, y);
-        int Have((int Start, int Stop) run, int edge, int step, Func<int, int, bool> paper) {
+        int Measured((int Start, int Stop) run, int edge, int step, Func<int, int, bool> paper) {
             // Ends are cut by `EndsMm`, but never by more than a tenth of the run. For example, at
             // 300 dpi that is 35 px, yet a 200 px run loses only 20 px at each end.
             var ends = Math.Min((int)Math.Round(EndsMm * perMm), (run.Stop - run.Start) / 10);
@@ -277,8 +277,8 @@ public static class StitchSnap {
     /// <summary>Line a placed edge was measured along, in sheet millimetres.</summary>
     public sealed record Paper(
         double Top, double Right, double Bottom, double Left,
-        (double Lateral, double) TopRun, (double Lateral, double) RightRun,
-        (double, double Lateral) BottomRun, (double, double Lateral) LeftRun);
+        (double Start, double Stop) TopRun, (double Start, double Stop) RightRun,
+        (double Start, double Stop) BottomRun, (double Start, double Stop) LeftRun);
 
     /// <summary>A piece placed on the sheet.</summary>
     public sealed record Placed(double X, double Y, double Angle, Paper Paper);

@@ -74,21 +74,21 @@ public static class DiskUpright
     /// <summary>reads which way up a cut of a tape lies, from where its label sits</summary>
     private static Upright Tape(CutOut disk)
     {
-        DiskFrame here = DiskLabels.Find(disk);
+        DiskFrame label = DiskLabels.Find(disk);
         // With no label found, the tape abstains with all four scores at zero.
-        if (here is null) return new(null, new double[4]);
+        if (label is null) return new(null, new double[4]);
 
         double wideMm = disk.Width * 25.4 / disk.Dpi, longMm = disk.Height * 25.4 / disk.Dpi;
         bool wides = wideMm >= longMm;
         // In the mm form of the cut; the label's longer side must reach 60 per cent of the cut's
         // longer side before its place is trusted.
-        double wideSize = Math.Max(here.Width, here.Height), longSize = Math.Max(wideMm, longMm);
+        double labelLongest = Math.Max(label.Width, label.Height), cutLongest = Math.Max(wideMm, longMm);
 
-        if (wideSize < TapeLabelShare * longSize) return new(null, new double[4]);
+        if (labelLongest < TapeLabelShare * cutLongest) return new(null, new double[4]);
 
         // Its offset from the middle across the long side, in mm and signed; the side it leans
         // towards gets the distance as its score.
-        double along = wides ? here.Y : here.X;
+        double along = wides ? label.Y : label.X;
         double[] scores = wides ? [Math.Max(0, -along), 0, Math.Max(0, along), 0]
             : [0, Math.Max(0, along), 0, Math.Max(0, -along)];
 
@@ -174,12 +174,12 @@ public static class DiskUpright
         {
             // where no piece of shutter was found at all, the side the labels report the
             // shutter on is taken instead; otherwise abstain.
-            if (scores.Max() <= 0 && DiskLabels.ShutterSide(disk) is int emptyBottom)
+            if (scores.Max() <= 0 && DiskLabels.ShutterSide(disk) is int shutterSide)
             {
                 // The fallback is given exactly the least score, so what is logged shows it passed
                 // on the floor alone.
-                scores[emptyBottom] = LeastShutterMm2;
-                best = emptyBottom;
+                scores[shutterSide] = LeastShutterMm2;
+                best = shutterSide;
             }
             else
                 return new(null, scores);
@@ -187,9 +187,9 @@ public static class DiskUpright
 
         // a disk lies longer one way than the other, so the side the shutter takes up must
         // be the one this disk is shorter along, or none of the above has anything to say
-        double width_ = (right - left + 1) / dpm, height_ = (bottom - top + 1) / dpm;
+        double widthMm = (right - left + 1) / dpm, heightMm = (bottom - top + 1) / dpm;
         // Within 2 mm of square both are false and no side is ruled out.
-        bool isWide = width_ + LongerMm <= height_, isLong = height_ + LongerMm <= width_;
+        bool isWide = widthMm + LongerMm <= heightMm, isLong = heightMm + LongerMm <= widthMm;
 
         if ((best % 2 == 0 && isLong) || (best % 2 == 1 && isWide)) return new(null, scores);
 
@@ -259,11 +259,11 @@ public static class DiskUpright
         }
 
         int[] ranked = Enumerable.Range(0, 4).OrderByDescending(s => scores[s]).ToArray();
-        double best = scores[ranked[0]], next_ = scores[ranked[1]];
+        double best = scores[ranked[0]], next = scores[ranked[1]];
 
         // The best side must score at least 2 and three times the next one, and every side must
         // have been seen on the disk.
-        if (!seen || best < LeastSlot || best < SlotOver * next_) return new(null, scores);
+        if (!seen || best < LeastSlot || best < SlotOver * next) return new(null, scores);
 
         return new(Bottom(ranked[0]), scores);
     }
