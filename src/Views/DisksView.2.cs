@@ -40,13 +40,13 @@ namespace DiskScan.Views
                 {
                     yield return (d.Front, "");
                 }
-                if (d.Back is { } back1)
+                if (d.Back is { } back)
                 {
-                    yield return (back1, "back");
+                    yield return (back, "back");
                 }
-                if (d.Spine is { } spine1)
+                if (d.Spine is { } spine)
                 {
-                    yield return (spine1, "spine");
+                    yield return (spine, "spine");
                 }
                 if (d.SleeveFront is { } sfront)
                 {
@@ -188,7 +188,7 @@ namespace DiskScan.Views
             }
             // The label keys are read before anything is moved, so KeepLabelStitches can carry
             // label stitches over to where the frames end up.
-            var labells = LabelKeys();
+            var labelKeys = LabelKeys();
             // Unpack before the slot check. A sleeve on its own keeps its frame in the front slot
             // until it is unpacked.
             Unpack(target);
@@ -252,7 +252,7 @@ namespace DiskScan.Views
                 }
             }
             SetSlot(target, slot, frame);
-            KeepLabelStitches(labells);
+            KeepLabelStitches(labelKeys);
             // The job keeps copies, so each change to the cards has to be written back in full.
             _job.Disks = _disks.Select(d => d.Copy()).ToList();
             CardStateOf(target).IsOpen = true;
