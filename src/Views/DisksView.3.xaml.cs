@@ -25,8 +25,7 @@ namespace DiskScan.Views
 			// no disk is open.
 			if (PictureList.SelectedItem is not PictureItem shot || _framed != shot.Name || _disk != null) { return; }
 			var name = shot.Name;
-			IReadOnlyList<DiskFrame>? known;
-			known = KnownFrames(name);
+			var known = KnownFrames(name);
 			if (known == null || index < 0 || index >= known.Count) { return; }
 			if (!_job.Scans.TryGetValue(name, out var scan)) { _job.Scans[name] = scan = new(); }
 			// Frames are copied from the known frames the first time a scan is edited, so the edit

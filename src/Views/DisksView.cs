@@ -398,8 +398,7 @@ public partial class DisksView : UserControl
     {
         // Any earlier busy handle is released first, so only one is held at a time.
         StopWorking();
-        IDisposable? see = Shell?.Busy();
-        return _working = see;
+        return _working = Shell?.Busy();
     }
 
     /// <summary>Notices an earlier screen's work is over, when the work itself was taken away.</summary>
