@@ -176,7 +176,7 @@ namespace DiskScan.Views
 			var kept = KeptLabel(at);
 			DiskFrame? label;
 			if (kept.Kept) label = kept.Frame;
-			else if (DiskFound.TryKept(_job, f => f.Labels, at.Key, PartOn(PartOf(at), 5), out var found) && found?.Frame is { } f)
+			else if (DiskFound.TryKept(_job, f => f.Labels, at.Key, PartOn(PartOf(at), DiskLabels.FindVersion), out var found) && found?.Frame is { } f)
 			{
 				label = f;
 				// Turns the found label a quarter at a time until its text reads upright.

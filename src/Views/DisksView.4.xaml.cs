@@ -134,7 +134,7 @@ public partial class DisksView : UserControl
         var at = part.At?.Key;
         // Labels are kept under version 5 and flaps under version 2. The two keys differ, so a
         // label and a flap on the same part never overwrite each other.
-        var kept = DiskFound.Kept(part.Job, found => found.Labels, at, PartOn(part, 5),
+        var kept = DiskFound.Kept(part.Job, found => found.Labels, at, PartOn(part, DiskLabels.FindVersion),
             () => new FoundLabel { Frame = DiskLabels.Find(plain()) });
         if (kept.Frame is null || !byText)
             return kept.Frame;
@@ -148,7 +148,7 @@ public partial class DisksView : UserControl
             // If no label can be cut, or its text has no upright reading, the turn is stored as 0.
             // This way the search is not repeated on every showing.
             turned = label is null ? 0 : DiskText.Upright(label) ?? 0;
-            DiskFound.Keep(part.Job, found => found.Labels, at, PartOn(part, 5), new FoundLabel
+            DiskFound.Keep(part.Job, found => found.Labels, at, PartOn(part, DiskLabels.FindVersion), new FoundLabel
             {
                 Frame = kept.Frame.Copy(), TextTurns = turned
             });
@@ -164,7 +164,7 @@ public partial class DisksView : UserControl
     // The outlines of the flaps found around a sleeve's back, a part apiece. Found
     // on whole pieces, and so worth keeping once a copy has calculated them.
     private static List<List<MmPoint>> FoundFlaps(Part part, Func<CutOut> plain) =>
-        DiskFound.Kept(part.Job, found => found.Flaps, part.At?.Key, PartOn(part, 2),
+        DiskFound.Kept(part.Job, found => found.Flaps, part.At?.Key, PartOn(part, DiskSleeves.FlapsVersion),
                       () => DiskSleeves.FindFlaps(plain())) ?? [];
 
     // Whether a label frame was set by hand for a frame, and a copy of it
