@@ -296,7 +296,7 @@ public partial class DisksView
     var export = Shell is { } shell ? shell.Project.Export : ExportFormat.Png;
     foreach (var disk in items.Where(d => d.Stitch is null && d.Finished != finished))
       disk.FinishedPieces = finished
-        ? CardFor(disk, _disks.IndexOf(disk) + 1, export).Files.Select(f => PieceKey(f.Item2)).Distinct().ToList()
+        ? CardFor(disk, _disks.IndexOf(disk) + 1, export).Files.Select(f => PieceKey(f.Piece)).Distinct().ToList()
         : [];
     var marked = DiskOrder.MarkFinished(_disks, items, finished);
     // When no item changed state, nothing is stored or shown.

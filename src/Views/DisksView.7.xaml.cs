@@ -164,9 +164,9 @@ public partial class DisksView
         // The job gets copies, so later edits to the list do not change what was saved in the job.
         _job.Disks = _disks.Select(d => d.Copy()).ToList();
         free.Listed = true;
-        free.What = $"Stitch {added.Item2}";
+        free.What = $"Stitch {added.number}";
         ShowDisks();
-        if (DiskList.Items.OfType<DiskRow>().FirstOrDefault(r => ReferenceEquals(r.Entry, added.Item1)) is { } row)
+        if (DiskList.Items.OfType<DiskRow>().FirstOrDefault(r => ReferenceEquals(r.Entry, added.entry)) is { } row)
         {
             // _filling keeps the selection handlers from treating this programmatic pick as a user
             // pick.
@@ -177,15 +177,15 @@ public partial class DisksView
         }
         ViewTitle.Text = free.What;
         ShowStrip();
-        // Item3 lists the items the stitch took the place of. It may be empty, hold one item or
+        // added.taken lists the items the stitch took the place of. It may be empty, hold one item or
         // hold several.
-        string where = added.Item3.Count switch
+        string where = added.taken.Count switch
         {
             0 => "",
-            1 => $", in the place of item {added.Item3[0]}",
-            _ => ", in the place of items " + string.Join(", ", added.Item3),
+            1 => $", in the place of item {added.taken[0]}",
+            _ => ", in the place of items " + string.Join(", ", added.taken),
         };
-        Status = $"Item {added.Item2}: the stitch, in the list{where}, finished. Its pieces' frames are green with its number on their pictures.";
+        Status = $"Item {added.number}: the stitch, in the list{where}, finished. Its pieces' frames are green with its number on their pictures.";
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public partial class DisksView
                     Join = st.Join,
                     What = st.What,
                     Pieces = st.Pieces.Select(p => new Laid(p.Image, p.Piece,
-                        looks.TryGetValue(p.Piece.Source, out var look) ? look.Item1 : null)).ToList(),
+                        looks.TryGetValue(p.Piece.Source, out var look) ? look.Cut : null)).ToList(),
                     Key = st.Key,
                     LayerOf = st.LayerOf,
                     LookOf = st.LookOf,
@@ -398,7 +398,7 @@ public partial class DisksView
             var bare = layer();
             var flaps = flapsSet ?? FoundFlaps(part, () => DiskCutter.Cut(part.Path, part.Glass, part.Area, part.Frame, 1));
             var room = DiskSleeves.FlappedRoom(bare.Base, flaps);
-            return bare.Then(s => s.Padded(room.Item1, room.Item2, room.Item3, room.Item4))
+            return bare.Then(s => s.Padded(room.left, room.top, room.width, room.height))
                 with { After = _ => DiskSleeves.WithFlapsOut(bare.Base, flaps) };
         };
     }

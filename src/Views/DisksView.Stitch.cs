@@ -392,7 +392,7 @@ public partial class DisksView
                 var kept = KeptLabel(frame);
                 // The label is placed by its text only when it is the front, the stitch lacks a
                 // spine or back, and no label has been kept.
-                var byText = front && alone && !kept.Item1;
+                var byText = front && alone && !kept.Kept;
                 var under = PictureStrokesOf(frame.Scan);
                 var own = LabelOwnStrokesOf(frame);
                 var labelKey = LabelStrokesKey(frame);
