@@ -250,9 +250,9 @@ public partial class DisksView : UserControl
             side is not (DiskSide.Label or DiskSide.Sleeve or DiskSide.LabelFound or DiskSide.LabelBackFound);
         try
         {
-            if (_section is { } shots)
+            if (_section is { } section)
             {
-                await ShowSectionAsync(row, shots, shown);
+                await ShowSectionAsync(row, section, shown);
                 return;
             }
             if (side is DiskSide.Label or DiskSide.Sleeve)
@@ -275,27 +275,27 @@ public partial class DisksView : UserControl
             }
 
             var frame = FrameOfSide(row.Entry, side);
-            var part0 = PartOf(frame);
+            var part = PartOf(frame);
             var kept = KeptLabel(frame);
             var spine = side == DiskSide.Spine;
             // Faces other than tape, labels, one-face fronts and the entry's own label parts are
             // shown only as cut out. No label is looked for on them.
-            var face = DiskSizes.IsFace(part0.Frame.Kind) && part0.Frame.Kind != DiskKind.Tape ||
-                       DiskSizes.IsLabel(part0.Frame.Kind) ||
-                       side == DiskSide.Front && OneFace(part0.Frame.Kind) ||
+            var face = DiskSizes.IsFace(part.Frame.Kind) && part.Frame.Kind != DiskKind.Tape ||
+                       DiskSizes.IsLabel(part.Frame.Kind) ||
+                       side == DiskSide.Front && OneFace(part.Frame.Kind) ||
                        side is DiskSide.LabelOwn or DiskSide.LabelSpineOwn or DiskSide.LabelBackOwn;
             Status = "Cutting out " + what.ToLowerInvariant() + "…";
             // The text turn is worked out only for a front that is not a face, has no hand-set
             // label, and whose label stands alone.
             var byText = side == DiskSide.Front && !face && !kept.Kept && LabelAlone(row.Entry);
-            ScanMemory.OnScreen = part0.Path;
-            var cut = await Task.Run(() => CutOf(part0));
+            ScanMemory.OnScreen = part.Path;
+            var cut = await Task.Run(() => CutOf(part));
             if (shown != _shown)
                 return;
 
             var mm = Show(cut);
             _sideCut = cut;
-            View.PieceTurn = DiskView.Square(-part0.Frame.Angle);
+            View.PieceTurn = DiskView.Square(-part.Frame.Angle);
             if (spine || face)
             {
                 Status = what + ", cut out of " + frame.Scan + ".";
@@ -307,8 +307,8 @@ public partial class DisksView : UserControl
             if (!kept.Kept)
             {
                 Status = what + ": finding its label…";
-                labelFrame = await Task.Run(() => FoundLabel(part0, () =>
-                    DiskCutter.AsFramed(part0.Path, part0.Glass, part0.Area, part0.Frame), byText));
+                labelFrame = await Task.Run(() => FoundLabel(part, () =>
+                    DiskCutter.AsFramed(part.Path, part.Glass, part.Area, part.Frame), byText));
                 if (shown != _shown)
                     return;
             }

@@ -230,11 +230,11 @@ public partial class DisksView
         // a quarter turn: the frame, its label and its flaps all go round by the same quarter
         void TurnFrame(FrameRef frame, bool clockwise)
         {
-            if (!_job.Scans.TryGetValue(frame.Scan, out var override_))
-                _job.Scans[frame.Scan] = override_ = new PictureDisks();
+            if (!_job.Scans.TryGetValue(frame.Scan, out var scan))
+                _job.Scans[frame.Scan] = scan = new PictureDisks();
             // the stored frames start as the sheet's
-            override_.Frames ??= _sheets[frame.Scan].Frames.Select(f => f.Copy()).ToList();
-            var one = override_.Frames[frame.Index];
+            scan.Frames ??= _sheets[frame.Scan].Frames.Select(f => f.Copy()).ToList();
+            var one = scan.Frames[frame.Index];
             // Turns stays in 0..3. A counterclockwise quarter adds 3 rather than subtracting 1, so
             // the remainder never goes negative. For example, Turns 0 turned left gives (0 + 3) %
             // 4 = 3.
@@ -251,20 +251,20 @@ public partial class DisksView
             // sheet in step with the job without the two sharing frame objects.
             _sheets[frame.Scan] = _sheets[frame.Scan] with
             {
-                Frames = override_.Frames.Select(f => f.Copy()).ToList(),
+                Frames = scan.Frames.Select(f => f.Copy()).ToList(),
             };
         }
 
         // a free turn: the frame, its label and its flaps turn by the same angle
         void TurnFrameBy(FrameRef frame, double degrees)
         {
-            if (!_job.Scans.TryGetValue(frame.Scan, out var override_))
-                _job.Scans[frame.Scan] = override_ = new PictureDisks();
-            override_.Frames ??= _sheets[frame.Scan].Frames.Select(f => f.Copy()).ToList();
+            if (!_job.Scans.TryGetValue(frame.Scan, out var scan))
+                _job.Scans[frame.Scan] = scan = new PictureDisks();
+            scan.Frames ??= _sheets[frame.Scan].Frames.Select(f => f.Copy()).ToList();
             // The frame turns by -degrees while its label and flaps turn by +degrees. Label and
             // flaps are held relative to the frame's middle, so they rotate in the opposite sense
             // to keep their place on the part.
-            override_.Frames[frame.Index].Rotate(-degrees);
+            scan.Frames[frame.Index].Rotate(-degrees);
 
             if (_job.Labels.TryGetValue(frame.Key, out var label) && label != null)
                 label.Rotate(degrees, 0, 0);
@@ -281,7 +281,7 @@ public partial class DisksView
 
             _sheets[frame.Scan] = _sheets[frame.Scan] with
             {
-                Frames = override_.Frames.Select(f => f.Copy()).ToList(),
+                Frames = scan.Frames.Select(f => f.Copy()).ToList(),
             };
         }
 
