@@ -122,11 +122,11 @@ public partial class DisksView
     if (DiskFound.TryKept(job, f => f.Frames, name, on, out var kept) && kept is not null) return kept;
 
     var reading = await Read(path);
-    var from_scans = await Task.Run(() => DiskFinder.Find(reading));
+    var foundDisks = await Task.Run(() => DiskFinder.Find(reading));
     var found = new FoundFrames
     {
-      Frames = from_scans.Disks.Select(DiskFrame.Of).ToList(),
-      AgainstGlass = from_scans.AgainstGlass,
+      Frames = foundDisks.Disks.Select(DiskFrame.Of).ToList(),
+      AgainstGlass = foundDisks.AgainstGlass,
     };
     if (keep) DiskFound.Keep(job, f => f.Frames, name, on, found);
     return found;

@@ -215,9 +215,9 @@ public partial class DisksView : UserControl
             {
                 continue;
             }
-            if (layerOf(piece.Source)?.Invoke() is { } stream)
+            if (layerOf(piece.Source)?.Invoke() is { } layer)
             {
-                var (_, reduced, colours) = LayerShown(stream, look);
+                var (_, reduced, colours) = LayerShown(layer, look);
                 // A layer rendered at another size than the cut would not line up in the stitch,
                 // so the cut is reduced instead.
                 if (reduced.Width == cut.Width && reduced.Height == cut.Height)

@@ -288,8 +288,8 @@ public partial class DisksView : UserControl
         {
             var images = Cut(parts);
             var cuts = pieces.Select(p => (image: images.First(i => i.Source == p.Source).Image, place: p)).ToList();
-            var (done, shown) = JoinedLooked(cuts, mode, LooksMade(cuts, lookOf, s => layers.GetValueOrDefault(s)));
-            return DiskStrokes.PaintedOn(done, CutMapping.Itself, DiskStrokes.Levelled(strokes, levels), shown);
+            var (joined, palette) = JoinedLooked(cuts, mode, LooksMade(cuts, lookOf, s => layers.GetValueOrDefault(s)));
+            return DiskStrokes.PaintedOn(joined, CutMapping.Itself, DiskStrokes.Levelled(strokes, levels), palette);
         }, false);
     }
 

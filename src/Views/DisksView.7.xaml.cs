@@ -37,8 +37,8 @@ public partial class DisksView
         if (!CanStitch(rows) || Root is null) return;
         if (rows.Any(r => r.Entry.Stitch != null))
         { Status = "A stitch is one picture already: pick only items that are not stitches to stitch them."; return; }
-        if (rows.FirstOrDefault(r => !r.Entry.HasFront) is { } flapless)
-        { Status = flapless.Title + " has no front to stitch."; return; }
+        if (rows.FirstOrDefault(r => !r.Entry.HasFront) is { } frontless)
+        { Status = frontless.Title + " has no front to stitch."; return; }
         var fronts = rows.Select(r => r.Entry.Front!).ToList();
         var what = rows.Count == 1
             ? $"Item {rows[0].Number}, its flaps folded out"
@@ -50,11 +50,11 @@ public partial class DisksView
         using var _ = Working();
         // The same scan can be shared by several items, so names are de-duplicated without regard
         // to case before reading.
-        var stillThere = rows.SelectMany(r => UnreadOf(r.Entry)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        if (stillThere.Count > 0)
+        var unread = rows.SelectMany(r => UnreadOf(r.Entry)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (unread.Count > 0)
         {
             // The stop check lets the read give up once another show has started.
-            bool read = await ReadForDisksAsync(stillThere, () => shown == _shown);
+            bool read = await ReadForDisksAsync(unread, () => shown == _shown);
             if (shown != _shown) return;
             if (!read) { Status = "The items could not be stitched: a picture they are on could not be read, the log says why."; return; }
         }

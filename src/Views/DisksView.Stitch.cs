@@ -55,7 +55,7 @@ public partial class DisksView
         ShowRetouchChrome();
 
         // The part's own strokes, and a copy of them for the worker to paint.
-        var strokes = _job.Strokes.TryGetValue(key, out var kept2) ? kept2 : [];
+        var strokes = _job.Strokes.TryGetValue(key, out var own) ? own : [];
         // The worker paints this copy rather than the kept list, so strokes added on the UI thread
         // while the cut runs do not change the list being read.
         var now = strokes.ToList();
@@ -161,12 +161,12 @@ public partial class DisksView
                 // Each pixel of the mask is set to 0xff so the whole picture counts as inside; a
                 // raster of Width by Height takes Width times Height mask bytes, one per pixel.
                 var raster = ScanMemory.Full(path);
-                var dark = new byte[raster.Width * raster.Height];
-                Array.Fill(dark, (byte)0xff);
-                var glass = DiskCutter.Join(raster.Pixels, dark, raster.Width, raster.Height, raster.Dpi);
+                var alpha = new byte[raster.Width * raster.Height];
+                Array.Fill(alpha, (byte)0xff);
+                var whole = DiskCutter.Join(raster.Pixels, alpha, raster.Width, raster.Height, raster.Dpi);
                 // The picture is its own cut, so the identity mapping places strokes at picture
                 // pixels with no levels or colours applied.
-                return (glass, DiskStrokes.Painted(glass, CutMapping.Itself, now, null, null));
+                return (whole, DiskStrokes.Painted(whole, CutMapping.Itself, now, null, null));
             });
             if (shown != _shown || !still()) return;
 
@@ -470,9 +470,9 @@ public partial class DisksView
                         () =>
                         {
                             var raster = ScanMemory.Full(path);
-                            var dark = new byte[raster.Width * raster.Height];
-                            Array.Fill(dark, (byte)0xff);
-                            var cut = DiskCutter.Join(raster.Pixels, dark, raster.Width, raster.Height, raster.Dpi);
+                            var alpha = new byte[raster.Width * raster.Height];
+                            Array.Fill(alpha, (byte)0xff);
+                            var cut = DiskCutter.Join(raster.Pixels, alpha, raster.Width, raster.Height, raster.Dpi);
                             return new LayerSource(cut, CutMapping.Itself, LayerShape.Whole(cut.Width, cut.Height),
                                 name, [], own, null);
                         },
