@@ -8,8 +8,7 @@ using System.Windows.Controls;
 using Serilog;
 using DiskScan.Disks;
 using ArchiveTools.Shared.Processing;
-using WpfMessageBox = ArchiveTools.Shared.Dialogs.MessageDialog;
-using WpfProgressDialog = ArchiveTools.Shared.Dialogs.ProgressDialog;
+using ArchiveTools.Shared.Dialogs;
 
 namespace DiskScan.Views;
 
@@ -131,7 +130,7 @@ public partial class DisksView : UserControl
         var window = Window.GetWindow(this);
         _exporting = true;
         ExportResult? result = null;
-        var progress = WpfProgressDialog.Determinate(window!, "Exporting", async (report, token) =>
+        var progress = ProgressDialog.Determinate(window!, "Exporting", async (report, token) =>
             result = await DiskExport.WriteAsync(jobs, folder, format, report, token));
         try
         {
@@ -147,7 +146,7 @@ public partial class DisksView : UserControl
         {
             var why = progress.Error?.Message ?? "it was stopped";
             Status = $"Export failed: {why}";
-            WpfMessageBox.Show(window!, "Export", "The export failed", why);
+            MessageDialog.Show(window!, "Export", "The export failed", why);
             return false;
         }
         var count = $"{result.Written.Count} file{(result.Written.Count == 1 ? "" : "s")}";
@@ -155,7 +154,7 @@ public partial class DisksView : UserControl
             : result.Failed.Count > 0 ? $"{count} written, {result.Failed.Count} could not be made" : $"{count} written";
         Status = $"{opening}, in export.";
         var summary = $"In {folder}";
-        WpfMessageBox.Show(window!, "Export", opening,
+        MessageDialog.Show(window!, "Export", opening,
             result.Failed.Count == 0 ? summary : $"{summary}\n\n" + string.Join("\n", result.Failed));
         // Cancelled or partly failed exports return false even though some files were written.
         return !result.Cancelled && result.Failed.Count == 0;
