@@ -197,12 +197,12 @@ namespace DiskScan.Views
         private void KeepMoved(Stitched st)
         {
             // This is read before Keep, which writes the pieces into the join and may change what
-            // Stitching reports. The disk list is then refreshed only if the disk counted as
-            // joined before the move.
-            var joined = st.Row is { } r && !Stitching(JoinOf(r.Entry, st.Sleeve));
+            // Stitching reports. The disk list is then refreshed only if the disk did not count
+            // as joined before the move.
+            var newlyJoined = st.Row is { } r && !Stitching(JoinOf(r.Entry, st.Sleeve));
             Keep(st);
             View.ShowJoins(JoinsOf(st));
-            if (joined)
+            if (newlyJoined)
                 ShowDisks(); // the list's mark of a joined disk
         }
 
