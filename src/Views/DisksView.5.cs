@@ -18,7 +18,7 @@ namespace DiskScan.Views
 {
     public partial class DisksView : UserControl
     {
-        #region The graded disks
+        #region Showing a stitch
 
         private async Task ShowStitchAsync(DiskRow row, bool sleeve, string what, int shown)
         {
@@ -161,7 +161,7 @@ namespace DiskScan.Views
 
         #endregion
 
-        #region Turning
+        #region Moving the layers
 
         /// <summary>
         /// The tops of the level strips below the first, in millimetres off
