@@ -300,8 +300,8 @@ namespace DiskScan.Views
 			var key = LabelStrokesKey(side);
 			var picture = PictureStrokesOf(side.Scan);
 			IReadOnlyList<RetouchStroke> own = _job.Strokes.TryGetValue(key, out var strokes) ? [.. strokes] : [];
-			var at = DiskExport.CurrentStrokes(key, own, _held, _writing);
-			return [.. picture, .. at];
+			var current = DiskExport.CurrentStrokes(key, own, _held, _writing);
+			return [.. picture, .. current];
 		}
 
 		/// <summary>
