@@ -125,7 +125,7 @@ namespace DiskScan.Views
 		/// <summary>
 		/// The disks now. A disk stays where it is made from: it is taken out when a
 		/// picture behind it is no longer a disk sheet, and it comes back when it is
-		/// again. A disk that cannot be be told apart from knowing it by its name yet
+		/// again. A disk that cannot be told apart from knowing it by its name yet
 		/// waits at the very end, so a picture read a moment later never moves the list.
 		/// </summary>
 		private void ListDisks()

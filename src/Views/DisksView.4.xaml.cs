@@ -107,7 +107,7 @@ public partial class DisksView : UserControl
     // those found around it. Otherwise there is nothing to say.
     private DiskFrame? FoundIn(string scan, DiskFrame frame)
     {
-        // Kinds that pass Worth, and scans with nothing found, give no counterpart. Otherwise the
+        // Kinds with none found, and scans with nothing found, give no counterpart. Otherwise the
         // found frame of the same kind and sheet whose mapping lies nearest this one is returned,
         // copied so it can be changed freely.
         if (!_found.TryGetValue(scan, out var found))
