@@ -122,11 +122,11 @@ public partial class DisksView
     if (DiskFound.TryKept(job, f => f.Frames, name, on, out var kept) && kept is not null) return kept;
 
     var reading = await Read(path);
-    var from_scans = await Task.Run(() => DiskFinder.Find(reading));
+    var foundDisks = await Task.Run(() => DiskFinder.Find(reading));
     var found = new FoundFrames
     {
-      Frames = from_scans.Disks.Select(DiskFrame.Of).ToList(),
-      AgainstGlass = from_scans.AgainstGlass,
+      Frames = foundDisks.Disks.Select(DiskFrame.Of).ToList(),
+      AgainstGlass = foundDisks.AgainstGlass,
     };
     if (keep) DiskFound.Keep(job, f => f.Frames, name, on, found);
     return found;
@@ -296,7 +296,7 @@ public partial class DisksView
     var export = Shell is { } shell ? shell.Project.Export : ExportFormat.Png;
     foreach (var disk in items.Where(d => d.Stitch is null && d.Finished != finished))
       disk.FinishedPieces = finished
-        ? CardFor(disk, _disks.IndexOf(disk) + 1, export).Files.Select(f => PieceKey(f.Item2)).Distinct().ToList()
+        ? CardFor(disk, _disks.IndexOf(disk) + 1, export).Files.Select(f => PieceKey(f.Piece)).Distinct().ToList()
         : [];
     var marked = DiskOrder.MarkFinished(_disks, items, finished);
     // When no item changed state, nothing is stored or shown.

@@ -25,8 +25,7 @@ namespace DiskScan.Views
 			// no disk is open.
 			if (PictureList.SelectedItem is not PictureItem shot || _framed != shot.Name || _disk != null) { return; }
 			var name = shot.Name;
-			IReadOnlyList<DiskFrame>? known;
-			known = KnownFrames(name);
+			var known = KnownFrames(name);
 			if (known == null || index < 0 || index >= known.Count) { return; }
 			if (!_job.Scans.TryGetValue(name, out var scan)) { _job.Scans[name] = scan = new(); }
 			// Frames are copied from the known frames the first time a scan is edited, so the edit
@@ -126,7 +125,7 @@ namespace DiskScan.Views
 		/// <summary>
 		/// The disks now. A disk stays where it is made from: it is taken out when a
 		/// picture behind it is no longer a disk sheet, and it comes back when it is
-		/// again. A disk that cannot be be told apart from knowing it by its name yet
+		/// again. A disk that cannot be told apart from knowing it by its name yet
 		/// waits at the very end, so a picture read a moment later never moves the list.
 		/// </summary>
 		private void ListDisks()

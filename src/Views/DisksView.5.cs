@@ -18,7 +18,7 @@ namespace DiskScan.Views
 {
     public partial class DisksView : UserControl
     {
-        #region The graded disks
+        #region Showing a stitch
 
         private async Task ShowStitchAsync(DiskRow row, bool sleeve, string what, int shown)
         {
@@ -161,7 +161,7 @@ namespace DiskScan.Views
 
         #endregion
 
-        #region Turning
+        #region Moving the layers
 
         /// <summary>
         /// The tops of the level strips below the first, in millimetres off
@@ -197,12 +197,12 @@ namespace DiskScan.Views
         private void KeepMoved(Stitched st)
         {
             // This is read before Keep, which writes the pieces into the join and may change what
-            // Stitching reports. The disk list is then refreshed only if the disk counted as
-            // joined before the move.
-            var joined = st.Row is { } r && !Stitching(JoinOf(r.Entry, st.Sleeve));
+            // Stitching reports. The disk list is then refreshed only if the disk did not count
+            // as joined before the move.
+            var newlyJoined = st.Row is { } r && !Stitching(JoinOf(r.Entry, st.Sleeve));
             Keep(st);
             View.ShowJoins(JoinsOf(st));
-            if (joined)
+            if (newlyJoined)
                 ShowDisks(); // the list's mark of a joined disk
         }
 

@@ -37,8 +37,8 @@ public partial class DisksView
         if (!CanStitch(rows) || Root is null) return;
         if (rows.Any(r => r.Entry.Stitch != null))
         { Status = "A stitch is one picture already: pick only items that are not stitches to stitch them."; return; }
-        if (rows.FirstOrDefault(r => !r.Entry.HasFront) is { } flapless)
-        { Status = flapless.Title + " has no front to stitch."; return; }
+        if (rows.FirstOrDefault(r => !r.Entry.HasFront) is { } frontless)
+        { Status = frontless.Title + " has no front to stitch."; return; }
         var fronts = rows.Select(r => r.Entry.Front!).ToList();
         var what = rows.Count == 1
             ? $"Item {rows[0].Number}, its flaps folded out"
@@ -50,11 +50,11 @@ public partial class DisksView
         using var _ = Working();
         // The same scan can be shared by several items, so names are de-duplicated without regard
         // to case before reading.
-        var stillThere = rows.SelectMany(r => UnreadOf(r.Entry)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        if (stillThere.Count > 0)
+        var unread = rows.SelectMany(r => UnreadOf(r.Entry)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (unread.Count > 0)
         {
             // The stop check lets the read give up once another show has started.
-            bool read = await ReadForDisksAsync(stillThere, () => shown == _shown);
+            bool read = await ReadForDisksAsync(unread, () => shown == _shown);
             if (shown != _shown) return;
             if (!read) { Status = "The items could not be stitched: a picture they are on could not be read, the log says why."; return; }
         }
@@ -164,9 +164,9 @@ public partial class DisksView
         // The job gets copies, so later edits to the list do not change what was saved in the job.
         _job.Disks = _disks.Select(d => d.Copy()).ToList();
         free.Listed = true;
-        free.What = $"Stitch {added.Item2}";
+        free.What = $"Stitch {added.number}";
         ShowDisks();
-        if (DiskList.Items.OfType<DiskRow>().FirstOrDefault(r => ReferenceEquals(r.Entry, added.Item1)) is { } row)
+        if (DiskList.Items.OfType<DiskRow>().FirstOrDefault(r => ReferenceEquals(r.Entry, added.entry)) is { } row)
         {
             // _filling keeps the selection handlers from treating this programmatic pick as a user
             // pick.
@@ -177,15 +177,15 @@ public partial class DisksView
         }
         ViewTitle.Text = free.What;
         ShowStrip();
-        // Item3 lists the items the stitch took the place of. It may be empty, hold one item or
+        // added.taken lists the items the stitch took the place of. It may be empty, hold one item or
         // hold several.
-        string where = added.Item3.Count switch
+        string where = added.taken.Count switch
         {
             0 => "",
-            1 => $", in the place of item {added.Item3[0]}",
-            _ => ", in the place of items " + string.Join(", ", added.Item3),
+            1 => $", in the place of item {added.taken[0]}",
+            _ => ", in the place of items " + string.Join(", ", added.taken),
         };
-        Status = $"Item {added.Item2}: the stitch, in the list{where}, finished. Its pieces' frames are green with its number on their pictures.";
+        Status = $"Item {added.number}: the stitch, in the list{where}, finished. Its pieces' frames are green with its number on their pictures.";
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public partial class DisksView
                     Join = st.Join,
                     What = st.What,
                     Pieces = st.Pieces.Select(p => new Laid(p.Image, p.Piece,
-                        looks.TryGetValue(p.Piece.Source, out var look) ? look.Item1 : null)).ToList(),
+                        looks.TryGetValue(p.Piece.Source, out var look) ? look.Cut : null)).ToList(),
                     Key = st.Key,
                     LayerOf = st.LayerOf,
                     LookOf = st.LookOf,
@@ -398,7 +398,7 @@ public partial class DisksView
             var bare = layer();
             var flaps = flapsSet ?? FoundFlaps(part, () => DiskCutter.Cut(part.Path, part.Glass, part.Area, part.Frame, 1));
             var room = DiskSleeves.FlappedRoom(bare.Base, flaps);
-            return bare.Then(s => s.Padded(room.Item1, room.Item2, room.Item3, room.Item4))
+            return bare.Then(s => s.Padded(room.left, room.top, room.width, room.height))
                 with { After = _ => DiskSleeves.WithFlapsOut(bare.Base, flaps) };
         };
     }
