@@ -27,7 +27,7 @@ namespace DiskScan.Views
 
             // A stitch entry ignores the kind entirely: one row and no label parts, and exports
             // later use only inSleeve[0].
-            var (object_, parts, inSleeve, detail, fitsTape) = d.Stitch != null
+            var (object_, parts, inSleeve, detail, hasLabel) = d.Stitch != null
                 ? ("Stitch", Array.Empty<PieceRow>(),
                     new[] { Row("Stitch", DiskSide.Front, d.Front, $"{d.Stitch.Pieces.Count} pieces joined") },
                     "The stitch", false)
@@ -91,10 +91,10 @@ namespace DiskScan.Views
 
             // The label's stitch heads its card, with the pieces it is made of nested below it.
             bool woven = d.Stitch != null;
-            // The label stitch is dropped for a stitch entry, for kinds whose card has fitsTape
+            // The label stitch is dropped for a stitch entry, for kinds whose card has hasLabel
             // false, and when Stitching says no; from here on labelStitch2 being null means no
             // stitched label row and no stitched label export.
-            var labelStitch2 = woven || !fitsTape || !Stitching(labelStitch) ? null : labelStitch;
+            var labelStitch2 = woven || !hasLabel || !Stitching(labelStitch) ? null : labelStitch;
             PieceRow stitched = null;
             if (labelStitch2 is { } stitch2)
             {
@@ -163,7 +163,7 @@ namespace DiskScan.Views
             // card shows "Nothing yet".
             var files = exports.SelectMany(e => ExportNames.For(e.Item2.Side, e.Item1, extension)).ToList();
 
-            return new ObjectCard($"{object_} {number}", parts, inSleeve, detail, fitsTape,
+            return new ObjectCard($"{object_} {number}", parts, inSleeve, detail, hasLabel,
                 files.Count == 0 ? "Nothing yet" : string.Join("\n", files), exports);
 
             // A frame the card shows as it is, in no slot.
