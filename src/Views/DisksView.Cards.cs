@@ -90,17 +90,17 @@ namespace DiskScan.Views
                 };
 
             // The label's stitch heads its card, with the pieces it is made of nested below it.
-            bool woven = d.Stitch != null;
+            bool isStitchEntry = d.Stitch != null;
             // The label stitch is dropped for a stitch entry, for kinds whose card has hasLabel
-            // false, and when Stitching says no; from here on labelStitch2 being null means no
+            // false, and when Stitching says no; from here on labelStitchShown being null means no
             // stitched label row and no stitched label export.
-            var labelStitch2 = woven || !hasLabel || !Stitching(labelStitch) ? null : labelStitch;
+            var labelStitchShown = isStitchEntry || !hasLabel || !Stitching(labelStitch) ? null : labelStitch;
             PieceRow stitched = null;
-            if (labelStitch2 is { } stitch2)
+            if (labelStitchShown is { } stitch)
             {
                 // Sections, when present, give the laid-out order; without them the raw pieces are
                 // used, so the count shown can differ between the two.
-                var laidOut = stitch2.Sections?.Select(s => s.Source) ?? stitch2.Pieces.Select(p => p.Source);
+                var laidOut = stitch.Sections?.Select(s => s.Source) ?? stitch.Pieces.Select(p => p.Source);
                 var pieces = laidOut.ToList();
                 stitched = new PieceRow
                 {
@@ -108,7 +108,7 @@ namespace DiskScan.Views
                     Side = DiskSide.Label,
                     Present = true,
                     IsStitch = true,
-                    Source = $"{pieces.Count} pieces " + (stitch2.Mode is null ? "laid, not joined yet" : "joined"),
+                    Source = $"{pieces.Count} pieces " + (stitch.Mode is null ? "laid, not joined yet" : "joined"),
                 };
                 // The stitched row goes first, then the plain label rows re-made as nested copies
                 // with InStitch set, then any rows that were already stitches, kept as they were.
@@ -154,7 +154,7 @@ namespace DiskScan.Views
                 : [.. parts.Concat(inSleeve).Where(p => p.Present && !(p.IsStitch && !p.OfSleeve)).Select(p => ($"{stem} {p.Name.ToLowerInvariant()}", p))];
             // A stitched label is exported only once it has a Mode; a stitch laid out but not
             // joined adds no file.
-            if (labelStitch2?.Mode is not null && stitched is not null)
+            if (labelStitchShown?.Mode is not null && stitched is not null)
             {
                 // Put first so its file names head the list, ahead of the per-piece exports.
                 exports = [($"{stem} stitched label", stitched), .. exports];
