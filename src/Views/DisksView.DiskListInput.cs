@@ -84,16 +84,16 @@ namespace DiskScan.Views
         {
             // A release on the kind tag of a typed row opens its types. The row is made the sole
             // pick first so the types apply to it alone.
-            if (_dragFrom is var (_, kind) && RowAt(e.OriginalSource) == kind && kind.Typed &&
+            if (_dragFrom is var (_, row) && RowAt(e.OriginalSource) == row && row.Typed &&
                 e.OriginalSource is FrameworkElement { Tag: "kind" } box)
             {
                 _dragFrom = null;
                 // Reselecting is skipped when the row is already the only pick, which avoids a
                 // needless selection change.
-                if (DiskList.SelectedItems.Count != 1 || DiskList.SelectedItem != kind)
-                    DiskList.PickOnly(kind);
+                if (DiskList.SelectedItems.Count != 1 || DiskList.SelectedItem != row)
+                    DiskList.PickOnly(row);
 
-                OpenTypes(kind, box);
+                OpenTypes(row, box);
                 e.Handled = true;
             }
             else if (_dragFrom is var (_, clicked) && RowAt(e.OriginalSource) == clicked && ClickedOnCard(clicked, e.OriginalSource))
