@@ -235,8 +235,8 @@ public partial class DisksView
 		}
 		List<string> editedFrames = [.. rows.Where(r => _job.Scans.TryGetValue(r.Name, out var scanned)
 			&& scanned.Frames != null).Select(r => r.Name)];
-		List<string> editedLabels = [.. rows.Where(r => _job.Labels.Keys.Any(k => UnfinishedPart(k, r.Name))).Select(r => r.Name)];
-		List<string> editedFlaps = [.. rows.Where(r => _job.Flaps.Keys.Any(k => UnfinishedPart(k, r.Name))).Select(r => r.Name)];
+		List<string> editedLabels = [.. rows.Where(r => _job.Labels.Keys.Any(k => KeyOnScan(k, r.Name))).Select(r => r.Name)];
+		List<string> editedFlaps = [.. rows.Where(r => _job.Flaps.Keys.Any(k => KeyOnScan(k, r.Name))).Select(r => r.Name)];
 		(string what, string sets) = FindAgainAsked(rows.Select(r => r.Name).ToList(), editedFrames, editedLabels, editedFlaps);
 		// The question is marked as weighty only when something set by hand would be thrown away.
 		bool any = editedFrames.Count + editedLabels.Count + editedFlaps.Count > 0;
@@ -262,11 +262,11 @@ public partial class DisksView
 			}
 			// The keys are copied to a list first, since the dictionary cannot be changed while it
 			// is enumerated.
-			foreach (string key in _job.Labels.Keys.Where(k => UnfinishedPart(k, row.Name)).ToList())
+			foreach (string key in _job.Labels.Keys.Where(k => KeyOnScan(k, row.Name)).ToList())
 			{
 				_job.Labels.Remove(key);
 			}
-			foreach (string key in _job.Flaps.Keys.Where(k => UnfinishedPart(k, row.Name)).ToList())
+			foreach (string key in _job.Flaps.Keys.Where(k => KeyOnScan(k, row.Name)).ToList())
 			{
 				_job.Flaps.Remove(key);
 			}

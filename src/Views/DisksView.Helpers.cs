@@ -45,12 +45,12 @@ public partial class DisksView : System.Windows.Controls.UserControl
     }
 
     /// <summary>Whether a stored frame key points at the scan with this name.</summary>
-    internal static bool UnfinishedPart(string? key, string name)
+    internal static bool KeyOnScan(string? key, string name)
     {
-        var ref_ = DisksJob.Parse(key);
+        var frame = DisksJob.Parse(key);
         // A key that does not parse never matches. The scan name is compared ignoring case, so
         // "Disk1" and "disk1" count as the same scan.
-        return ref_ is not null && string.Equals(ref_.Scan, name, StringComparison.OrdinalIgnoreCase);
+        return frame is not null && string.Equals(frame.Scan, name, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>A spine, a generic piece or any label.</summary>
