@@ -215,7 +215,7 @@ public partial class DisksView : UserControl
 				Status = what + ": " + name.ToLowerInvariant() + " could not be made.";
 				return;
 			}
-			(LayerSource item, CutOut plain, ColourSnap snapx) = taken.Value;
+			(LayerSource item, CutOut plain, ColourSnap snap) = taken.Value;
 			string key = item.Key;
 			// The job's own strokes, so that what is painted lands back in it; a copy is
 			// what gets painted from in the background.
@@ -230,14 +230,14 @@ public partial class DisksView : UserControl
 			// adds strokes to meanwhile.
 			List<RetouchStroke> now = strokes.ToList();
 			CutMapping map = item.Map;
-			CutOut painted = await Task.Run(() => DiskStrokes.PaintedOn(plain, map, DiskStrokes.Levelled(now, levels), snapx));
+			CutOut painted = await Task.Run(() => DiskStrokes.PaintedOn(plain, map, DiskStrokes.Levelled(now, levels), snap));
 			// Checked again after the second background step, for the same reason: painting can
 			// take long enough for the side to change.
 			if (shown != _shown || !still() || !ReferenceEquals(_stitched, st))
 			{
 				return;
 			}
-			_retouch!.Load(key, name.ToLowerInvariant() + " of " + st.What.ToLowerInvariant(), plain, painted, map, strokes, levels, snapx);
+			_retouch!.Load(key, name.ToLowerInvariant() + " of " + st.What.ToLowerInvariant(), plain, painted, map, strokes, levels, snap);
 			Status = $"{what}: painting {name.ToLowerInvariant()} where it lies" +
 				(strokes.Count != 0 ? $", with its {strokes.Count} stroke{(strokes.Count == 1 ? "" : "s")}" : "") +
 				". " + "The pointer moves and takes the layers; Finalize stitch makes them one picture.";
@@ -263,7 +263,7 @@ public partial class DisksView : UserControl
 		int IndexOf(string source) => st.Pieces.FindIndex(p => p.Piece.Source == source);
 		// The remembered piece is used only when it is still among the pieces; a source that left
 		// the stitch falls through to the first painted layer.
-		if (_layerTaken.GetValueOrDefault(st.Key) is { } source0 && IndexOf(source0) is var i && i >= 0)
+		if (_layerTaken.GetValueOrDefault(st.Key) is { } kept && IndexOf(kept) is var i && i >= 0)
 		{
 			if (painted(i))
 			{
@@ -271,7 +271,7 @@ public partial class DisksView : UserControl
 			}
 			// A sleeve flap without a picture of its own opens on the sleeve's back, when the back
 			// is there and has one.
-			if (source0.StartsWith("sleeve flap:", StringComparison.Ordinal) && IndexOf("sleeve back") is var k && k >= 0 && painted(k))
+			if (kept.StartsWith("sleeve flap:", StringComparison.Ordinal) && IndexOf("sleeve back") is var k && k >= 0 && painted(k))
 			{
 				return k;
 			}
@@ -402,7 +402,7 @@ public partial class DisksView : UserControl
 		Status = "Making " + what.ToLowerInvariant() + "…";
 		try
 		{
-			(CutOut Plain, CutOut Painted, ColourSnap Snapx) = await Task.Run(() =>
+			(CutOut Plain, CutOut Painted, ColourSnap Snap) = await Task.Run(() =>
 			{
 				(CutOut cut, ColourSnap snap) = make() ?? throw new InvalidOperationException("It has no pieces.");
 				return (cut, DiskStrokes.PaintedOn(cut, CutMapping.Itself, DiskStrokes.Levelled(now, levels), snap), snap);
@@ -413,7 +413,7 @@ public partial class DisksView : UserControl
 			{
 				return;
 			}
-			_retouch!.Load(key, name, Plain, Painted, CutMapping.Itself, strokes, levels, Snapx);
+			_retouch!.Load(key, name, Plain, Painted, CutMapping.Itself, strokes, levels, Snap);
 			Status = $"{what}, stitched" + (strokes.Count != 0 ? $", with its {strokes.Count} stroke{(strokes.Count == 1 ? "" : "s")}" : "") + ".";
 		}
 		catch (Exception error)
