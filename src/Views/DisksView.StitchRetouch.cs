@@ -271,7 +271,7 @@ public partial class DisksView : UserControl
 			}
 			// A sleeve flap without a picture of its own opens on the sleeve's back, when the back
 			// is there and has one.
-			if (kept.StartsWith("sleeve flap:", StringComparison.Ordinal) && IndexOf("sleeve back") is var k && k >= 0 && painted(k))
+			if (kept.StartsWith(DiskStitch.FlapPrefix, StringComparison.Ordinal) && IndexOf(DiskStitch.SleeveBack) is var k && k >= 0 && painted(k))
 			{
 				return k;
 			}
@@ -337,20 +337,20 @@ public partial class DisksView : UserControl
 		string name = $"{row.Title.ToLowerInvariant()}'s {(at.Sleeve ? "sleeve" : "label")} piece {at.Index + 1}";
 		FrameRef? region = source switch
 		{
-			"front" when row.Entry.HasFront => row.Entry.Front,
-			"back" => row.Entry.Back,
-			"spine" => row.Entry.Spine,
-			"sleeve front" => row.Entry.SleeveFront,
-			"sleeve back" => row.Entry.SleeveBack,
-			_ when source.StartsWith("part:", StringComparison.Ordinal) && DisksJob.Parse(source["part:".Length..]) is { } part && FrameExists(part)
+			DiskStitch.Front when row.Entry.HasFront => row.Entry.Front,
+			DiskStitch.Back => row.Entry.Back,
+			DiskStitch.Spine => row.Entry.Spine,
+			DiskStitch.SleeveFront => row.Entry.SleeveFront,
+			DiskStitch.SleeveBack => row.Entry.SleeveBack,
+			_ when source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal) && DisksJob.Parse(source[DiskStitch.PartPrefix.Length..]) is { } part && FrameExists(part)
 				=> part,
 			_ => null
 		};
 		// The "or" pattern binds to the strings alone, so this reads as region != null and source
 		// being "front" or "back".
-		if (region != null && source is "front" or "back")
+		if (region != null && source is DiskStitch.Front or DiskStitch.Back)
 		{
-			await ShowLabelRetouchAsync(row, region, source == "back", what, name, shown, () => _disk == row);
+			await ShowLabelRetouchAsync(row, region, source == DiskStitch.Back, what, name, shown, () => _disk == row);
 			return;
 		}
 		if (region != null)
@@ -358,9 +358,9 @@ public partial class DisksView : UserControl
 			await ShowPartRetouchAsync(region, what, name, 0, null, shown, () => _disk == row);
 			return;
 		}
-		if (source.StartsWith("picture:", StringComparison.Ordinal) && Root is { } root)
+		if (source.StartsWith(DiskStitch.PicturePrefix, StringComparison.Ordinal) && Root is { } root)
 		{
-			string path = source["picture:".Length..];
+			string path = source[DiskStitch.PicturePrefix.Length..];
 			if (File.Exists(RootPictures.Full(root, path)))
 			{
 				await ShowPictureRetouchAsync(path, RootPictures.Full(root, path), what, shown, () => _disk == row);
