@@ -78,7 +78,7 @@ namespace DiskScan.Views
             {
                 string now = DiskStitch.Key(sleeve, entry);
                 if (now == was || !_disks.Contains(entry)) continue;
-                if (was.Contains("new:") || now.Contains("new:"))
+                if (was.Contains(DiskStitch.NewPrefix) || now.Contains(DiskStitch.NewPrefix))
                 {
                     Rename(_job.Stitches, was, now);
                     Rename(_job.OneLevels, was, now);
