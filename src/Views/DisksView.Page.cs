@@ -104,8 +104,8 @@ namespace DiskScan.Views
         {
             _picturePress = null;
             ListBoxItem? item = ItemsControl.ContainerFromElement(PictureList, e.OriginalSource as DependencyObject) as ListBoxItem;
-            if (_disk is null || Keyboard.Modifiers != ModifierKeys.None || item?.DataContext is not PictureItem full) return;
-            _picturePress = (e.GetPosition(PictureList), full);
+            if (_disk is null || Keyboard.Modifiers != ModifierKeys.None || item?.DataContext is not PictureItem picture) return;
+            _picturePress = (e.GetPosition(PictureList), picture);
             e.Handled = true;
         }
 
@@ -197,14 +197,14 @@ namespace DiskScan.Views
             }).ToList();
             // Every picture is listed, the marked ones first; the rest go in a group of their own
             // once some are marked.
-            var cut = all.Where(p => p.IsMarked).Concat(all.Where(p => !p.IsMarked)).ToList();
-            if (cut.Any(p => p.IsMarked))
-                foreach (var rest in cut.Where(p => !p.IsMarked)) rest.Group = "rest";
+            var ordered = all.Where(p => p.IsMarked).Concat(all.Where(p => !p.IsMarked)).ToList();
+            if (ordered.Any(p => p.IsMarked))
+                foreach (var rest in ordered.Where(p => !p.IsMarked)) rest.Group = "rest";
             _filling = true;
-            var view = new ListCollectionView(cut);
+            var view = new ListCollectionView(ordered);
             view.GroupDescriptions.Add(new PropertyGroupDescription(nameof(PictureItem.Group)));
             PictureList.ItemsSource = view;
-            foreach (var p in cut.Where(p => picked.Contains(p.Name))) PictureList.SelectedItems.Add(p);
+            foreach (var p in ordered.Where(p => picked.Contains(p.Name))) PictureList.SelectedItems.Add(p);
             _filling = false;
             if (PictureList.SelectedItem is { } current) PictureList.ScrollIntoView(current);
             if (focusHere) KeepKeyboard();
