@@ -347,11 +347,11 @@ public partial class DisksView : UserControl
                 var colour = new Bgr(shown.Pixels[i * 4], shown.Pixels[i * 4 + 1], shown.Pixels[i * 4 + 2]);
                 counts[colour] = counts.GetValueOrDefault(colour) + 1;
             }
-        var colours2 = new List<Bgr>();
+        var ranked = new List<Bgr>();
         // Most common first, cut to 256; colours past that have no swatch and cannot be locked or
         // edited from the bar.
-        colours2.AddRange(counts.OrderByDescending(c => c.Value).Take(256).Select(c => c.Key));
-        return colours2;
+        ranked.AddRange(counts.OrderByDescending(c => c.Value).Take(256).Select(c => c.Key));
+        return ranked;
     }
 
     /// <summary>Applies a colour group to the disks the dialog picks.</summary>
@@ -373,7 +373,7 @@ public partial class DisksView : UserControl
         // The stitch when one is open, else the disk picked.
         var index = _free is { } stitch
             ? rows.FindIndex(r => ReferenceEquals(r.Entry.Stitch, stitch.Join))
-            : _disk is { } picked2 ? rows.IndexOf(picked2) : -1;
+            : _disk is { } chosen ? rows.IndexOf(chosen) : -1;
         if (index < 0) return;
         var from = ColourBox.Current;
         // A stitch covers both sides, so its colours are given as Both.
