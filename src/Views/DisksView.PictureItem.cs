@@ -10,7 +10,7 @@ using DiskScan.Processing;
 namespace DiskScan.Views;
 
 /// <summary>
-/// Parts/3. List every disk: its sides, picture by picture.
+/// List every disk: its sides, picture by picture.
 /// </summary>
 public partial class DisksView : UserControl
 {
