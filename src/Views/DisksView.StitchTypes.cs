@@ -12,7 +12,6 @@ using DiskScan.Disks;
 using ColourSettings = ArchiveTools.Shared.Processing.ColourSettings;
 using PictureLevels = ArchiveTools.Shared.Processing.PictureLevels;
 using WpfPoint = System.Windows.Point;
-using PartFrame = DiskScan.Disks.DiskFrame;
 
 namespace DiskScan.Views;
 
@@ -88,7 +87,7 @@ public partial class DisksView : UserControl
     /// </summary>
     private sealed record SectionMaker
         (StitchSection Section, string Name, string Key,
-         Func<CutOut> Plain, Func<CutOut, PartFrame> FrameOn, Func<CutOut> Piece,
+         Func<CutOut> Plain, Func<CutOut, DiskFrame> FrameOn, Func<CutOut> Piece,
          Func<(double H, double V)>? At = null, FrameRef? Label = null,
          /// The sleeve only: a foot that moved off the label and so stands alone,
          /// by name and as it was shot.
