@@ -47,36 +47,35 @@ public partial class DisksView : UserControl
         public Func<string, Look> LookOf { get; init; } = _ => default!;
     }
 
-    /// <summary>One shared cut to edit and paste across every scan.</summary>
-    /// Base label plus the section left remapped to the cloned mapping, when there
-    /// is one: hand-drawing a label makes its area the identity, and without this
-    /// the carried cut would lose the edit.
+    /// <summary>The section whose crop frame is being set on screen: its disk, side, index and
+    /// source, the size of its cut in millimetres, and the label whose frame is set instead,
+    /// when it is a label's frame that is drawn.</summary>
     private sealed record Cropping
         (DiskRow Row, bool Sleeve, int Index, string Source, Size Mm, FrameRef Label);
 
     /// <summary>
-    /// One master part as the cloning view shows it: the section's content under
-    /// whatever adjustment has been made on it, and the cut that push-pull
-    /// produces from that adjusted part — push-pull acts on the adjusted plane.
-    /// Nothing is stored; the adjustment is a function from the content.
+    /// One layer of a stitch, to paint on: the cut it is made from and that cut's mapping,
+    /// where the layer lies over the cut, the key its strokes are kept under, the strokes
+    /// under it and its own, and what is done to it after the shaping, if anything.
+    /// Nothing is stored; the layer's picture is made from the cut when it is asked for.
     /// </summary>
     private sealed record LayerSource
         (CutOut Base, CutMapping BaseMap, LayerShape Shape, string? Key,
          IReadOnlyList<RetouchStroke> Under, IReadOnlyList<RetouchStroke> Own,
          Func<CutOut, CutOut>? After = null)
     {
-        /// The part as drawn on, before push-pull: everything the adjustment does
-        /// beneath the shape.
+        /// The layer's picture, unpainted: the cut laid in its shape, then After when
+        /// there is one.
         public CutOut Bare() => After is null
             ? Shape.IsWhole ? Base : Shape.Apply(Base)
             : After(Shape.Apply(Base));
 
-        /// The adjusted plane before push-pull, in the before-lens.
+        /// The mapping of the layer's pixels: the cut's, through the shape.
         public CutMapping Map =>
             Shape.IsWhole ? BaseMap
                 : CutMapping.Layered(BaseMap, Base.Width, Base.Height, Shape);
 
-        /// The same content under one more uniform shaping of the lens.
+        /// The same layer with its shape changed.
         public LayerSource Then(Func<LayerShape, LayerShape> shape) =>
             this with { Shape = shape(Shape) };
     }
@@ -89,11 +88,10 @@ public partial class DisksView : UserControl
         (StitchSection Section, string Name, string Key,
          Func<CutOut> Plain, Func<CutOut, DiskFrame> FrameOn, Func<CutOut> Piece,
          Func<(double H, double V)>? At = null, FrameRef? Label = null,
-         /// The sleeve only: a foot that moved off the label and so stands alone,
-         /// by name and as it was shot.
+         /// The sleeve only: the flaps folded out of its back, each by name, as cut and
+         /// where its middle lies.
          Func<System.Collections.Generic.List<(string Name, CutOut Shot, double H, double V)>>? Flaps = null,
-         /// Only a pull that has been made already: where its shaping stands, away
-         /// from the identity the maker is born into.
+         /// The section as a layer to paint on; null where it cannot be one.
          Func<LayerSource>? Layer = null);
 
     private sealed partial record StitchLayout
@@ -103,10 +101,8 @@ public partial class DisksView : UserControl
           System.Collections.Generic.IReadOnlyDictionary<string, (CutOut Cut, ColourSnap Snap)> Looks,
           System.Func<string, Look> LookOf)
     {
-        /// The serieswide cut on one session source: the shared look when a claim
-        /// has been accepted, else the cut as it stands — a single cropping's
-        /// pending edit lives in the disk's own cache, and drawing with the stitch
-        /// tool must show it rather than hide it behind the last shared cut.
+        /// The cut shown for a source: its looked cut when it has a look, else the cut as
+        /// it is.
         public CutOut Shown(string source, CutOut image) =>
             Looks.TryGetValue(source, out var shared) ? shared.Cut : image;
     }
