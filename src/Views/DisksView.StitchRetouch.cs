@@ -222,7 +222,7 @@ public partial class DisksView : UserControl
 			List<RetouchStroke> strokes = JobStrokes(key);
 			// Held strokes are kept only when they belong to another key; reopening the same layer
 			// keeps what paint already holds.
-			if (_held?.Item1 != key)
+			if (_held?.Key != key)
 			{
 				_held = (key, strokes.ToList());
 			}
@@ -390,7 +390,7 @@ public partial class DisksView : UserControl
 		_cropping = null;
 		TurnLeftButton.IsEnabled = TurnRightButton.IsEnabled = false;
 		// The stitch's own strokes, kept as the job wrote them.
-		if (_held?.Item1 != key)
+		if (_held?.Key != key)
 		{
 			_held = (key, join.Strokes.ToList());
 		}
