@@ -127,8 +127,8 @@ public partial class DisksView : System.Windows.Controls.UserControl
     private static readonly PairedPart SleeveFront = new("Sleeve front", d => d.SleeveFront, (d, r) => d.SleeveFront = r);
     private static readonly PairedPart SleeveBack = new("Sleeve back", d => d.SleeveBack, (d, r) => d.SleeveBack = r);
 
-    /// <summary>A piece dragged from the write-up comes back to its own frame - the dragged list
-    /// names both the picture and the frames, in the order they were picked up.</summary>
+    /// <summary>Frames dragged off a picture onto the list: the picture's name and the frames'
+    /// indexes.</summary>
     private sealed record DraggedFrames(string Picture, IReadOnlyList<int> Frames);
 
     /// <summary>One object in the list on the right, with its pieces.</summary>

@@ -246,7 +246,7 @@ public partial class DisksView : Controls.UserControl
       return null;
    }
 
-   /// <summary>The kind of the picture a piece's strokes are in, for deciding which side it is.</summary>
+   /// <summary>The entry's own kind, else the kind of its front's frame on its sheet.</summary>
    DiskKind? KindOf(DiskEntry entry)
    {
       if (entry.Kind is { } own)
