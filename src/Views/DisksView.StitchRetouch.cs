@@ -215,14 +215,14 @@ public partial class DisksView : UserControl
 				Status = what + ": " + name.ToLowerInvariant() + " could not be made.";
 				return;
 			}
-			(LayerSource item, CutOut plain, ColourSnap snapx) = taken.Value;
+			(LayerSource item, CutOut plain, ColourSnap snap) = taken.Value;
 			string key = item.Key;
 			// The job's own strokes, so that what is painted lands back in it; a copy is
 			// what gets painted from in the background.
 			List<RetouchStroke> strokes = JobStrokes(key);
 			// Held strokes are kept only when they belong to another key; reopening the same layer
 			// keeps what paint already holds.
-			if (_held?.Item1 != key)
+			if (_held?.Key != key)
 			{
 				_held = (key, strokes.ToList());
 			}
@@ -230,14 +230,14 @@ public partial class DisksView : UserControl
 			// adds strokes to meanwhile.
 			List<RetouchStroke> now = strokes.ToList();
 			CutMapping map = item.Map;
-			CutOut painted = await Task.Run(() => DiskStrokes.PaintedOn(plain, map, DiskStrokes.Levelled(now, levels), snapx));
+			CutOut painted = await Task.Run(() => DiskStrokes.PaintedOn(plain, map, DiskStrokes.Levelled(now, levels), snap));
 			// Checked again after the second background step, for the same reason: painting can
 			// take long enough for the side to change.
 			if (shown != _shown || !still() || !ReferenceEquals(_stitched, st))
 			{
 				return;
 			}
-			_retouch!.Load(key, name.ToLowerInvariant() + " of " + st.What.ToLowerInvariant(), plain, painted, map, strokes, levels, snapx);
+			_retouch!.Load(key, name.ToLowerInvariant() + " of " + st.What.ToLowerInvariant(), plain, painted, map, strokes, levels, snap);
 			Status = $"{what}: painting {name.ToLowerInvariant()} where it lies" +
 				(strokes.Count != 0 ? $", with its {strokes.Count} stroke{(strokes.Count == 1 ? "" : "s")}" : "") +
 				". " + "The pointer moves and takes the layers; Finalize stitch makes them one picture.";
@@ -263,7 +263,7 @@ public partial class DisksView : UserControl
 		int IndexOf(string source) => st.Pieces.FindIndex(p => p.Piece.Source == source);
 		// The remembered piece is used only when it is still among the pieces; a source that left
 		// the stitch falls through to the first painted layer.
-		if (_layerTaken.GetValueOrDefault(st.Key) is { } source0 && IndexOf(source0) is var i && i >= 0)
+		if (_layerTaken.GetValueOrDefault(st.Key) is { } kept && IndexOf(kept) is var i && i >= 0)
 		{
 			if (painted(i))
 			{
@@ -271,7 +271,7 @@ public partial class DisksView : UserControl
 			}
 			// A sleeve flap without a picture of its own opens on the sleeve's back, when the back
 			// is there and has one.
-			if (source0.StartsWith("sleeve flap:", StringComparison.Ordinal) && IndexOf("sleeve back") is var k && k >= 0 && painted(k))
+			if (kept.StartsWith(DiskStitch.FlapPrefix, StringComparison.Ordinal) && IndexOf(DiskStitch.SleeveBack) is var k && k >= 0 && painted(k))
 			{
 				return k;
 			}
@@ -337,20 +337,20 @@ public partial class DisksView : UserControl
 		string name = $"{row.Title.ToLowerInvariant()}'s {(at.Sleeve ? "sleeve" : "label")} piece {at.Index + 1}";
 		FrameRef? region = source switch
 		{
-			"front" when row.Entry.HasFront => row.Entry.Front,
-			"back" => row.Entry.Back,
-			"spine" => row.Entry.Spine,
-			"sleeve front" => row.Entry.SleeveFront,
-			"sleeve back" => row.Entry.SleeveBack,
-			_ when source.StartsWith("part:", StringComparison.Ordinal) && DisksJob.Parse(source["part:".Length..]) is { } part && FrameExists(part)
+			DiskStitch.Front when row.Entry.HasFront => row.Entry.Front,
+			DiskStitch.Back => row.Entry.Back,
+			DiskStitch.Spine => row.Entry.Spine,
+			DiskStitch.SleeveFront => row.Entry.SleeveFront,
+			DiskStitch.SleeveBack => row.Entry.SleeveBack,
+			_ when source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal) && DisksJob.Parse(source[DiskStitch.PartPrefix.Length..]) is { } part && FrameExists(part)
 				=> part,
 			_ => null
 		};
 		// The "or" pattern binds to the strings alone, so this reads as region != null and source
 		// being "front" or "back".
-		if (region != null && source is "front" or "back")
+		if (region != null && source is DiskStitch.Front or DiskStitch.Back)
 		{
-			await ShowLabelRetouchAsync(row, region, source == "back", what, name, shown, () => _disk == row);
+			await ShowLabelRetouchAsync(row, region, source == DiskStitch.Back, what, name, shown, () => _disk == row);
 			return;
 		}
 		if (region != null)
@@ -358,9 +358,9 @@ public partial class DisksView : UserControl
 			await ShowPartRetouchAsync(region, what, name, 0, null, shown, () => _disk == row);
 			return;
 		}
-		if (source.StartsWith("picture:", StringComparison.Ordinal) && Root is { } root)
+		if (source.StartsWith(DiskStitch.PicturePrefix, StringComparison.Ordinal) && Root is { } root)
 		{
-			string path = source["picture:".Length..];
+			string path = source[DiskStitch.PicturePrefix.Length..];
 			if (File.Exists(RootPictures.Full(root, path)))
 			{
 				await ShowPictureRetouchAsync(path, RootPictures.Full(root, path), what, shown, () => _disk == row);
@@ -390,7 +390,7 @@ public partial class DisksView : UserControl
 		_cropping = null;
 		TurnLeftButton.IsEnabled = TurnRightButton.IsEnabled = false;
 		// The stitch's own strokes, kept as the job wrote them.
-		if (_held?.Item1 != key)
+		if (_held?.Key != key)
 		{
 			_held = (key, join.Strokes.ToList());
 		}
@@ -402,7 +402,7 @@ public partial class DisksView : UserControl
 		Status = "Making " + what.ToLowerInvariant() + "…";
 		try
 		{
-			(CutOut Plain, CutOut Painted, ColourSnap Snapx) = await Task.Run(() =>
+			(CutOut Plain, CutOut Painted, ColourSnap Snap) = await Task.Run(() =>
 			{
 				(CutOut cut, ColourSnap snap) = make() ?? throw new InvalidOperationException("It has no pieces.");
 				return (cut, DiskStrokes.PaintedOn(cut, CutMapping.Itself, DiskStrokes.Levelled(now, levels), snap), snap);
@@ -413,7 +413,7 @@ public partial class DisksView : UserControl
 			{
 				return;
 			}
-			_retouch!.Load(key, name, Plain, Painted, CutMapping.Itself, strokes, levels, Snapx);
+			_retouch!.Load(key, name, Plain, Painted, CutMapping.Itself, strokes, levels, Snap);
 			Status = $"{what}, stitched" + (strokes.Count != 0 ? $", with its {strokes.Count} stroke{(strokes.Count == 1 ? "" : "s")}" : "") + ".";
 		}
 		catch (Exception error)
