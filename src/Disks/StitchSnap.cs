@@ -165,10 +165,10 @@ public static class StitchSnap {
         (double X, double Y) step(double x, double y) =>
             (x * cos - y * sin, x * sin + y * cos);
         return [
-            new Edge(at(paper.TopRun.Item1, paper.Top), at(paper.TopRun.Item2, paper.Top), step(0, -1)),
-            new Edge(at(paper.Right, paper.RightRun.Item1), at(paper.Right, paper.RightRun.Item2), step(1, 0)),
-            new Edge(at(paper.BottomRun.Item1, paper.Bottom), at(paper.BottomRun.Item2, paper.Bottom), step(0, 1)),
-            new Edge(at(paper.Left, paper.LeftRun.Item1), at(paper.Left, paper.LeftRun.Item2), step(-1, 0)),
+            new Edge(at(paper.TopRun.Start, paper.Top), at(paper.TopRun.Stop, paper.Top), step(0, -1)),
+            new Edge(at(paper.Right, paper.RightRun.Start), at(paper.Right, paper.RightRun.Stop), step(1, 0)),
+            new Edge(at(paper.BottomRun.Start, paper.Bottom), at(paper.BottomRun.Stop, paper.Bottom), step(0, 1)),
+            new Edge(at(paper.Left, paper.LeftRun.Start), at(paper.Left, paper.LeftRun.Stop), step(-1, 0)),
         ];
     }
 
