@@ -451,7 +451,7 @@ public partial class DisksView : UserControl
         View.LabelName = "Label";
         // When only the tool changed on this picture's retouch, the picture already shown, strokes and all,
         // is kept.
-        BitmapSource? whole = !_painting && _toolChange && _held?.Item1 == PictureStrokesKey + row.Name
+        BitmapSource? whole = !_painting && _toolChange && _held?.Key == PictureStrokesKey + row.Name
             && View.Retouch is not null
             ? View.ShownPicture
             : null;
