@@ -97,7 +97,7 @@ public partial class DisksView
             $"{p.Source}|{PartOn(p.Part, 2)}|{DiskFound.Json<IReadOnlyList<RetouchStroke>>(p.Part.Strokes)}|{DiskFound.Json<PictureLevels>(p.Part.Levels)}{ColourKey(p.Part.Colours)}|{DiskFound.Json(p.Flaps)}")));
 
     List<(Part Part, string Source, List<List<MmPoint>>? Flaps)> PartsOf(IEnumerable<FrameRef> frames) =>
-        frames.Select(f => (PartOf(f), "part:" + f.Key, KeptFlaps(f))).ToList();
+        frames.Select(f => (PartOf(f), DiskStitch.PartPrefix + f.Key, KeptFlaps(f))).ToList();
 
     /// <summary>
     /// Parts are cut in parallel, each writing only its own slot, so the output order matches the
@@ -383,8 +383,8 @@ public partial class DisksView
     /// </summary>
     Func<LayerSource>? FreeLayerOf(string source)
     {
-        if (!source.StartsWith("part:", StringComparison.Ordinal)
-            || DisksJob.Parse(source.Substring("part:".Length)) is not { } frame
+        if (!source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal)
+            || DisksJob.Parse(source.Substring(DiskStitch.PartPrefix.Length)) is not { } frame
             || !FrameExists(frame))
             return null;
         var part = PartOf(frame);

@@ -177,7 +177,7 @@ namespace DiskScan.Views
             if (st.Row is null || join?.Sections is not null)
                 return new();
             var strips = st.Pieces
-                .Where(p => !p.Piece.Source.StartsWith("sleeve flap:", StringComparison.Ordinal))
+                .Where(p => !p.Piece.Source.StartsWith(DiskStitch.FlapPrefix, StringComparison.Ordinal))
                 .ToList();
             if (strips.Count < 2)
                 return new();
@@ -238,19 +238,19 @@ namespace DiskScan.Views
         {
             switch (source)
             {
-                case "front": return "Front";
-                case "spine": return "Top";
-                case "back": return "Back";
-                case "sleeve front": return "Sleeve front";
-                case "sleeve back": return "Sleeve back";
+                case DiskStitch.Front: return "Front";
+                case DiskStitch.Spine: return "Top";
+                case DiskStitch.Back: return "Back";
+                case DiskStitch.SleeveFront: return "Sleeve front";
+                case DiskStitch.SleeveBack: return "Sleeve back";
             }
-            if (source.StartsWith("sleeve flap:", StringComparison.Ordinal))
+            if (source.StartsWith(DiskStitch.FlapPrefix, StringComparison.Ordinal))
                 return FlapName(source);
-            if (source.StartsWith("part:", StringComparison.Ordinal)
-                && Disks.DisksJob.Parse(source["part:".Length..]) is { } part)
+            if (source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal)
+                && Disks.DisksJob.Parse(source[DiskStitch.PartPrefix.Length..]) is { } part)
                 return Said(part);
-            return source.StartsWith("picture:", StringComparison.Ordinal)
-                ? Path.GetFileName(source["picture:".Length..]) : "The piece";
+            return source.StartsWith(DiskStitch.PicturePrefix, StringComparison.Ordinal)
+                ? Path.GetFileName(source[DiskStitch.PicturePrefix.Length..]) : "The piece";
         }
 
         /// <summary>Which flap a piece is — Left or Right, as it meets the sleeve's back.</summary>
@@ -258,7 +258,7 @@ namespace DiskScan.Views
         {
             var pieces = _stitched?.Pieces.Select(p => p.Piece).ToList() ?? new();
             if (pieces.FirstOrDefault(p => p.Source == source) is not { } flap
-                || pieces.FirstOrDefault(p => p.Source == "sleeve back") is not { } back)
+                || pieces.FirstOrDefault(p => p.Source == DiskStitch.SleeveBack) is not { } back)
                 return "Flap";
             // A flap is named by its automatic place (JoinedX), not by where it was dragged, so
             // its name stays the same while it is moved.

@@ -173,8 +173,8 @@ namespace DiskScan.Views
 				if (join is not { } j) { continue; }
 				foreach (var source in j.Pieces.Select(p => p.Source).Concat(j.Sections?.Select(s => s.Source) ?? []))
 				{
-					if (!source.StartsWith("part:", StringComparison.Ordinal)) { continue; }
-					if (DisksJob.Parse(source.Substring("part:".Length)) is { } frame) { yield return frame.Scan; }
+					if (!source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal)) { continue; }
+					if (DisksJob.Parse(source.Substring(DiskStitch.PartPrefix.Length)) is { } frame) { yield return frame.Scan; }
 				}
 			}
 		}

@@ -191,7 +191,7 @@ public partial class DisksView : UserControl
         {
             // Every sleeve flap takes the sleeve back's look, since the flaps are cut from that
             // face.
-            var face = source.StartsWith("sleeve flap:", StringComparison.Ordinal) ? "sleeve back" : source;
+            var face = source.StartsWith(DiskStitch.FlapPrefix, StringComparison.Ordinal) ? DiskStitch.SleeveBack : source;
             // Levels and colours fall back to the shared ones separately, so a piece may keep its
             // own levels with the shared palette.
             var mine = own.TryGetValue(face, out var kept) ? new Look(kept.Levels ?? shared.Levels, kept.Colours ?? shared.Colours) : shared;
@@ -361,7 +361,7 @@ public partial class DisksView : UserControl
         }
         else
         {
-            foreach (var (maker, cut) in made.Where(m => m.Maker.Section.Source is "sleeve front" or "sleeve back" && m.Maker.At is not null))
+            foreach (var (maker, cut) in made.Where(m => m.Maker.Section.Source is DiskStitch.SleeveFront or DiskStitch.SleeveBack && m.Maker.At is not null))
             {
                 var (x, y) = maker.At!();
                 var frame = maker.Section.Crop;

@@ -282,21 +282,21 @@ public partial class DisksView
 
             return
             [
-                new() { Source = "sleeve front" },
-                new() { Source = "sleeve back" },
+                new() { Source = DiskStitch.SleeveFront },
+                new() { Source = DiskStitch.SleeveBack },
             ];
         }
 
         // A front whose kind is one face gives no stitch.
         if (!entry.HasFront || OneFace(FrameOf(entry.Front).Kind)) return [];
 
-        if (!IsWrapped(entry)) return [new() { Source = "front" }];
+        if (!IsWrapped(entry)) return [new() { Source = DiskStitch.Front }];
 
         return
         [
-            new() { Source = "front" },
-            new() { Source = "spine" },
-            new() { Source = "back" },
+            new() { Source = DiskStitch.Front },
+            new() { Source = DiskStitch.Spine },
+            new() { Source = DiskStitch.Back },
         ];
     }
 
@@ -308,15 +308,15 @@ public partial class DisksView
     private static Dictionary<string, int> LabelRoles(DiskEntry entry)
     {
         var roles = new Dictionary<string, int>(StringComparer.Ordinal);
-        if (entry.HasFront) roles["front"] = 0;
-        if (entry.Spine != null) roles["spine"] = 1;
-        if (entry.Back != null) roles["back"] = 2;
+        if (entry.HasFront) roles[DiskStitch.Front] = 0;
+        if (entry.Spine != null) roles[DiskStitch.Spine] = 1;
+        if (entry.Back != null) roles[DiskStitch.Back] = 2;
 
         // A part key maps to the same place as its named piece, so part sources count as front,
         // spine or back too.
-        if (entry.Label is { } label) roles["part:" + label.Key] = 0;
-        if (entry.LabelSpine is { } lspine) roles["part:" + lspine.Key] = 1;
-        if (entry.LabelBack is { } lback) roles["part:" + lback.Key] = 2;
+        if (entry.Label is { } label) roles[DiskStitch.PartPrefix + label.Key] = 0;
+        if (entry.LabelSpine is { } lspine) roles[DiskStitch.PartPrefix + lspine.Key] = 1;
+        if (entry.LabelBack is { } lback) roles[DiskStitch.PartPrefix + lback.Key] = 2;
 
         return roles;
     }
@@ -358,7 +358,7 @@ public partial class DisksView
         // since unfolded is null.
         var sleeveKey = "";
         if (entry.SleeveFront != null && entry.SleeveBack != null &&
-            sections.Any(s => s.Source is "sleeve front" or "sleeve back"))
+            sections.Any(s => s.Source is DiskStitch.SleeveFront or DiskStitch.SleeveBack))
         {
             var front = Unlooked(PartOf(entry.SleeveFront));
             var back = Unlooked(PartOf(entry.SleeveBack));
@@ -381,9 +381,9 @@ public partial class DisksView
     {
         switch (section.Source)
         {
-            case "front" or "back":
+            case DiskStitch.Front or DiskStitch.Back:
             {
-                var front = section.Source == "front";
+                var front = section.Source == DiskStitch.Front;
                 var what = front ? "Front" : "Back";
                 if ((front ? entry.HasFront ? entry.Front : null : entry.Back) is not { } frame)
                     return Missing(section, what);
@@ -412,15 +412,15 @@ public partial class DisksView
                             LayerShape.Whole(cut.Width, cut.Height), labelKey, under, own, null);
                     });
             }
-            case "spine":
+            case DiskStitch.Spine:
             {
                 if (entry.Spine is not { } frame) return Missing(section, "Top");
                 var part = Unlooked(PartOf(frame));
                 return Layer(section, "Top", "spine|" + KeyOf(part), () => CutOf(part), PartLayer(part, frame), null);
             }
-            case "sleeve front" or "sleeve back":
+            case DiskStitch.SleeveFront or DiskStitch.SleeveBack:
             {
-                var index = section.Source == "sleeve front" ? 0 : 1;
+                var index = section.Source == DiskStitch.SleeveFront ? 0 : 1;
                 var what = index == 0 ? "Sleeve front" : "Sleeve back";
                 if (unfolded == null) return Missing(section, what);
 
@@ -439,11 +439,11 @@ public partial class DisksView
             }
             default:
             {
-                if (section.Source.StartsWith("part:", StringComparison.Ordinal))
+                if (section.Source.StartsWith(DiskStitch.PartPrefix, StringComparison.Ordinal))
                 {
                     // A part source that does not parse or whose frame can no longer be found is
                     // shown as missing rather than failing the stitch.
-                    if (DisksJob.Parse(section.Source["part:".Length..]) is not { } frame || !FrameExists(frame))
+                    if (DisksJob.Parse(section.Source[DiskStitch.PartPrefix.Length..]) is not { } frame || !FrameExists(frame))
                         return Missing(section, "—");
 
                     var part = Unlooked(PartOf(frame));
@@ -451,9 +451,9 @@ public partial class DisksView
                 }
 
                 // Picture sources need a root; with none they fall through to missing.
-                if (section.Source.StartsWith("picture:", StringComparison.Ordinal) && Root is { } root)
+                if (section.Source.StartsWith(DiskStitch.PicturePrefix, StringComparison.Ordinal) && Root is { } root)
                 {
-                    var name = section.Source["picture:".Length..];
+                    var name = section.Source[DiskStitch.PicturePrefix.Length..];
                     var path = RootPictures.Full(root, name);
                     if (!File.Exists(path)) return Missing(section, Path.GetFileName(name));
 
