@@ -11,9 +11,6 @@ using DiskScan.Disks;
 using Serilog;
 using Image = System.Windows.Controls.Image;
 using Path = System.IO.Path;
-using WpfPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
-using WpfSize = System.Windows.Size;
 
 namespace DiskScan.Views;
 

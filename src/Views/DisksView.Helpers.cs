@@ -6,8 +6,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using DiskScan.Disks;
 using Serilog;
-using WpfMessageBox = System.Windows.MessageBox;
-using Point = System.Windows.Point;
 
 namespace DiskScan.Views;
 

@@ -11,10 +11,6 @@ using ArchiveTools.Shared.Dialogs;
 using ArchiveTools.Shared.Processing;
 using DiskScan.Disks;
 using Controls = System.Windows.Controls;
-using VBA = Microsoft.VisualBasic.Interaction;
-using IOPath = System.IO.Path;
-using Point = System.Windows.Point;
-using Size = System.Windows.Size;
 
 namespace DiskScan.Views;
 

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using WinInput = System.Windows.Input;
 
 namespace DiskScan.Views
 {

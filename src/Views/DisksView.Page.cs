@@ -14,7 +14,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DiskView = DiskScan.Disks.DiskView;
 
 namespace DiskScan.Views
 {

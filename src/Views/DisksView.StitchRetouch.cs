@@ -11,7 +11,6 @@ using ArchiveTools.Shared.Views;
 using DiskScan.Disks;
 using DiskScan.Processing;
 using Serilog;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace DiskScan.Views;
 
